@@ -1,0 +1,53 @@
+using Caliburn.Micro;
+using Obdavex.ApiManager;
+using Obdavex.Interfaces;
+using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+
+namespace Obdavex.ViewModels.HomeStack.ProfileStack
+{
+    /// <summary>
+    /// Profile tab that lists devices and raises backToAcc when the user leaves it.
+    /// </summary>
+    public class DeviceViewModel : Screen, IProfileTabItem
+    {
+        public string TabHeaderTitle { get; } = "DevicePage";
+        public event EventHandler backToAcc;
+
+        /// <summary>
+        /// The collection is created up front and never replaced, so DeviceCount is 0 until items
+        /// are added.
+        /// </summary>
+        public ObservableCollection<DeviceItemViewModel> Devices { get; private set; } = new ObservableCollection<DeviceItemViewModel>();
+
+        private bool _isLoading;
+
+        public DeviceViewModel()
+        {
+            DisplayName = "Devices";
+        }
+
+        public bool IsLoading
+        {
+            get => _isLoading;
+            set => Set(ref _isLoading, value);
+        }
+
+        public int DeviceCount
+        {
+            // Nothing raises a change notification for DeviceCount, so a binding reads it only
+            // when first evaluated.
+            get { return Devices?.Count ?? 0; }
+        }
+
+        public void backToAccount()
+        {
+            backToAcc?.Invoke(this, EventArgs.Empty);
+        }
+
+        public async void LoadDevicesAsync()
+        {
+        }
+    }
+}

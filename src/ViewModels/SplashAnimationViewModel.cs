@@ -1,0 +1,7 @@
+namespace Obdavex.ViewModels
+{
+    /// <summary>App opening animation shown between splash and home/login.</summary>
+    public class SplashAnimationViewModel
+    {
+    }
+}
