@@ -1,0 +1,12 @@
+using System;
+
+namespace Obdavex
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+        }
+    }
+}
