@@ -1,0 +1,15 @@
+// Stand-in for the product's API servers (account, VPN, billing and vault), which can't be reached from
+// here: an in-memory server on 127.0.0.1 answering the endpoints the program calls. Start it with
+// `dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080`.
+using Backend;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
+var app = builder.Build();
+
+app.MapAccountEndpoints();
+app.MapVaultEndpoints();
+
+app.Run();
+
+public partial class Program { }
