@@ -8,7 +8,7 @@ namespace Obdavex.ApiManager
     /// </summary>
     internal static class ApiAssetUrlResolver
     {
-        private const string Origin = "https://client-api.example";
+        private static string Origin => Properties.Settings.Default.AssetBaseUrl;
 
         /// <summary>
         /// Takes the first non-blank candidate, so callers list fallbacks in order of preference;

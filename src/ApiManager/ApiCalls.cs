@@ -15,7 +15,7 @@ namespace Obdavex.ApiManager
 {
     public static class ApiCalls
     {
-        private static readonly string BaseUrl = "https://vpn-api.example/api/v1";
+        private static string BaseUrl => Properties.Settings.Default.ApiBaseUrl;
         
         private static HttpClient CreateHttpClient(string bearerToken = null)
         {

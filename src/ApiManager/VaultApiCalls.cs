@@ -23,7 +23,7 @@ namespace Obdavex.ApiManager
         /// segments appended later must not start with a doubled slash. BuildDownloadCandidateUrls
         /// also parses this value to get the scheme, host and port for relative download paths.
         /// </summary>
-        private static readonly string BaseUrl = "https://vault-api.example/api/v1";
+        private static string BaseUrl => Properties.Settings.Default.VaultApiBaseUrl;
 
         /// <summary>
         /// Returns a new client with a 12 second timeout and a JSON Accept header. Every caller
