@@ -38,12 +38,17 @@ namespace Obdavex.ApiManager
         public string Content { get; set; }
     }
 
-    public class NewLoginApiResponse
+    /// <summary>
+    /// The success/message/data envelope the account, VPN and billing endpoints answer with.
+    /// </summary>
+    public class ApiDataResponse<T>
     {
         [JsonProperty("success")] public bool Success { get; set; }
         [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public NewLoginData Data { get; set; }
+        [JsonProperty("data")] public T Data { get; set; }
     }
+
+    public class NewLoginApiResponse : ApiDataResponse<NewLoginData> { }
 
     /// <summary>
     /// With two_factor_required the tokens are empty and ChallengeToken goes to the 2FA verify call.
@@ -67,19 +72,9 @@ namespace Obdavex.ApiManager
         [JsonProperty("subscriptions")] public List<NewSubscription> Subscriptions { get; set; }
     }
 
-    public class SubscriberProfileResponse
-    {
-        [JsonProperty("success")] public bool Success { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public NewSubscriber Data { get; set; }
-    }
+    public class SubscriberProfileResponse : ApiDataResponse<NewSubscriber> { }
 
-    public class TokenRefreshResponse
-    {
-        [JsonProperty("success")] public bool Success { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public TokenRefreshData Data { get; set; }
-    }
+    public class TokenRefreshResponse : ApiDataResponse<TokenRefreshData> { }
 
     public class TokenRefreshData
     {
@@ -110,12 +105,7 @@ namespace Obdavex.ApiManager
         [JsonProperty("status")] public string Status { get; set; }
     }
 
-    public class TwoFaStatusResponse
-    {
-        [JsonProperty("success")] public bool Success { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public TwoFaStatusData Data { get; set; }
-    }
+    public class TwoFaStatusResponse : ApiDataResponse<TwoFaStatusData> { }
 
     public class TwoFaStatusData
     {
@@ -129,12 +119,7 @@ namespace Obdavex.ApiManager
         [JsonProperty("method")] public string Method { get; set; }
     }
 
-    public class TwoFaSetupResponse
-    {
-        [JsonProperty("success")] public bool Success { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public TwoFaSetupData Data { get; set; }
-    }
+    public class TwoFaSetupResponse : ApiDataResponse<TwoFaSetupData> { }
 
     public class TwoFaSetupData
     {
@@ -163,20 +148,12 @@ namespace Obdavex.ApiManager
         [JsonProperty("protocol")] public string Protocol { get; set; }
     }
 
-    public class ServerListApiResponse
+    public class ServerListApiResponse : ApiDataResponse<List<ServerApiItem>>
     {
-        [JsonProperty("success")] public bool Success { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public List<ServerApiItem> Data { get; set; }
         [JsonProperty("links")] public ServerListLinks Links { get; set; }
     }
 
-    public class WireguardConfigResponse
-    {
-        [JsonProperty("success")] public bool Success { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public WireguardConfigData Data { get; set; }
-    }
+    public class WireguardConfigResponse : ApiDataResponse<WireguardConfigData> { }
 
     /// <summary>
     /// Config is the encrypted WireGuard configuration; ConfigUuid names it for switch and
@@ -192,11 +169,8 @@ namespace Obdavex.ApiManager
 
     #region Billing
 
-    public class BillingHistoryResponse
+    public class BillingHistoryResponse : ApiDataResponse<List<BillingHistoryItem>>
     {
-        [JsonProperty("success")] public bool Success { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("data")] public List<BillingHistoryItem> Data { get; set; }
         [JsonProperty("links")] public BillingHistoryLinks Links { get; set; }
         [JsonProperty("meta")] public VaultPaginationMeta Meta { get; set; }
     }
@@ -232,17 +206,6 @@ namespace Obdavex.ApiManager
         [JsonProperty("email")] public string Email { get; set; }
     }
 
-    public class VaultFolder
-    {
-        [JsonProperty("uuid")] public string Uuid { get; set; }
-        [JsonProperty("name")] public string Name { get; set; }
-        [JsonProperty("icon")] public string Icon { get; set; }
-        [JsonProperty("color")] public string Color { get; set; }
-        [JsonProperty("sort_order")] public int? SortOrder { get; set; }
-        [JsonProperty("parent_folder_id")] public string ParentFolderId { get; set; }
-        [JsonProperty("status")] public string Status { get; set; }
-    }
-
     public class VaultFolderRequest
     {
         [JsonProperty("name")] public string Name { get; set; }
@@ -251,6 +214,14 @@ namespace Obdavex.ApiManager
         [JsonProperty("sort_order")] public int? SortOrder { get; set; }
         [JsonProperty("parent_folder_id")] public string ParentFolderId { get; set; }
         [JsonProperty("status")] public string Status { get; set; }
+    }
+
+    /// <summary>
+    /// A folder as the server returns it: the fields of a create/update request plus its uuid.
+    /// </summary>
+    public class VaultFolder : VaultFolderRequest
+    {
+        [JsonProperty("uuid")] public string Uuid { get; set; }
     }
 
     public class VaultItemType
