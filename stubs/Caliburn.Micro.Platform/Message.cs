@@ -1,6 +1,6 @@
 // Stand-in for Caliburn.Micro's Message.Attach attached property (action messages). It reads
 // "[Event Click] = [Action Login]", the short form "Login" (the element's default event) and several
-// messages separated by ';'. Arguments may be $dataContext, $eventArgs, $source, $this or literals. The
+// messages separated by ';'. Arguments may be $dataContext, $eventArgs, $source or literals. The
 // method is looked up on the element's DataContext and then up the element tree; a Can<Method> property
 // on that target enables and disables the element, following its change notifications.
 using System;
@@ -89,7 +89,6 @@ namespace Caliburn.Micro
                 "$datacontext" => element.GetValue(FrameworkElement.DataContextProperty),
                 "$eventargs" => e,
                 "$source" => sender,
-                "$this" => element,
                 _ => arg.Trim('\'', '"'),
             };
 
