@@ -14,6 +14,20 @@ public class Account
     public string Password;
     // Plan slug granted by a test's own call; null is an unpaid account.
     public string PlanSlug;
+    // Account-side state (AccountEndpoints): refresh token, 2FA secrets, devices logged in from, payments.
+    public string RefreshToken;
+    public string TwoFaSecret;
+    public string PendingTwoFaSecret;
+    public readonly List<Device> Devices = new();
+    public readonly List<object> Payments = new();
+}
+
+public class Device
+{
+    public int Id;
+    public string Udid;
+    public string Model;
+    public string OsVersion;
 }
 
 public static class Accounts
