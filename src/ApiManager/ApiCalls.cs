@@ -648,21 +648,70 @@ namespace Obdavex.ApiManager
         public static Task<WireguardConfigResponse> WireguardSwitchAsync(string newIpUuid, string oldConfigUuid)
             => WireguardConfigAsync(newIpUuid, "switch", oldConfigUuid);
         
+        public static async Task<DeviceApiResult> GetDevicesAsync()
+        {
+            using (var client = CreateHttpClient(AuthSession.AccessToken))
+            {
+                try
+                {
+                    var response = await client.GetAsync($"{BaseUrl}/subscriber/devices");
+                    var responseContent = await response.Content.ReadAsStringAsync();
+                    return JsonConvert.DeserializeObject<DeviceApiResult>(responseContent);
+                }
+                catch (Exception ex)
+                {
+                    return new DeviceApiResult { Success = false, Message = ex.Message };
+                }
+            }
+        }
+
         public static async Task<ApiResponse> RemoveDeviceAsync(string deviceId, string username, string password)
         {
-            // These stubs always report failure with a fixed message and never touch the network,
-            // so callers receive the same result type they get from real calls.
-            return await Task.FromResult(new ApiResponse { IsSuccess = false, Content = "Not implemented for new API" });
+            // The bearer token names the account, so username and password are not sent.
+            return await SendAsync(HttpMethod.Delete, $"/subscriber/devices/{deviceId}", null);
         }
 
         public static async Task<ApiResponse> SaveCustomerFeedbackAsync(string username, string keywords, string selectedEmoji, string feedbackText)
         {
-            return await Task.FromResult(new ApiResponse { IsSuccess = false, Content = "Not implemented for new API" });
+            return await SendAsync(HttpMethod.Post, "/subscriber/feedback", new { emoji = selectedEmoji, feedback = feedbackText });
         }
 
         public static async Task<ApiResponse> sendSupportTicketApi(string username, string password, string issue_category, string issue_subject, string issue_description)
         {
-            return await Task.FromResult(new ApiResponse { IsSuccess = false, Content = "Not implemented for new API" });
+            return await SendAsync(HttpMethod.Post, "/subscriber/support-ticket", new { category = issue_category, subject = issue_subject, description = issue_description });
+        }
+
+        public static async Task<ApiResponse> DeleteAccountAsync()
+        {
+            return await SendAsync(HttpMethod.Delete, "/subscriber/account", null);
+        }
+
+        // Sends an authenticated request with an optional JSON body and returns the raw result.
+        private static async Task<ApiResponse> SendAsync(HttpMethod method, string path, object requestData)
+        {
+            using (var client = CreateHttpClient(AuthSession.AccessToken))
+            {
+                try
+                {
+                    var request = new HttpRequestMessage(method, $"{BaseUrl}{path}");
+                    if (requestData != null)
+                        request.Content = new StringContent(JsonConvert.SerializeObject(requestData), Encoding.UTF8, "application/json");
+
+                    var response = await client.SendAsync(request);
+                    var responseContent = await response.Content.ReadAsStringAsync();
+
+                    return new ApiResponse
+                    {
+                        IsSuccess = response.IsSuccessStatusCode,
+                        StatusCode = (int)response.StatusCode,
+                        Content = responseContent
+                    };
+                }
+                catch (Exception ex)
+                {
+                    return new ApiResponse { IsSuccess = false, Content = ex.Message };
+                }
+            }
         }
     }
 

@@ -41,8 +41,8 @@ public static class AccountEndpoints
 
     static object Subscriber(Account a) => new
     {
-        uuid = a.Uuid, username = a.Username, email = a.Email, firstname = a.FirstName, lastname = a.LastName,
-        fullname = $"{a.FirstName} {a.LastName}".Trim(), profile_picture_url = (string)null,
+        uuid = a.Uuid, username = a.Username, email = a.Email, first_name = a.FirstName, last_name = a.LastName,
+        full_name = $"{a.FirstName} {a.LastName}".Trim(), profile_picture_url = (string)null,
         subscriptions = a.PlanSlug == null ? Array.Empty<object>() : new[] { "vpn", "vault" }.Select(domain => new
         {
             uuid = $"{a.Uuid}-{domain}", access_username = a.Username, access_password = a.Uuid, status = "active",

@@ -58,6 +58,30 @@ namespace Obdavex.ViewModels.HomeStack.OverLayStack
 
         public async void DeleteAccount()
         {
+            IsDeleting = true;
+            try
+            {
+                ApiResponse response = await ApiCalls.DeleteAccountAsync();
+                // A body that is not JSON throws here and is shown through the catch below.
+                var result = JsonConvert.DeserializeObject<DeleteAccountResponse>(response.Content ?? "");
+                if (response.IsSuccess && result?.Success == true)
+                {
+                    CloseOverlay();
+                    _homeViewModel.Logout();
+                }
+                else
+                {
+                    MessageBox.Show(result?.Message ?? "Failed to delete the account.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show("An error occurred while deleting the account: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                IsDeleting = false;
+            }
         }
 
         /// <summary>
