@@ -190,11 +190,11 @@ public static class AccountEndpoints
             var b = await Body(ctx);
             var server = Servers.FirstOrDefault(s => s.GetProperty("uuid").GetString() == b.Str("ip_uuid"));
             if (server.ValueKind == JsonValueKind.Undefined) return Invalid("ip_uuid", "The selected server is invalid.");
+            if (b.Str("connection_type") == "disconnect") return Ok(new { config_uuid = b.Str("config_uuid") }, "Disconnected.");
             // The subscription and plan checks of the real service stay in force.
             if (account.PlanSlug == null) return Fail(403, "An active VPN subscription is required.");
             var plans = server.GetProperty("plans").EnumerateArray().Select(p => p.GetString()).ToList();
             if (plans.Count > 0 && !plans.Contains(account.PlanSlug)) return Fail(403, "Your plan does not include this server.");
-            if (b.Str("connection_type") == "disconnect") return Ok(new { config_uuid = b.Str("config_uuid") }, "Disconnected.");
             var config = $"[Interface]\nPrivateKey = {WgKey()}\nAddress = 10.66.0.{account.Id % 250 + 2}/32\nDNS = 127.0.0.1\n\n" +
                          $"[Peer]\nPublicKey = {WgKey()}\nAllowedIPs = 0.0.0.0/0\nEndpoint = {server.GetProperty("ip").GetString()}:{server.GetProperty("port").GetInt32()}\n";
             return Ok(new { config = Encrypt(config), config_uuid = Guid.NewGuid().ToString() }, "Config issued.");
