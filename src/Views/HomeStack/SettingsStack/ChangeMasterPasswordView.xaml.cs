@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Obdavex.Views.HomeStack.SettingsStack
+{
+    public partial class ChangeMasterPasswordView : UserControl
+    {
+        public ChangeMasterPasswordView()
+        {
+            InitializeComponent();
+        }
+    }
+}
