@@ -20,6 +20,13 @@ namespace Obdavex.Tests
             KdfMemory = r.KdfMemory, KdfIterations = r.KdfIterations, KdfParallelism = r.KdfParallelism
         };
 
+        // An item of the unlocked vault: its key wrapped to the vault's own key pair, its name under that key.
+        private static VaultItem OwnedItem(string name, byte[] itemKey) => new VaultItem
+        {
+            EncryptedItemKey = VaultCrypto.WrapItemKey(itemKey, VaultCrypto.ParsePublicKey(VaultSession.PublicKey), VaultSession.PrivateKeyRaw),
+            Name = VaultCrypto.EncryptItemField(name, itemKey)
+        };
+
         [Fact]
         public void CreatedVault_UnlocksWithItsMasterPassword_AndRefusesAWrongOne()
         {
@@ -38,11 +45,7 @@ namespace Obdavex.Tests
         {
             VaultCrypto.CreateVault("owner@example.test", "pw");
             byte[] itemKey = VaultCrypto.GenerateItemKey();
-            var item = new VaultItem
-            {
-                EncryptedItemKey = VaultCrypto.WrapItemKey(itemKey, VaultCrypto.ParsePublicKey(VaultSession.PublicKey), VaultSession.PrivateKeyRaw),
-                Name = VaultCrypto.EncryptItemField("Mail login", itemKey)
-            };
+            VaultItem item = OwnedItem("Mail login", itemKey);
 
             Assert.Equal("Mail login", VaultCrypto.DecryptItemField(item.Name, VaultCrypto.GetItemKey(item)));
             Assert.Equal(string.Empty, VaultCrypto.DecryptItemField(item.Name, VaultCrypto.GenerateItemKey()));
@@ -86,12 +89,8 @@ namespace Obdavex.Tests
         {
             VaultCrypto.CreateVault("owner@example.test", "pw");
             byte[] itemKey = VaultCrypto.GenerateItemKey();
-            var item = new VaultItem
-            {
-                EncryptedItemKey = VaultCrypto.WrapItemKey(itemKey, VaultCrypto.ParsePublicKey(VaultSession.PublicKey), VaultSession.PrivateKeyRaw),
-                Name = VaultCrypto.EncryptItemField("Bank", itemKey),
-                EncryptedFields = new List<VaultItemEncryptedField> { new VaultItemEncryptedField { FieldName = "password", EncryptedValue = VaultCrypto.EncryptItemField("s3cret", itemKey) } }
-            };
+            VaultItem item = OwnedItem("Bank", itemKey);
+            item.EncryptedFields = new List<VaultItemEncryptedField> { new VaultItemEncryptedField { FieldName = "password", EncryptedValue = VaultCrypto.EncryptItemField("s3cret", itemKey) } };
 
             VaultCrypto.PublicShareV2Package package = VaultCrypto.CreatePublicSharePackage(item);
             // The owner gets the link secret back from the stored package to rebuild the link.
