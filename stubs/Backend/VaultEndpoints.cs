@@ -174,7 +174,8 @@ public static partial class VaultEndpoints
             folder["id"] = ++_nextId;
             folder["uuid"] = NewUuid();
             folder["status"] ??= "active";
-            folder["created_at"] = folder["updated_at"] = Now();
+            folder["created_at"] = Now();
+            folder["updated_at"] = Now();
             r.Vault.Folders.Add(folder);
             return Ok(folder, "Folder created.");
         });

@@ -48,7 +48,8 @@ public static partial class VaultEndpoints
             if (Recipient(r) is not { } to) return Fail(404, "The recipient has no vault.");
             FolderShares.RemoveAll(s => Str(s["vault_folder_uuid"]) == Str(folder["uuid"]) && (int)s["recipient_id"] == to.Id);
             var share = NewShare(r, to);
-            share["vault_folder_uuid"] = share["folder_uuid"] = Str(folder["uuid"]);
+            share["vault_folder_uuid"] = Str(folder["uuid"]);
+            share["folder_uuid"] = Str(folder["uuid"]);
             share["item_keys"] = r.Body["item_keys"]?.DeepClone() ?? new JsonObject();
             share["include_subitems"] = (bool?)r.Body["include_subitems"] ?? true;
             share["expires_at"] = Expiry(r.Body["expires_in_days"], 1440);
