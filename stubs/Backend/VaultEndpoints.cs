@@ -94,13 +94,7 @@ public static partial class VaultEndpoints
         // Items.
         On(app, "POST", "/vault-items", r =>
         {
-            var item = new JsonObject { ["id"] = ++_nextId, ["uuid"] = NewUuid(), ["status"] = "active", ["created_at"] = Now(), ["deleted_at"] = null };
-            item["vault_item_type"] = Type(r.Field("vault_item_type_id"))?.DeepClone();
-            item["encrypted_item_key"] = r.Field("encrypted_item_key");
-            item["template_id"] = r.Field("template_id");
-            ApplyItem(r, item);
-            r.Vault.Items.Add(item);
-            return Ok(View(item, r.Me), "Item created.");
+            return Ok(View(NewItem(r)), "Item created.");
         });
         On(app, "GET", "/vault-items", r =>
         {
@@ -110,9 +104,9 @@ public static partial class VaultEndpoints
                 && (type == null || Str(i["vault_item_type"]?["uuid"]) == type || Str(i["vault_item_type"]?["code"]) == type)
                 && (r.Query("is_favorite") is not { } fav || Str(i["is_favorite"]) == fav)
                 && (r.Query("folder_id") is not { } folder || Str(i["folder_id"]) == folder))
-                .Select(i => (JsonNode)View(i, r.Me)).ToArray()), r);
+                .Select(i => (JsonNode)View(i)).ToArray()), r);
         });
-        On(app, "GET", "/vault-items/trash", r => Ok(new JsonArray(r.Vault.Items.Where(i => Str(i["status"]) == "trashed").Select(i => (JsonNode)View(i, r.Me)).ToArray())));
+        On(app, "GET", "/vault-items/trash", r => Ok(new JsonArray(r.Vault.Items.Where(i => Str(i["status"]) == "trashed").Select(i => (JsonNode)View(i)).ToArray())));
         On(app, "GET", "/vault-items/{uuid}", r => Visible(r, r.Route("uuid")) is { } item ? Ok(item) : Fail(404, "Item not found."), needsVault: false);
         On(app, "POST", "/vault-items/{uuid}", r =>
         {
@@ -120,7 +114,7 @@ public static partial class VaultEndpoints
             if (item == null || !(OwnItem(r, item) || Visible(r, Str(item["uuid"]))?["share_data"]?["can_edit"]?.ToString() == "yes"))
                 return Fail(404, "Item not found.");
             ApplyItem(r, item);
-            return Ok(View(item, r.Me), "Item updated.");
+            return Ok(View(item), "Item updated.");
         }, needsVault: false);
         On(app, "DELETE", "/vault-items/{uuid}", r => SetStatus(r, "trashed", Now(), "Item moved to trash."));
         On(app, "POST", "/vault-items/{uuid}/restore", r => SetStatus(r, "active", null, "Item restored."));
@@ -140,18 +134,9 @@ public static partial class VaultEndpoints
         });
         On(app, "POST", "/vault-items/import", r =>
         {
-            int imported = 0;
-            foreach (var sent in r.Body["items"]?.AsArray().OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
-            {
-                var item = new JsonObject { ["id"] = ++_nextId, ["uuid"] = NewUuid(), ["status"] = "active", ["created_at"] = Now(), ["deleted_at"] = null };
-                item["vault_item_type"] = Type(Str(sent["vault_item_type_id"]))?.DeepClone();
-                item["encrypted_item_key"] = Str(sent["encrypted_item_key"]);
-                item["template_id"] = Str(sent["template_id"]);
-                ApplyItem(r with { Body = sent }, item);
-                r.Vault.Items.Add(item);
-                imported++;
-            }
-            return Ok(new JsonObject { ["imported"] = imported, ["failed"] = 0, ["skipped"] = 0, ["errors"] = new JsonArray() }, "Items imported.");
+            var sent = r.Body["items"]?.AsArray().OfType<JsonObject>().ToList() ?? new();
+            foreach (var item in sent) NewItem(r with { Body = item });
+            return Ok(new JsonObject { ["imported"] = sent.Count, ["failed"] = 0, ["skipped"] = 0, ["errors"] = new JsonArray() }, "Items imported.");
         });
         On(app, "GET", "/vault-files/{id}", r => Files.TryGetValue(r.Route("id"), out var file)
             ? Results.File(file.Bytes, file.Type ?? "application/octet-stream", file.Name) : Fail(404, "File not found."), needsVault: false);
@@ -162,7 +147,7 @@ public static partial class VaultEndpoints
         {
             var uuid = r.Route("uuid");
             if (r.Vault?.Folders.Any(f => Str(f["uuid"]) == uuid) == true)
-                return Page(new JsonArray(r.Vault.Items.Where(i => Str(i["folder_id"]) == uuid && Str(i["status"]) == "active").Select(i => (JsonNode)View(i, r.Me)).ToArray()), r);
+                return Page(new JsonArray(r.Vault.Items.Where(i => Str(i["folder_id"]) == uuid && Str(i["status"]) == "active").Select(i => (JsonNode)View(i)).ToArray()), r);
             var share = FolderShares.FirstOrDefault(s => Str(s["vault_folder_uuid"]) == uuid && (int)s["recipient_id"] == r.Me.Id && IsLive(s));
             if (share == null) return Fail(404, "Folder not found.");
             return Page(new JsonArray(Vaults[(int)share["owner_id"]].Items.Where(i => Str(i["folder_id"]) == uuid && Str(i["status"]) == "active")
@@ -249,6 +234,17 @@ public static partial class VaultEndpoints
         };
     }
 
+    static JsonObject NewItem(Req r)
+    {
+        var item = new JsonObject { ["id"] = ++_nextId, ["uuid"] = NewUuid(), ["status"] = "active", ["created_at"] = Now(), ["deleted_at"] = null };
+        item["vault_item_type"] = Type(r.Field("vault_item_type_id"))?.DeepClone();
+        item["encrypted_item_key"] = r.Field("encrypted_item_key");
+        item["template_id"] = r.Field("template_id");
+        ApplyItem(r, item);
+        r.Vault.Items.Add(item);
+        return item;
+    }
+
     // Writes what the client sent onto a stored item: encrypted name and fields, custom fields,
     // folder, favourite flag, the image and per-field files of a multipart request.
     static void ApplyItem(Req r, JsonObject item)
@@ -330,7 +326,7 @@ public static partial class VaultEndpoints
     }
 
     // The owner's copy of an item, marked shared when a live share of it exists.
-    static JsonObject View(JsonObject item, Account me)
+    static JsonObject View(JsonObject item)
     {
         var view = (JsonObject)item.DeepClone();
         view["is_shared"] = Shares.Any(s => Str(s["vault_item_uuid"]) == Str(item["uuid"]) && IsLive(s));
@@ -343,7 +339,7 @@ public static partial class VaultEndpoints
     {
         var (item, owner) = FindItem(uuid);
         if (item == null) return null;
-        if (owner.Owner.Id == r.Me.Id) return View(item, r.Me);
+        if (owner.Owner.Id == r.Me.Id) return View(item);
         if (Str(item["status"]) != "active") return null;
         var share = Shares.FirstOrDefault(s => Str(s["vault_item_uuid"]) == uuid && (int)s["recipient_id"] == r.Me.Id && IsLive(s));
         var folderShare = FolderShares.FirstOrDefault(s => Str(s["vault_folder_uuid"]) == Str(item["folder_id"]) && (int)s["recipient_id"] == r.Me.Id

@@ -214,7 +214,7 @@ public static partial class VaultEndpoints
         var view = (JsonObject)share.DeepClone();
         view["is_expired"] = IsExpired(share);
         var uuid = Str(share["vault_item_uuid"]);
-        view["vault_item"] = (int)share["owner_id"] == r.Me.Id ? FindItem(uuid).Item is { } own ? View(own, r.Me) : null : Visible(r, uuid);
+        view["vault_item"] = (int)share["owner_id"] == r.Me.Id ? FindItem(uuid).Item is { } own ? View(own) : null : Visible(r, uuid);
         return view;
     }
 
