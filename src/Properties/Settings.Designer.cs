@@ -192,6 +192,18 @@ namespace Obdavex.Properties {
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string FavoriteServers {
+            get {
+                return ((string)(this["FavoriteServers"]));
+            }
+            set {
+                this["FavoriteServers"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string VaultAutoLockOption {
             get {
                 return ((string)(this["VaultAutoLockOption"]));
