@@ -334,7 +334,7 @@ namespace Obdavex.Controller
         }
         void Application_ApplicationExit(object sender, EventArgs e)
         {
-            Service.Remove(configFile, true);
+            Tunnel.Service.Remove(configFile, true);
             try
             {
                 File.Delete(logFile);
@@ -385,7 +385,7 @@ namespace Obdavex.Controller
                     {
                         try
                         {
-                            adapter = Service.GetAdapter(configFile);
+                            adapter = Tunnel.Service.GetAdapter(configFile);
                         }
                         catch { Thread.Sleep(1000); continue; }
                         break;
@@ -618,7 +618,7 @@ namespace Obdavex.Controller
                     {
                         try
                         {
-                            Service.Add(configFile, true);
+                            Tunnel.Service.Add(configFile, true);
                         }
                         catch (Exception)
                         {
@@ -671,7 +671,7 @@ namespace Obdavex.Controller
                     {
                         try
                         {
-                            Service.Remove(configFile, true);
+                            Tunnel.Service.Remove(configFile, true);
                             return true;
                         }
                         catch (Exception)

@@ -1,0 +1,11 @@
+namespace Obdavex.Controller
+{
+    public enum VPNStatus
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting,
+        Error
+    }
+}

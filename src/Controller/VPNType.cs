@@ -1,0 +1,9 @@
+namespace Obdavex.Controller
+{
+    public enum VPNType
+    {
+        None,
+        Shadowsocks,
+        WireGuard
+    }
+}
