@@ -1,4 +1,3 @@
-using Obdavex.ViewModels.Abstracts;
 using Obdavex.Controller;
 using Obdavex.Properties;
 using Caliburn.Micro;
