@@ -673,7 +673,7 @@ namespace Obdavex.ViewModels.HomeStack
                 // The vault tab's family access is refreshed before this screen reloads, so both
                 // reflect the new membership.
                 if (_homeViewModel?.PasswordVaultTab != null)
-                    await _homeViewModel.PasswordVaultTab.RefreshFamilyVaultCreationAccessAsync(forceRefresh: true);
+                    await _homeViewModel.PasswordVaultTab.RefreshFamilyVaultCreationAccessAsync(force: true);
                 await RefreshAsync();
             }
             catch (Exception ex)
@@ -736,7 +736,7 @@ namespace Obdavex.ViewModels.HomeStack
                 // belongs to that family.
                 _homeViewModel?.ClearCachedVaultFamilyMembers();
                 if (_homeViewModel?.PasswordVaultTab != null)
-                    await _homeViewModel.PasswordVaultTab.RefreshFamilyVaultCreationAccessAsync(forceRefresh: true);
+                    await _homeViewModel.PasswordVaultTab.RefreshFamilyVaultCreationAccessAsync(force: true);
                 SetStatus(response.Message ?? "You left the family.", false);
                 await RefreshAsync();
             }

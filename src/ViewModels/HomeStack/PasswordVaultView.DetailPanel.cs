@@ -1,9 +1,7 @@
 using Caliburn.Micro;
 using MahApps.Metro.IconPacks;
 using Obdavex.ApiManager;
-using Obdavex.Configs;
 using Obdavex.Interfaces;
-using Obdavex.Utilities;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using MahApps.Metro.IconPacks;
 using Obdavex.ApiManager;
-using Obdavex.Configs;
 using Obdavex.Interfaces;
 
 namespace Obdavex.ViewModels.HomeStack {

@@ -14,12 +14,10 @@ using Caliburn.Micro;
 using Newtonsoft.Json.Linq;
 using Obdavex.ApiManager;
 using Obdavex.Helpers;
-using Obdavex.Models;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Obdavex.Properties;
 using Obdavex.Interfaces;
-using Obdavex.Mvvm;
 using MessageBox = System.Windows.MessageBox;
 using Obdavex.ViewModels.HomeStack.OverLayStack;
 
@@ -45,7 +43,7 @@ namespace Obdavex.ViewModels.HomeStack
             {
                 // Forced refresh so the create-limit check further down sees current family-vault
                 // access rather than a cached value.
-                await RefreshFamilyVaultCreationAccessAsync(forceRefresh: true);
+                await RefreshFamilyVaultCreationAccessAsync(force: true);
                 // Editor collections must be flushed into the Edit* fields before validation and
                 // snapshot capture, or stale values would be checked and saved.
                 CommitEditorCollectionsToFields();
@@ -182,7 +180,7 @@ namespace Obdavex.ViewModels.HomeStack
             if (onboardingVm == null)
                 return;
 
-            await RefreshFamilyVaultCreationAccessAsync(forceRefresh: true);
+            await RefreshFamilyVaultCreationAccessAsync(force: true);
 
             // The type list is needed by ResolveOnboardingAddTypeUuid, which otherwise matches
             // against an empty list.
@@ -428,7 +426,7 @@ namespace Obdavex.ViewModels.HomeStack
                     var targetFolderId = string.IsNullOrEmpty(folderUuid) ? null : folderUuid;
                     // Both source and target folders are flagged so their cached lists reload
                     // instead of showing the old placement.
-                    MarkFolderEntriesForImmediateReload(entry.FolderId, targetFolderId);
+                    MarkFolderEntriesForImmediateReload(new[] { entry.FolderId, targetFolderId });
                     IsLoadingEntries = true;
 
                     // Refetches the item so the update resends its current encrypted name, fields,

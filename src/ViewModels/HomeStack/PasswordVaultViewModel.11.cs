@@ -1,5 +1,4 @@
 using Obdavex.ApiManager;
-using Obdavex.AppControls;
 using Obdavex.Helpers;
 using Obdavex.Interfaces;
 using Obdavex.Properties;
@@ -645,7 +644,7 @@ namespace Obdavex.ViewModels.HomeStack
                     {
                         var resolvedItems = await Task.WhenAll(firstFolderPage.Data
                             .Where(i => i != null)
-                            .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, relatedAccess: true))).ConfigureAwait(false);
+                            .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, fetchLatest: true))).ConfigureAwait(false);
                         firstFolderPage.Data = resolvedItems.Where(item => item != null).ToList();
                     }
 
@@ -664,7 +663,7 @@ namespace Obdavex.ViewModels.HomeStack
                     {
                         var resolvedItems = await Task.WhenAll(response.Data
                             .Where(i => i != null)
-                            .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, relatedAccess: true))).ConfigureAwait(false);
+                            .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, fetchLatest: true))).ConfigureAwait(false);
                         response.Data = resolvedItems.Where(item => item != null).ToList();
                     }
                 }
@@ -698,7 +697,7 @@ namespace Obdavex.ViewModels.HomeStack
                     var selectedTypeUuid = SelectedType != null && !SelectedType.IsAll ? SelectedType.Uuid : null;
                     var firstOwnPage = await VaultApiCalls.VaultGetItemsAsync(
                         page: 1,
-                        folder: null,
+                        folderId: null,
                         vaultItemTypeId: selectedTypeUuid).ConfigureAwait(false);
 
                     if (showLoading)
@@ -750,7 +749,7 @@ namespace Obdavex.ViewModels.HomeStack
         private async Task<VaultItemListResponse> LoadAllItemsAsync(string vaultItemTypeId = null)
         {
             return await LoadPagedItemsAsync(
-                page => VaultApiCalls.VaultGetItemsAsync(page, folder: null, vaultItemTypeId: vaultItemTypeId)).ConfigureAwait(false);
+                page => VaultApiCalls.VaultGetItemsAsync(page, folderId: null, vaultItemTypeId: vaultItemTypeId)).ConfigureAwait(false);
         }
     }
 }

@@ -9,15 +9,8 @@ using MahApps.Metro.IconPacks;
 using Newtonsoft.Json;
 using NLog;
 using Obdavex.ApiManager;
-using Obdavex.Extra;
 using Obdavex.Interfaces;
-using Obdavex.Logics;
-using Obdavex.ViewModels.Settings;
 using Obdavex.Views;
-using Obdavex.Views.Dialogs;
-using Obdavex.Translation;
-using Obdavex.StoredData.Enums;
-using Obdavex.ApiModels;
 using Clipboard = System.Windows.Clipboard;
 using Cursors = System.Windows.Input.Cursors;
 using Keyboard = System.Windows.Input.Keyboard;
@@ -239,7 +232,7 @@ namespace Obdavex.ViewModels.HomeStack
 
                     // Items that cannot get a recipient key with a share id come back null and are
                     // dropped below.
-                    return await EnsureSharedItemHasRecipientKeyAsync(item, requireShareId: true).ConfigureAwait(false);
+                    return await EnsureSharedItemHasRecipientKeyAsync(item, fetchLatest: true).ConfigureAwait(false);
                 })
                 .ToArray();
 
@@ -282,7 +275,7 @@ namespace Obdavex.ViewModels.HomeStack
             var folderItemGroups = await Task.WhenAll(folderItemTasks).ConfigureAwait(false);
             var sharedFolderItems = folderItemGroups.SelectMany(items => items).ToList();
             var resolvedFolderTasks = sharedFolderItems
-                .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, requireShareId: true))
+                .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, fetchLatest: true))
                 .ToArray();
             var resolvedFolderItems = await Task.WhenAll(resolvedFolderTasks).ConfigureAwait(false);
             foreach (var resolvedItem in resolvedFolderItems.Where(item => item != null))

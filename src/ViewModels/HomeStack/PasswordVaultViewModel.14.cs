@@ -9,12 +9,8 @@ using Caliburn.Micro;
 using MahApps.Metro.IconPacks;
 using Newtonsoft.Json.Linq;
 using Obdavex.ApiManager;
-using Obdavex.Common;
-using Obdavex.Entities;
 using Obdavex.Interfaces;
 using Obdavex.Properties;
-using Obdavex.ViewModels.PasswordVault;
-using Obdavex.Views.Password_Vault;
 
 namespace Obdavex.ViewModels.HomeStack
 {
@@ -77,7 +73,7 @@ namespace Obdavex.ViewModels.HomeStack
 
         private async Task<List<VaultItem>> LoadSecureLinkedItemsAsync()
         {
-            var ownItemsResponse = await LoadAllItemsAsync(folderId: null).ConfigureAwait(false);
+            var ownItemsResponse = await LoadAllItemsAsync(null).ConfigureAwait(false);
             // The server can return the same item more than once, so copies are grouped by Uuid
             // ignoring case and one is kept per group; items without a Uuid are dropped because
             // the share lookup needs it.
@@ -246,7 +242,7 @@ namespace Obdavex.ViewModels.HomeStack
             // Skips the item when its fetch is already in progress or the cache already covers
             // this SourceUpdatedAt. Every path past this point must reach CompleteDetailFetch in
             // the finally block.
-            if (!TryBeginDetailFetch(entry.Uuid, entry.SourceUpdatedAt))
+            if (!TryBeginDetailFetch(entry.Uuid, entry.SourceUpdatedAt, false))
             {
                 return;
             }
@@ -465,7 +461,7 @@ namespace Obdavex.ViewModels.HomeStack
 
         private static void PreserveRecipientItemKey(
             Obdavex.ApiManager.VaultItem item,
-            Obdavex.Entities.PasswordEntry entry)
+            PasswordEntry entry)
         {
             // Only fills in a missing key and never overwrites one the server sent. It marks the
             // item shared because it holds a recipient key.

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Web;
 using Obdavex.ApiManager;
-using Obdavex.ApiManager.Core;
 using Obdavex.Services;
 using Obdavex.Interfaces;
 using DragDropEffects = System.Windows.DragDropEffects;

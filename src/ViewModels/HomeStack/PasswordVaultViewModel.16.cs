@@ -14,8 +14,6 @@ using Obdavex.ApiManager;
 using Obdavex.Helpers;
 using System.Windows.Input;
 using System.Windows.Markup;
-using Obdavex.Controls;
-using Obdavex.Helpers.Methods;
 using Obdavex.Interfaces;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;

@@ -10,15 +10,12 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using Caliburn.Micro;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using MahApps.Metro.IconPacks;
 using Microsoft.Win32;
 using Obdavex.ApiManager;
 using Obdavex.Interfaces;
-using Obdavex.Settings;
 using Obdavex.Util;
 using Obdavex.ViewModels.HomeStack.OverLayStack;
-using SimpleInjector;
 
 namespace Obdavex.ViewModels.HomeStack
 {

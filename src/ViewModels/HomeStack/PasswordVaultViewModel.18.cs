@@ -10,17 +10,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Caliburn.Micro;
-using ICSharpCode.AvalonEdit.Document;
 using MahApps.Metro.IconPacks;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Obdavex.ApiManager;
-using Obdavex.Common;
-using Obdavex.Dialog;
 using Obdavex.Helpers;
 using Obdavex.Interfaces;
-using Obdavex.Models;
-using Obdavex.UserControls.AvalonEditPasswordTextBox;
 using Timer = System.Timers.Timer;
 
 namespace Obdavex.ViewModels.HomeStack;

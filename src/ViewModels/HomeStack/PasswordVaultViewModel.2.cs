@@ -314,7 +314,6 @@ namespace Obdavex.ViewModels.HomeStack
             }
         }
 
-        private string _currentCategoryTitle;
         /// <summary>
         /// 右侧列表空态标题：sidebar 选择类型后更新。
         /// </summary>

@@ -16,9 +16,6 @@ using Newtonsoft.Json;
 using Obdavex.Helpers;
 using Obdavex.Interfaces;
 using Obdavex.ApiManager;
-using Obdavex.Configuration;
-using Obdavex.Server;
-using Obdavex.ViewModels.HomeStack.VaultSettings;
 using LucideIcon = MahApps.Metro.IconPacks.PackIconLucideKind;
 using MessageBox = System.Windows.MessageBox;
 using WpfBrush = System.Windows.Media.Brush;
@@ -312,6 +309,29 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
         }
 
         return rows;
+    }
+
+    /// <summary>
+    /// Adds the rows that are not shown yet (same text and timestamp counts as shown) below the
+    /// visible history; pages arrive newest first, so a later page lands under the earlier ones.
+    /// </summary>
+    private void MergePasswordHistoryRows(IEnumerable<PasswordVaultActivityRow> rows)
+    {
+        foreach (var row in rows.Where(row => row != null).ToList())
+        {
+            if (!DetailHistoryLines.Any(line => line != null && line.Text == row.Text && line.Timestamp == row.Timestamp))
+                DetailHistoryLines.Add(row);
+        }
+    }
+
+    /// <summary>
+    /// The cache holds clones of the given lines as they are now, not the lines themselves.
+    /// </summary>
+    private void StoreDetailHistoryLinesInCache(string entryUuid, IEnumerable<PasswordVaultActivityRow> lines)
+    {
+        var cache = GetOrCreateDetailHistoryCache(entryUuid);
+        cache.Clear();
+        cache.AddRange(lines.Select(CloneActivityRow));
     }
 
     /// <summary>

@@ -26,7 +26,6 @@ using Rectangle = System.Drawing.Rectangle;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfPoint = System.Windows.Point;
-using WpfRectangle = System.Windows.Rectangle;
 using WpfSize = System.Windows.Size;
 using WpfImage = System.Windows.Controls.Image;
 
@@ -53,7 +52,7 @@ namespace Obdavex.ViewModels.HomeStack
             // The folder load starts before any staleness check and is only awaited on the paths
             // that run to the end. Early returns leave it running in the background, and its
             // result is then never observed.
-            Task loadFoldersTask = LoadFoldersAsync(silent: true);
+            Task loadFoldersTask = LoadFoldersAsync(true);
 
             if (isLatestSelection != null && !isLatestSelection())
                 return;
@@ -98,7 +97,7 @@ namespace Obdavex.ViewModels.HomeStack
                 {
                     await ShowOnboardingPreparedAddFlowAsync(addFlowTitle, selectedTemplate.VaultItemTypeCode, selectedTemplate.VaultItemTypeUuid, isLatestSelection).ConfigureAwait(false);
                     // This call is not awaited, so it runs alongside the folder wait.
-                    RefreshFamilyVaultCreationAccessAsync(forceRefresh: true);
+                    RefreshFamilyVaultCreationAccessAsync(force: true);
                     await loadFoldersTask.ConfigureAwait(false);
                     return;
                 }

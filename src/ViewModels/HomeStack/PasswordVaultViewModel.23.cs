@@ -17,22 +17,17 @@ using Newtonsoft.Json.Linq;
 using Obdavex.ApiManager;
 using Obdavex.Interfaces;
 using Obdavex.Services;
-using Obdavex.Services.Settings;
-using Obdavex.Services.Updates;
-using Obdavex.Theme;
-using Obdavex.Theme.Dialog;
 using Obdavex.Views.HomeStack;
 using ReactiveUI;
 using ZXing;
 using ZXing.Common;
-using ThemeManager = Obdavex.Theme.ThemeManager;
 using WindowStartupLocation = System.Windows.WindowStartupLocation;
 
 namespace Obdavex.ViewModels.HomeStack
 {
     public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
     {
-        private async Task EnsureTemplatePickerCategoriesLoadedAsync(bool refreshVisibleEntriesAfterLoad)
+        private async Task LoadTemplatePickerCategoriesAsync(bool refreshVisibleEntriesAfterLoad)
         {
             IsTemplatePickerLoading = true;
 
@@ -109,7 +104,7 @@ namespace Obdavex.ViewModels.HomeStack
             }
         }
 
-        private async Task BeginAddAsyncCore(string title, string code, string typeUuid)
+        private async Task BeginAddFlow(string title, string code, string typeUuid)
         {
             // Each call takes a new version; the final reset below runs only if no later add flow
             // has started since, so an older flow cannot clear the resolving state of a newer one.
@@ -122,7 +117,7 @@ namespace Obdavex.ViewModels.HomeStack
 
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                PrepareAddTemplateResolvingState(code, title);
+                PrepareAddTemplateResolvingState(code, title, typeUuid);
             });
 
             string hydratedTypeUuid = ResolveActiveAddTypeUuid();
@@ -169,6 +164,146 @@ namespace Obdavex.ViewModels.HomeStack
                 AddTemplateResolvingServiceTitle = string.Empty;
                 AddTemplateResolvingLogo = null;
             });
+        }
+
+        private bool _isAddTemplateResolving;
+        private string _addTemplateResolvingServiceCode = string.Empty;
+        private string _addTemplateResolvingServiceTitle = string.Empty;
+        private string _addTemplateResolvingLogo;
+
+        /// <summary>
+        /// True while an add flow waits for its item type; the drawer shows the service title, code
+        /// and logo meanwhile.
+        /// </summary>
+        public bool IsAddTemplateResolving
+        {
+            get { return _isAddTemplateResolving; }
+            private set { _isAddTemplateResolving = value; NotifyOfPropertyChange(() => IsAddTemplateResolving); }
+        }
+
+        public string AddTemplateResolvingServiceCode
+        {
+            get { return _addTemplateResolvingServiceCode; }
+            private set { _addTemplateResolvingServiceCode = value; NotifyOfPropertyChange(() => AddTemplateResolvingServiceCode); }
+        }
+
+        public string AddTemplateResolvingServiceTitle
+        {
+            get { return _addTemplateResolvingServiceTitle; }
+            private set { _addTemplateResolvingServiceTitle = value; NotifyOfPropertyChange(() => AddTemplateResolvingServiceTitle); }
+        }
+
+        public string AddTemplateResolvingLogo
+        {
+            get { return _addTemplateResolvingLogo; }
+            private set { _addTemplateResolvingLogo = value; NotifyOfPropertyChange(() => AddTemplateResolvingLogo); }
+        }
+
+        /// <summary>
+        /// Starts an add flow for the given type and marks it as resolving. It closes every other
+        /// popup, resets the editor to blank add-mode defaults, and opens the add drawer.
+        /// </summary>
+        private void PrepareAddTemplateResolvingState(string code, string title, string typeUuid)
+        {
+            IsAddTemplateResolving = true;
+            AddTemplateResolvingServiceCode = code ?? string.Empty;
+            AddTemplateResolvingServiceTitle = title ?? string.Empty;
+            AddTemplateResolvingLogo = null;
+            // Closes the generator list and the other overlays first so that none of them
+            // stays open over the add drawer.
+            SetPasswordGeneratorListOpen(false);
+            IsAddMenuOpen = false;
+            IsFolderPickerOpen = false;
+            IsActivityLogOpen = false;
+            IsPasswordHistoryOpen = false;
+            ActiveAddTypeName = title;
+            // The code is normalised together with the title, so the title has a say in which
+            // code is stored.
+            ActiveAddTypeCode = NormalizeAddTypeCode(code, title);
+            // The uuid is stored as empty rather than null; ResolveActiveAddTypeUuid then falls
+            // back to the selected type or a match by code or name.
+            _activeAddTypeUuid = typeUuid ?? string.Empty;
+            SelectedFolderForEditor = SelectedFolder;
+            // The backing field is written directly and the notifications are raised by hand
+            // afterwards. The next two notifications are the only change signals for these
+            // properties, so they must not be dropped.
+            _selectedEntry = null;
+            NotifyOfPropertyChange(() => SelectedEntry);
+            NotifyOfPropertyChange(() => IsEntrySelected);
+            // ClearEditFields runs before the add-specific defaults. If it ran after them, it
+            // could wipe the site name, username and other values set below.
+            ClearEditFields();
+            // The site name is prefilled only when the template is flagged to prefill content,
+            // a template is present, and its name is not blank. Otherwise it starts empty.
+            EditSiteName = _activeAddTemplatePrefillsContent && _activeAddTemplate != null && !string.IsNullOrWhiteSpace(_activeAddTemplate.Name)
+                ? _activeAddTemplate.Name
+                : string.Empty;
+            // The username defaults to the saved application setting with surrounding
+            // whitespace trimmed; a missing setting gives an empty string.
+            EditUsername = (Properties.Settings.Default.Username ?? string.Empty).Trim();
+            EditTwoFactorSecret = string.Empty;
+            EditSecondaryValue = string.Empty;
+            EditTertiaryValue = string.Empty;
+            EditQuaternaryValue = string.Empty;
+            EditQuinaryValue = string.Empty;
+            EditReminderDate = string.Empty;
+            SelectedAttachmentImagePath = string.Empty;
+            IsAttachmentImageDragOver = false;
+            // Order matters in this block. The editor collections are built from the fields
+            // just set, the dynamic fields are built for the newly chosen type, and the
+            // pending generated password is applied last so it lands in those fields. Custom
+            // fields are cleared only after all of that.
+            PopulateEditorCollectionsFromCurrentFields();
+            PopulateDynamicFieldsForCurrentType();
+            ApplyPendingGeneratedPasswordToCurrentAddFlow();
+            EditorUserCustomFields.Clear();
+            IsPasswordVisible = false;
+            // Add mode is switched on only after the editor is fully prepared. The drawer
+            // visibility notifications below depend on it.
+            IsAddMode = true;
+            NotifyOfPropertyChange(() => ShowPasswordCriteria);
+            NotifyOfPropertyChange(() => ShowLoginDetailsSection);
+            NotifyOfPropertyChange(() => ShowWebsiteSection);
+            NotifyOfPropertyChange(() => ShowNotesSection);
+            NotifyOfPropertyChange(() => ShowAttachmentSection);
+            NotifyOfPropertyChange(() => ActiveTypeIconPath);
+            NotifyOfPropertyChange(() => ShowAddDrawer);
+            NotifyOfPropertyChange(() => ShowEntryDrawer);
+            // The onboarding-embedded add flow hosts its own editor, so the home panel is
+            // opened only outside that flow. A missing home view model is skipped.
+            if (!_isOnboardingEmbeddedAdd)
+                _homeViewModel?.OpenVaultAddPanel();
+        }
+
+        /// <summary>
+        /// Deferred refresh after the add type's definition loads: its own fields replace the
+        /// built-in field set the editor was prepared with. It applies only if the editor still
+        /// adds an item of that type.
+        /// </summary>
+        private void ApplyBuiltInMode(VaultItemType addType)
+        {
+            // Bail out when this callback is stale: the editor has left add mode, or the user
+            // switched to a different item type. Without this check, fields for an older type
+            // would overwrite the current editor.
+            if (!IsAddMode || ResolveCurrentAddItemType() != addType)
+                return;
+
+            // Runs only after the type's definition has loaded, so dynamic fields that came
+            // out empty or partial during the initial add setup are rebuilt here.
+            PopulateDynamicFieldsForCurrentType();
+        }
+
+        /// <summary>
+        /// These four notifications keep the validity and save state in step with the
+        /// rebuilt dynamic field list. Without them the Save button could stay enabled or
+        /// disabled based on the old fields.
+        /// </summary>
+        private void BuildAddDetail(string title, string code)
+        {
+            NotifyOfPropertyChange(() => HasDynamicEditorFields);
+            NotifyOfPropertyChange(() => HasInvalidDynamicEditorFields);
+            NotifyOfPropertyChange(() => CanSaveEntry);
+            NotifyOfPropertyChange(() => ShowPasswordCriteria);
         }
 
         private void ApplyFirstDetailHistoryPage(

@@ -14,17 +14,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 
-using VaultCreateRequest = Obdavex.ApiManager.VaultItemCreateRequest;
 using VaultUpdateRequest = Obdavex.ApiManager.VaultItemUpdateRequest;
 using VaultCollectionResponse = Obdavex.ApiManager.VaultItemListResponse;
-using VaultSingleResponse = Obdavex.ApiManager.VaultItemResponse;
 using VaultCollectionRecord = Obdavex.ApiManager.VaultItem;
 
 using VaultFolderRecord = Obdavex.ApiManager.VaultFolder;
-using VaultFolderCreateRequest = Obdavex.ApiManager.VaultFolderCreateRequest;
-using VaultFolderUpdateRequest = Obdavex.ApiManager.VaultFolderUpdateRequest;
 using VaultFolderListResponse = Obdavex.ApiManager.VaultFolderListResponse;
-using VaultFolderResponse = Obdavex.ApiManager.VaultFolderResponse;
 
 using VaultShareCreateRequest = Obdavex.ApiManager.VaultShareCreateRequest;
 using Obdavex.ViewModels.HomeStack;
@@ -77,7 +72,7 @@ namespace Obdavex.ViewModels.HomeStack
                             var resolvedItems = await Task.WhenAll(
                                     resp.Data
                                         .Where(i => i != null)
-                                        .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, includeValues: true)))
+                                        .Select(item => EnsureSharedItemHasRecipientKeyAsync(item, fetchLatest: true)))
                                 .ConfigureAwait(false);
                             var items = resolvedItems
                                 .Where(i => i != null)

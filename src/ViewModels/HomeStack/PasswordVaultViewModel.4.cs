@@ -1,16 +1,7 @@
 using Caliburn.Micro;
-using GlobalHotKey;
 using Obdavex.ApiManager;
-using Obdavex.AppSetting;
-using Obdavex.Common;
-using Obdavex.Enums;
 using Obdavex.Interfaces;
-using Obdavex.Models;
-using Obdavex.PasswordGenerator;
-using Obdavex.Save;
-using Obdavex.VaultCrypto;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +11,6 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using VaultCrypto = Obdavex.VaultCrypto.VaultCrypto;
 
 namespace Obdavex.ViewModels.HomeStack
 {

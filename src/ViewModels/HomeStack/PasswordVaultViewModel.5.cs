@@ -13,7 +13,6 @@ using Microsoft.Win32;
 using Obdavex.ApiManager;
 using Obdavex.Helpers;
 using Obdavex.Interfaces;
-using Obdavex.Models;
 using WinForms = System.Windows.Forms;
 
 namespace Obdavex.ViewModels.HomeStack

@@ -1,8 +1,5 @@
 using Obdavex.ApiManager;
-using Obdavex.Core.Services;
-using Obdavex.Helper;
 using Obdavex.Interfaces;
-using Obdavex.Models;
 using Obdavex.ViewModels.HomeStack.OverLayStack;
 using Caliburn.Micro;
 using System;
@@ -51,17 +48,17 @@ namespace Obdavex.ViewModels.HomeStack
                     return;
                 }
 
-                // No password, view limit or failed-attempt limit is set. Expiry alone bounds the
-                // link, and the share is auto-deleted when it expires or when max views are hit.
+                // No password or view limit is set. Expiry alone bounds the link; download and
+                // copy stay allowed, as the request's defaults have them.
                 var request = VaultPublicShareRequestFactory.Build(
                     itemUuid: SelectedEntry.Uuid,
                     encryptedSharedKey: package.EncryptedSharedKeyJson,
-                    passwordHash: null,
-                    expiresInMinutes: SharePanelExpiryMinutes,
+                    password: null,
+                    expirationMinutes: SharePanelExpiryMinutes,
+                    expirationHours: null,
                     maxViews: null,
-                    maxFailedAttempts: null,
-                    autoDeleteOnExpire: true,
-                    autoDeleteOnMaxViews: true);
+                    canDownload: true,
+                    allowCopy: true);
 
                 var response = await VaultApiCalls.VaultCreatePublicShareAsync(request);
                 if (response == null || response.Success != true)
@@ -358,7 +355,7 @@ namespace Obdavex.ViewModels.HomeStack
             // forceRefresh is false, which relies on MarkSharedViewsForImmediateReload above to
             // make the reload take effect.
             if (!string.IsNullOrWhiteSpace(visibleSharedCacheKey))
-                await RefreshEntriesFromServerAsync(visibleSharedCacheKey, forceRefresh: false).ConfigureAwait(false);
+                await RefreshEntriesFromServerAsync(visibleSharedCacheKey, false).ConfigureAwait(false);
         }
 
         // ── Generic in-app rename popup ──

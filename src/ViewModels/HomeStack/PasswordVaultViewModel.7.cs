@@ -1,18 +1,9 @@
-using CommandLine;
 using Caliburn.Micro;
 using NLog;
 using Obdavex;
 using Obdavex.ApiManager;
-using Obdavex.Dialog;
-using Obdavex.Dialogs;
-using Obdavex.Enums;
 using Obdavex.Helpers;
-using Obdavex.Infockeeper;
-using Obdavex.Infockeeper.Models;
-using Obdavex.Infockeeper.Models.Field;
-using Obdavex.Infockeeper.VersionModels;
 using Obdavex.Interfaces;
-using Obdavex.JsModal;
 using Obdavex.Services;
 using Obdavex.ViewModels.HomeStack.OverLayStack;
 using System;
@@ -25,9 +16,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Vestibulum;
-using Vestibulum.Models;
-using Vestibulum.JSON;
 using static System.Collections.Specialized.BitVector32;
 using Color = System.Windows.Media.Color;
 using Colors = System.Windows.Media.Colors;
@@ -257,10 +245,9 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
         ActiveFolderMenuAction = "Move";
         if (folder == null || string.IsNullOrEmpty(folder.Uuid)) return;
 
-        // Asks for a single item only, to check whether the folder has anything in it. This means
-        // at most one item reaches the move lambda, so in practice the single-item update branch
-        // below is the one that runs.
-        var itemsResp = await VaultApiCalls.VaultGetFolderItemsAsync(folder.Uuid, limit: 1);
+        // Asks for the folder's first page, to check whether the folder has anything in it; the
+        // items on that page are the ones moved.
+        var itemsResp = await VaultApiCalls.VaultGetFolderItemsAsync(folder.Uuid);
         if (itemsResp?.Success != true || itemsResp.Data == null || itemsResp.Data.Count == 0)
         {
             _homeViewModel?.HideOverlay();
@@ -282,7 +269,7 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
         _homeViewModel?.ShowOverlay(new VaultFolderMoveOverlayViewModel(
             _homeViewModel,
             _folders.Where(f => f != null && f.Uuid != folder.Uuid),
-            moveItemsToFolder: async targetFolderUuid => {
+            onConfirm: async targetFolderUuid => {
                 // An empty target uuid becomes null, which the request uses as its folder id.
                 var targetId = string.IsNullOrEmpty(targetFolderUuid) ? null : targetFolderUuid;
                 var itemUuids = items
@@ -292,7 +279,7 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
                     .ToList();
                 // Runs before the move request, so the source and target folders are reloaded no
                 // matter whether the request succeeds.
-                MarkFolderEntriesForImmediateReload(folder.Uuid, targetId);
+                MarkFolderEntriesForImmediateReload(new[] { folder.Uuid, targetId });
                 // With two or more distinct uuids, one bulk request moves them all. If the
                 // selected entry was among them, its detail drawer is closed. On a failed response
                 // nothing is reloaded.
@@ -326,12 +313,12 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
                     await LoadEntriesAsync();
                 }
             },
-            createFolder: async (createdFolderUuid, createdFolderName) => {
+            onFolderCreated: async (createdFolderUuid, createdFolderName) => {
                 await RefreshFoldersAfterCreationAsync(createdFolderUuid, createdFolderName);
             },
-            getMoveDestinationFolders: () => _folders.Where(f => f != null && !string.Equals(f.Uuid, folder.Uuid, StringComparison.OrdinalIgnoreCase)),
-            closeContextFolderMenu: CloseFolderMenu,
-            showMoveLoadingUi: () => IsLoadingEntries = true));
+            folderProvider: () => _folders.Where(f => f != null && !string.Equals(f.Uuid, folder.Uuid, StringComparison.OrdinalIgnoreCase)),
+            onClose: CloseFolderMenu,
+            onSelectionStarted: () => IsLoadingEntries = true));
     }
 
     public void ShareActiveFolder()

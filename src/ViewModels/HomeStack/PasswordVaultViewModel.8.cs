@@ -42,9 +42,7 @@ namespace Obdavex.ViewModels.HomeStack
         /// </summary>
         private ObservableCollection<VaultItemTypeDisplay> _itemTypes = new() { VaultItemTypeDisplay.AllItems() };
         private ObservableCollection<FolderDisplay> _folders = new();
-        private SharedViewMode _currentSharedView = SharedViewMode.None;
         private string _loadedVaultUsername = string.Empty;
-        private ObservableCollection<FolderDisplay> _sharedWithMe = new();
         private string _currentCategoryTitle = "All Items";
         private readonly ObservableCollection<PasswordEntry> _allEntries = new();
         private readonly ObservableCollection<PasswordEntry> _dashboardAllEntries = new();

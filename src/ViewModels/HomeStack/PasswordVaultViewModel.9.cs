@@ -7,13 +7,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using Caliburn.Micro;
-using Obdavex.Ciphers;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obdavex.ApiManager;
 using Obdavex.Interfaces;
-using Obdavex.Services.Vault;
 using Obdavex.ViewModels.HomeStack.OverLayStack;
 
 namespace Obdavex.ViewModels.HomeStack
@@ -615,7 +613,7 @@ namespace Obdavex.ViewModels.HomeStack
         {
             // Family vault access is refreshed from the server before the limit check, so the
             // limit is judged on current data.
-            await RefreshFamilyVaultCreationAccessAsync(forceRefresh: true);
+            await RefreshFamilyVaultCreationAccessAsync(force: true);
             if (TryHandleFolderCreationLimitReached())
                 return;
 
@@ -630,7 +628,7 @@ namespace Obdavex.ViewModels.HomeStack
             string selectedFolderUuid = _selectedFolder?.Uuid;
             string selectedEditorFolderUuid = _selectedFolderForEditor?.Uuid;
 
-            await LoadFoldersAsync(forceRefresh: true);
+            await LoadFoldersAsync(true);
 
             if (!string.IsNullOrWhiteSpace(selectedFolderUuid))
             {
@@ -654,7 +652,7 @@ namespace Obdavex.ViewModels.HomeStack
             string selectedFolderUuid = _selectedFolder?.Uuid;
             string selectedEditorFolderUuid = _selectedFolderForEditor?.Uuid;
 
-            await LoadFoldersAsync(forceRefresh: true);
+            await LoadFoldersAsync(true);
 
             if (!string.IsNullOrWhiteSpace(selectedFolderUuid))
             {
@@ -678,12 +676,12 @@ namespace Obdavex.ViewModels.HomeStack
             if (folder == null || string.IsNullOrEmpty(folder.Uuid)) return;
             _homeViewModel?.ShowOverlay(new VaultFolderCreateOverlayViewModel(_homeViewModel, this,
                 folderUuid: folder.Uuid,
-                initialName: folder.Name,
-                initialIcon: folder.Icon,
-                initialColor: folder.Color,
-                initialSortOrder: folder.SortOrder,
-                initialParentFolderId: folder.ParentFolderId,
-                initialStatus: folder.Status));
+                folderName: folder.Name,
+                folderIcon: folder.Icon,
+                folderColor: folder.Color,
+                folderSortOrder: folder.SortOrder,
+                parentFolderId: folder.ParentFolderId,
+                folderStatus: folder.Status));
         }
 
         public void DeleteFolder(FolderDisplay folder)

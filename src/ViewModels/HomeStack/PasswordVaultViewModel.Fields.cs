@@ -1,10 +1,7 @@
 using Caliburn.Micro;
 using Obdavex.ApiManager;
-using Obdavex.Commands;
 using Obdavex.Services;
-using Obdavex.StaticClasses;
 using Obdavex.Properties;
-using My1 = Obdavex.Properties.Resources;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;
@@ -19,7 +16,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using MahApps.Metro.IconPacks;
-using Obdavex.Popups;
 using Microsoft.Win32;
 
 namespace Obdavex.ViewModels.HomeStack
@@ -526,7 +522,7 @@ namespace Obdavex.ViewModels.HomeStack
 
                 // ConfigureAwait(false) means the grouping below runs off the UI thread. Entries
                 // are changed only inside the dispatcher call.
-                var allLogs = await LoadAllActivityLogsAsync(useCache: true).ConfigureAwait(false);
+                var allLogs = await LoadAllActivityLogsAsync(false).ConfigureAwait(false);
 
                 // Newest "viewed" timestamp per entry from the activity history.
                 // An entry is only updated when this timestamp is newer than its current last-used value.
