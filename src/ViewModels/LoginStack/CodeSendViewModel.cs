@@ -199,14 +199,15 @@ namespace Obdavex.ViewModels.LoginStack
         {
             if (!CanClickButton) return;
 
-            // After a reset email, login gets the address and an empty password. Otherwise the
-            // sign-up form is cleared and login is shown unchanged.
+            // After a reset email, the reset page opens with the address, and login gets the
+            // address and an empty password for when the reset is done. Otherwise the sign-up
+            // form is cleared and login is shown unchanged.
             if (LastPage == "FpPass")
             {
                 _parent.ResetPasswordVM.ClearState();
                 _parent.LoginVM.Username = Username ?? string.Empty;
                 _parent.LoginVM.ClearPasswordForManualEntry();
-                _parent.SelectedAuthenicationModel = _parent.LoginVM;
+                _parent.NavigateToResetPassword(Username);
             }
             else
             {

@@ -484,10 +484,9 @@ namespace Obdavex.ViewModels.LoginStack.SignUp
         }
 
         // ---------------- INotifyPropertyChanged ----------------
-        public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string name = null)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+            NotifyOfPropertyChange(name);
         }
     }
 }
