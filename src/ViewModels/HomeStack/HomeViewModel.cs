@@ -77,7 +77,6 @@ namespace Obdavex.ViewModels.HomeStack
         private IMainScreenTabItem _selectedTab;
         private IMainScreenTabItem _selectedNavigationItem;
         private IReadOnlyList<VaultFamilyMember> _cachedVaultFamilyMembers = Array.Empty<VaultFamilyMember>();
-        private ProfileViewModel _profileTab;
         private SettingsViewModel _settingsTab;
         private SupportCenterViewModel _supportPage;
         private SubscriptionBillingViewModel _subscriptionBillingPage;
@@ -1027,10 +1026,11 @@ namespace Obdavex.ViewModels.HomeStack
             return CultureInfo.CurrentCulture.TextInfo.ToTitleCase(normalizedPlanName.ToLowerInvariant());
         }
 
-        public void SetProfile(ProfileViewModel profileTab) { _profileTab = profileTab; }
+        public void SetProfile(ProfileViewModel profileTab) { ProfileVM = profileTab; }
         public void OpenProfile()
         {
-            OpenAccountPanel();
+            SetSidePanel(SidePanelProfile, ProfileVM);
+            IsProfileOpen = true;
         }
         public void CloseProfile()
         {

@@ -628,12 +628,18 @@ namespace Obdavex.Views.HomeStack
             }
         }
 
-        private void SearchVaultResult_Click(object sender, RoutedEventArgs e)
+        private async void SearchVaultResult_Click(object sender, RoutedEventArgs e)
         {
+            SearchPopup.IsOpen = false;
+            if (this.DataContext is HomeViewModel homeVm && (sender as FrameworkElement)?.DataContext is PasswordEntry entry)
+                await homeVm.OpenVaultSearchResultAsync(entry);
         }
 
         private void SearchVpnResult_Click(object sender, RoutedEventArgs e)
         {
+            SearchPopup.IsOpen = false;
+            if (this.DataContext is HomeViewModel homeVm && (sender as FrameworkElement)?.DataContext is SearchServerResult result)
+                homeVm.OpenServerSearchResult(result);
         }
 
         /// <summary>
