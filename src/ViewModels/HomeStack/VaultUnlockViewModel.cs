@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Caliburn.Micro;
 using Newtonsoft.Json.Linq;
 using Obdavex.ApiManager;
-using Obdavex.ViewModels.PassManager;
 using Obdavex.Properties;
 
 namespace Obdavex.ViewModels.HomeStack

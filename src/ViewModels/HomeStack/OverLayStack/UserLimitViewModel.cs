@@ -1,4 +1,3 @@
-using Obdavex.ViewModels.Forms;
 using Obdavex.ViewModels.HomeStack.SettingsStack;
 using Caliburn.Micro;
 

@@ -1,8 +1,6 @@
 using Caliburn.Micro;
 using Obdavex.ApiManager;
 using Obdavex.Properties;
-using Obdavex.Properties.Langs;
-using Obdavex.ViewModels.MainStack;
 using System;
 using System.Threading.Tasks;
 
