@@ -120,7 +120,7 @@ namespace Obdavex.Views
 
         private void Vm_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (!string.Equals(e.PropertyName, nameof(Obdavex.ViewModels.MainViewModel.SelectedViewModel), StringComparison.Ordinal))
+            if (!string.Equals(e.PropertyName, nameof(Obdavex.ViewModels.ShellViewModel.SelectedViewModel), StringComparison.Ordinal))
                 return;
 
             // Deferred to Loaded priority so the new page is in ShellContentHost before its

@@ -873,7 +873,7 @@ namespace Obdavex.ViewModels.HomeStack
             // falls back to the shown count.
             FamilyMemberLimit = data.MaxMembers > 0 ? data.MaxMembers : DefaultFamilyMemberLimit;
             _familyMemberCount = data.MemberCount >= 0 ? data.MemberCount : Members.Count;
-            _familyVaultMembers = data.Members ?? Array.Empty<VaultFamilyMember>();
+            _familyVaultMembers = (IReadOnlyList<VaultFamilyMember>)data.Members ?? Array.Empty<VaultFamilyMember>();
 
             // The owner name prefers the subscriber's full name, then the family vault name, then
             // the saved settings.

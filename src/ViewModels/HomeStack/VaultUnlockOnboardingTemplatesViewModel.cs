@@ -448,12 +448,12 @@ namespace Obdavex.ViewModels.HomeStack
                     // finished tile.
                     VaultUnlockTemplateTileViewModel tile = null;
                     tile = new VaultUnlockTemplateTileViewModel(
-                        id: template.Uuid,
+                        uuid: template.Uuid,
                         title: template.Name,
-                        icon: icon,
-                        tooltip: categoryTitle,
-                        onSelected: () => SelectTemplate(tile),
-                        vaultTemplate: template,
+                        iconUrl: icon,
+                        categoryName: categoryTitle,
+                        onSelect: () => SelectTemplate(tile),
+                        template: template,
                         vaultItemTypeUuid: template.VaultItemTypeUuid ?? template.VaultItemType?.Uuid,
                         vaultItemTypeCode: template.VaultItemTypeCode ?? template.VaultItemType?.Code,
                         vaultItemTypeName: template.VaultItemTypeName ?? template.VaultItemType?.Name);
@@ -515,16 +515,16 @@ namespace Obdavex.ViewModels.HomeStack
             };
 
             return new VaultUnlockTemplateTileViewModel(
-                id: $"blank-{selectedCategory.Uuid}",
+                uuid: $"blank-{selectedCategory.Uuid}",
                 title: selectedCategory.DisplayName,
-                icon: null,
-                tooltip: selectedCategory.DisplayName,
-                onSelected: null,
-                vaultTemplate: vaultTemplate,
+                iconUrl: null,
+                categoryName: selectedCategory.DisplayName,
+                onSelect: null,
+                template: vaultTemplate,
                 vaultItemTypeUuid: selectedCategory.Uuid,
                 vaultItemTypeCode: selectedCategory.Code,
                 vaultItemTypeName: selectedCategory.DisplayName,
-                createsBlankItem: true);
+                isBlankTemplateChoice: true);
         }
 
         private static async Task<VaultItemTypesResponse> LoadAllItemTypesAsync()

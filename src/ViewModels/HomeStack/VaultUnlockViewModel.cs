@@ -844,9 +844,9 @@ namespace Obdavex.ViewModels.HomeStack
                 return;
             }
 
-            // One item is enough to tell an empty vault from a used one; Meta.Total is also
+            // The first page is enough to tell an empty vault from a used one; Meta.Total is also
             // checked in case the page comes back empty while items exist.
-            VaultItemListResponse itemsResp = await VaultApiCalls.VaultGetItemsAsync(limit: 1);
+            VaultItemListResponse itemsResp = await VaultApiCalls.VaultGetItemsAsync(page: 1);
             if (!HasCurrentUnlockedSession(attemptVersion, identity))
                 return;
 

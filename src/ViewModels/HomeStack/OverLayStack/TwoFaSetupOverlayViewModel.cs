@@ -396,13 +396,18 @@ namespace Obdavex.ViewModels.HomeStack.OverLayStack
         {
             try
             {
-                var writer = new BarcodeWriter
+                var writer = new BarcodeWriterPixelData
                 {
                     Format = BarcodeFormat.QR_CODE,
                     Options = new EncodingOptions { Height = 160, Width = 160, Margin = 1 }
                 };
 
-                Bitmap bitmap = writer.Write(url);
+                var pixelData = writer.Write(url);
+                // The served ZXing writes BGRA pixels; they are copied into a Bitmap of the same layout.
+                Bitmap bitmap = new Bitmap(pixelData.Width, pixelData.Height, PixelFormat.Format32bppArgb);
+                var bits = bitmap.LockBits(new Rectangle(0, 0, pixelData.Width, pixelData.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                System.Runtime.InteropServices.Marshal.Copy(pixelData.Pixels, 0, bits.Scan0, pixelData.Pixels.Length);
+                bitmap.UnlockBits(bits);
                 using (MemoryStream memory = new MemoryStream())
                 {
                     bitmap.Save(memory, ImageFormat.Png);

@@ -272,18 +272,18 @@ namespace Obdavex.ViewModels.LoginStack.SignUp
                 // The confirmation is sent as well as the password, and the two already match
                 // after ValidateForm.
                 ApiResponse response = await ApiCalls.SignUpAsync(
-                    Slug: SubscriptionModelSlug,
-                    BusinessDomainSlug: BusinessDomainSlug,
-                    Email: Email,
-                    Password: Password,
-                    ConfirmedPassword: ConfirmedPassword,
-                    FirstName: firstName,
-                    LastName: lastName,
-                    DeviceName: Environment.MachineName,
-                    DeviceType: "windows",
-                    DeviceUdid: deviceUdid,
-                    DevicePlatform: "",
-                    NotificationServicesName: "onesignal"
+                    subscriptionModelSlug: SubscriptionModelSlug,
+                    businessDomainSlug: BusinessDomainSlug,
+                    username: Email,
+                    password: Password,
+                    passwordConfirmation: ConfirmedPassword,
+                    firstName: firstName,
+                    lastName: lastName,
+                    deviceName: Environment.MachineName,
+                    platformSlug: "windows",
+                    deviceUdid: deviceUdid,
+                    pushToken: "",
+                    pushType: "onesignal"
                 );
 
                 // A successful HTTP call can still report failure in its body, so the "success"

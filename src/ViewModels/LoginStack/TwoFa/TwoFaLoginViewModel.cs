@@ -88,7 +88,7 @@ namespace Obdavex.ViewModels.LoginStack.TwoFa
                     NewSubscriber subscriber = response.Data.Subscriber;
                     // Tokens must be set before the profile call, because it reads
                     // AuthSession.AccessToken.
-                    AuthSession.SetTokens(response.Data.AccessToken, response.Data.RefreshToken, saveRefreshToken: true);
+                    AuthSession.SetTokens(response.Data.AccessToken, response.Data.RefreshToken, persist: true);
                     AuthSession.SaveProtectedLogin(_username, _password);
 
                     // Fetch the full subscriber profile
