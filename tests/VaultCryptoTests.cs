@@ -7,6 +7,9 @@ using Obdavex.ApiManager;
 using Obdavex.ViewModels.HomeStack;
 using Xunit;
 
+// VaultSession is process-wide state that several test classes unlock: run the tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Obdavex.Tests
 {
     /// <summary>The vault key, item keys, recovery code and public shares, as the vault view models use them.</summary>
