@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Obdavex.ApiManager;
+using Obdavex.Controller;
 using OtpNet;
 using Xunit;
 
@@ -146,6 +148,28 @@ namespace Obdavex.Tests.Api
             var refused = await ApiCalls.WireguardConnectAsync("srv-premium-1");
             Assert.StartsWith("HTTP 403", refused.Message);
             Assert.True((await ApiCalls.WireguardConnectAsync("srv-free-1")).Success);
+        }
+    
+        [Fact]
+        public async Task WireGuardConnectAndSwitch_ConfigDecryptedByVpnManager()
+        {
+            var email = NewEmail();
+            await _backend.SignUpAndLogInAsync(email);
+            await _backend.GrantPlanAsync(email, "premium");
+            var servers = await ApiCalls.FetchServerListAsync();
+            var configFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obdavex", "Config", "demobox.conf");
+
+            using (var manager = new VPNManager(new ShadowsocksController()))
+            {
+                foreach (var (uuid, endpoint) in new[] { ("srv-premium-1", "127.0.0.3:51820"), ("srv-free-1", "127.0.0.2:51820") })
+                {
+                    await manager.Connect(servers.Single(s => s.IpID == uuid), VPNType.WireGuard);
+                    Assert.Equal(VPNStatus.Connected, manager.Status);
+                    Assert.Contains("Endpoint = " + endpoint, File.ReadAllText(configFile));
+                }
+                await manager.Disconnect();
+                Assert.Equal("", AuthSession.ActiveWgConfigUuid);
+            }
         }
     }
 }

@@ -54,11 +54,7 @@ namespace Obdavex.ViewModels.HomeStack.ProfileStack
             if (result?.Success == true && result.Result?.Data != null)
             {
                 foreach (var device in result.Result.Data)
-                    Devices.Add(new DeviceItemViewModel(new Obdavex.Model.DeviceInfo
-                    {
-                        Id = device.id, Model = device.model, DeviceType = device.device_type.ToString(),
-                        OsName = device.os_name, OsVersion = device.os_version, VpnAppVersion = device.vpn_app_version
-                    }));
+                    Devices.Add(new DeviceItemViewModel(new Obdavex.Model.DeviceInfo(device)));
             }
             NotifyOfPropertyChange(() => DeviceCount);
             IsLoading = false;
