@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -329,6 +330,27 @@ namespace Obdavex.Tests.Api
             VaultSession.Clear();
             Assert.False(await UnlockAsync(email));
             Assert.True(await UnlockAsync(email, "changed master"));
+        }
+
+        [Fact]
+        public async Task ImportCsv_ThenExportItBack()
+        {
+            await NewVaultAsync();
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var csv = Path.Combine(dir, "browser.csv");
+            File.WriteAllLines(csv, new[] { "name,url,username,password,note", "Mail,https://mail.example,ann,pw1,", "Bank,https://bank.example,bob,pw2,pin at home" });
+            Assert.Equal(2, (await VaultImportExportService.ImportAsync(csv)).Imported);
+            Assert.Equal(2, (await VaultApiCalls.VaultGetItemsAsync(1)).Data.Count);
+
+            var export = Path.Combine(dir, "export.csv");
+            Assert.Equal(2, await VaultImportExportService.ExportAsync(export));
+            Assert.Equal(new[]
+            {
+                "name,url,username,password,notes,totp",
+                "\"Mail\",\"https://mail.example\",\"ann\",\"pw1\",\"\",\"\"",
+                "\"Bank\",\"https://bank.example\",\"bob\",\"pw2\",\"pin at home\",\"\""
+            }, File.ReadAllLines(export));
+            Directory.Delete(dir, true);
         }
     }
 }
