@@ -6,6 +6,7 @@
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using OtpNet;
 
 namespace Backend;
@@ -43,13 +44,14 @@ public static class AccountEndpoints
     {
         uuid = a.Uuid, username = a.Username, email = a.Email, first_name = a.FirstName, last_name = a.LastName,
         full_name = $"{a.FirstName} {a.LastName}".Trim(), profile_picture_url = (string)null,
-        subscriptions = a.PlanSlug == null ? Array.Empty<object>() : new[] { "vpn", "vault" }.Select(domain => new
+        // Unpaid: only the free vault plan with its limits; a granted plan covers both domains.
+        subscriptions = (a.PlanSlug == null ? new[] { "vault" } : new[] { "vpn", "vault" }).Select(domain => new
         {
             uuid = $"{a.Uuid}-{domain}", access_username = a.Username, access_password = a.Uuid, status = "active",
             expire_at = DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"), is_active = true, is_expired = false, days_until_expiry = 30,
             business_domain = new { slug = domain, name = domain },
-            subscription_model = new { slug = a.PlanSlug, name = a.PlanSlug },
-            subscription_plan = new { slug = a.PlanSlug, name = a.PlanSlug, service_field_values = Array.Empty<object>() }
+            subscription_model = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free" },
+            subscription_plan = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free", service_field_values = domain == "vault" ? VaultEndpoints.PlanServiceFields(a) : new JsonArray() }
         }).ToArray<object>()
     };
 
