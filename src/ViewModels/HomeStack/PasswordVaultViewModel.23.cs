@@ -115,9 +115,12 @@ namespace Obdavex.ViewModels.HomeStack
             if (TryShowCreateLimitOverlayForAddType(code))
                 return;
 
+            // The editor is reset into add mode for this type first, with the same reset the
+            // onboarding flow uses, so the type resolves below against the new add state.
+            await ShowOnboardingPreparedAddFlowAsync(title, code, typeUuid).ConfigureAwait(false);
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                PrepareAddTemplateResolvingState(code, title, typeUuid);
+                PrepareAddTemplateResolvingState(code, title);
             });
 
             string hydratedTypeUuid = ResolveActiveAddTypeUuid();
@@ -200,75 +203,15 @@ namespace Obdavex.ViewModels.HomeStack
         }
 
         /// <summary>
-        /// Starts an add flow for the given type and marks it as resolving. It closes every other
-        /// popup, resets the editor to blank add-mode defaults, and opens the add drawer.
+        /// Marks the add flow as resolving its type, with the chosen service shown meanwhile, and
+        /// opens the add panel that ShowOnboardingPreparedAddFlowAsync has just prepared.
         /// </summary>
-        private void PrepareAddTemplateResolvingState(string code, string title, string typeUuid)
+        private void PrepareAddTemplateResolvingState(string code, string title)
         {
             IsAddTemplateResolving = true;
             AddTemplateResolvingServiceCode = code ?? string.Empty;
             AddTemplateResolvingServiceTitle = title ?? string.Empty;
             AddTemplateResolvingLogo = null;
-            // Closes the generator list and the other overlays first so that none of them
-            // stays open over the add drawer.
-            SetPasswordGeneratorListOpen(false);
-            IsAddMenuOpen = false;
-            IsFolderPickerOpen = false;
-            IsActivityLogOpen = false;
-            IsPasswordHistoryOpen = false;
-            ActiveAddTypeName = title;
-            // The code is normalised together with the title, so the title has a say in which
-            // code is stored.
-            ActiveAddTypeCode = NormalizeAddTypeCode(code, title);
-            // The uuid is stored as empty rather than null; ResolveActiveAddTypeUuid then falls
-            // back to the selected type or a match by code or name.
-            _activeAddTypeUuid = typeUuid ?? string.Empty;
-            SelectedFolderForEditor = SelectedFolder;
-            // The backing field is written directly and the notifications are raised by hand
-            // afterwards. The next two notifications are the only change signals for these
-            // properties, so they must not be dropped.
-            _selectedEntry = null;
-            NotifyOfPropertyChange(() => SelectedEntry);
-            NotifyOfPropertyChange(() => IsEntrySelected);
-            // ClearEditFields runs before the add-specific defaults. If it ran after them, it
-            // could wipe the site name, username and other values set below.
-            ClearEditFields();
-            // The site name is prefilled only when the template is flagged to prefill content,
-            // a template is present, and its name is not blank. Otherwise it starts empty.
-            EditSiteName = _activeAddTemplatePrefillsContent && _activeAddTemplate != null && !string.IsNullOrWhiteSpace(_activeAddTemplate.Name)
-                ? _activeAddTemplate.Name
-                : string.Empty;
-            // The username defaults to the saved application setting with surrounding
-            // whitespace trimmed; a missing setting gives an empty string.
-            EditUsername = (Properties.Settings.Default.Username ?? string.Empty).Trim();
-            EditTwoFactorSecret = string.Empty;
-            EditSecondaryValue = string.Empty;
-            EditTertiaryValue = string.Empty;
-            EditQuaternaryValue = string.Empty;
-            EditQuinaryValue = string.Empty;
-            EditReminderDate = string.Empty;
-            SelectedAttachmentImagePath = string.Empty;
-            IsAttachmentImageDragOver = false;
-            // Order matters in this block. The editor collections are built from the fields
-            // just set, the dynamic fields are built for the newly chosen type, and the
-            // pending generated password is applied last so it lands in those fields. Custom
-            // fields are cleared only after all of that.
-            PopulateEditorCollectionsFromCurrentFields();
-            PopulateDynamicFieldsForCurrentType();
-            ApplyPendingGeneratedPasswordToCurrentAddFlow();
-            EditorUserCustomFields.Clear();
-            IsPasswordVisible = false;
-            // Add mode is switched on only after the editor is fully prepared. The drawer
-            // visibility notifications below depend on it.
-            IsAddMode = true;
-            NotifyOfPropertyChange(() => ShowPasswordCriteria);
-            NotifyOfPropertyChange(() => ShowLoginDetailsSection);
-            NotifyOfPropertyChange(() => ShowWebsiteSection);
-            NotifyOfPropertyChange(() => ShowNotesSection);
-            NotifyOfPropertyChange(() => ShowAttachmentSection);
-            NotifyOfPropertyChange(() => ActiveTypeIconPath);
-            NotifyOfPropertyChange(() => ShowAddDrawer);
-            NotifyOfPropertyChange(() => ShowEntryDrawer);
             // The onboarding-embedded add flow hosts its own editor, so the home panel is
             // opened only outside that flow. A missing home view model is skipped.
             if (!_isOnboardingEmbeddedAdd)
