@@ -1,25 +1,13 @@
-using Obdavex.ApiManager;
-
 namespace Obdavex.Model
 {
-    /// <summary>One signed-in device as a list row shows it: DeviceInfoRaw with PascalCase names.</summary>
+    /// <summary>One signed-in device as a list row shows it: ApiManager.DeviceInfoRaw with PascalCase names.</summary>
     public class DeviceInfo
     {
-        public DeviceInfo(DeviceInfoRaw raw)
-        {
-            Id = raw.id;
-            DeviceType = raw.device_type.ToString();
-            Model = raw.model;
-            OsName = raw.os_name;
-            OsVersion = raw.os_version;
-            VpnAppVersion = raw.vpn_app_version;
-        }
-
-        public int Id { get; }
-        public string DeviceType { get; }
-        public string Model { get; }
-        public string OsName { get; }
-        public string OsVersion { get; }
-        public string VpnAppVersion { get; }
+        public int Id { get; set; }
+        public string DeviceType { get; set; }
+        public string Model { get; set; }
+        public string OsName { get; set; }
+        public string OsVersion { get; set; }
+        public string VpnAppVersion { get; set; }
     }
 }
