@@ -272,5 +272,17 @@ namespace Obdavex.Properties {
                 this["AssetBaseUrl"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("8.8.8.8")]
+        public string InternetCheckAddress {
+            get {
+                return ((string)(this["InternetCheckAddress"]));
+            }
+            set {
+                this["InternetCheckAddress"] = value;
+            }
+        }
     }
 }

@@ -1378,7 +1378,7 @@ namespace Obdavex.ViewModels.HomeStack
             {
                 using (var ping = new Ping())
                 {
-                    var reply = await ping.SendPingAsync("8.8.8.8", 3000);
+                    var reply = await ping.SendPingAsync(Settings.Default.InternetCheckAddress, 3000);
                     return reply.Status == IPStatus.Success;
                 }
             }

@@ -450,7 +450,7 @@ namespace Obdavex.ViewModels.LoginStack.Login
                 {
                     // One ping with a three-second timeout; a network that blocks ICMP is reported
                     // as offline even when HTTP would work.
-                    PingReply reply = await ping.SendPingAsync("8.8.8.8", 3000);
+                    PingReply reply = await ping.SendPingAsync(Settings.Default.InternetCheckAddress, 3000);
                     return reply.Status == IPStatus.Success;
                 }
             }
