@@ -289,6 +289,13 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
             return;
         }
 
+        // The attachment dialog picks the file when the home view can show it.
+        if (_homeViewModel != null)
+        {
+            _homeViewModel.ShowOverlay(new OverLayStack.FileAttachmentOverlayViewModel(_homeViewModel, /*localized*/"Attach file", row.Label, /*localized*/"Choose the file to attach to this item.", /*localized*/"Attach", path => TrySetDynamicFile(row, path)));
+            return;
+        }
+
         var dialog = new OpenFileDialog
         {
             Title = string.IsNullOrWhiteSpace(row.Label) ? /*localized*/"Choose file" : /*localized*/"Choose " + row.Label,

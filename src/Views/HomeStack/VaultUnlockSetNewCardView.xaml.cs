@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Obdavex.Views.HomeStack
+{
+    public partial class VaultUnlockSetNewCardView : UserControl
+    {
+        public VaultUnlockSetNewCardView()
+        {
+            InitializeComponent();
+        }
+    }
+}
