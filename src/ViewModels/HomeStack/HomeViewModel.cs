@@ -14,8 +14,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Caliburn.Micro;
-using Google.Protobuf.WellKnownTypes;
-using GlobalHotKey;
 using MahApps.Metro.IconPacks;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
@@ -26,8 +24,6 @@ using Obdavex.Helpers;
 using Obdavex.Interfaces;
 using Obdavex.Model;
 using Obdavex.Properties;
-using Obdavex.Service;
-using Obdavex.Utilities;
 using Obdavex.ViewModels.HomeStack.OverLayStack;
 using Obdavex.ViewModels.HomeStack.ServerStack;
 using Obdavex.ViewModels.HomeStack.SettingsStack;
@@ -77,7 +73,6 @@ namespace Obdavex.ViewModels.HomeStack
         private IMainScreenTabItem _selectedTab;
         private IMainScreenTabItem _selectedNavigationItem;
         private IReadOnlyList<VaultFamilyMember> _cachedVaultFamilyMembers = Array.Empty<VaultFamilyMember>();
-        private ProfileViewModel _profileTab;
         private SettingsViewModel _settingsTab;
         private SupportCenterViewModel _supportPage;
         private SubscriptionBillingViewModel _subscriptionBillingPage;
@@ -1027,10 +1022,11 @@ namespace Obdavex.ViewModels.HomeStack
             return CultureInfo.CurrentCulture.TextInfo.ToTitleCase(normalizedPlanName.ToLowerInvariant());
         }
 
-        public void SetProfile(ProfileViewModel profileTab) { _profileTab = profileTab; }
+        public void SetProfile(ProfileViewModel profileTab) { ProfileVM = profileTab; }
         public void OpenProfile()
         {
-            OpenAccountPanel();
+            SetSidePanel(SidePanelProfile, ProfileVM);
+            IsProfileOpen = true;
         }
         public void CloseProfile()
         {

@@ -1,8 +1,6 @@
 using Caliburn.Micro;
 using Obdavex.ApiManager;
 using Obdavex.Properties;
-using Obdavex.Properties.Langs;
-using Obdavex.ViewModels.MainStack;
 using System;
 using System.Threading.Tasks;
 
@@ -90,7 +88,7 @@ namespace Obdavex.ViewModels.LoginStack.TwoFa
                     NewSubscriber subscriber = response.Data.Subscriber;
                     // Tokens must be set before the profile call, because it reads
                     // AuthSession.AccessToken.
-                    AuthSession.SetTokens(response.Data.AccessToken, response.Data.RefreshToken, saveRefreshToken: true);
+                    AuthSession.SetTokens(response.Data.AccessToken, response.Data.RefreshToken, persist: true);
                     AuthSession.SaveProtectedLogin(_username, _password);
 
                     // Fetch the full subscriber profile
