@@ -5,10 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Obdavex.Services.Navigation;
-using Obdavex.Services.Security;
 using Obdavex.ViewModels.HomeStack;
-using Obdavex.ViewModels.Shell;
 
 namespace Obdavex.Views.HomeStack
 {
