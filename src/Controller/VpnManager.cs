@@ -308,6 +308,7 @@ namespace Obdavex.Controller
         {
             threadsRunning = true;
             transferUpdateThread.Start();
+            AppDomain.CurrentDomain.ProcessExit += Application_ApplicationExit;
         }
 
         public void Stop()
