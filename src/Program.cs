@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using Caliburn.Micro;
 using Obdavex.Controller;
+using Obdavex.ViewModels;
 using Obdavex.Views;
 
 namespace Obdavex
@@ -22,10 +23,26 @@ namespace Obdavex
             MainController = new ShadowsocksController();
             var vpnManager = new VPNManager(MainController);
             vpnManager.Start();
+            var shellViewModel = new ShellViewModel(MainController, vpnManager);
+            var shellView = new ShellView { DataContext = shellViewModel };
+            var window = new Window
+            {
+                Title = "Obdavex", Content = shellView, Width = 1280, Height = 820,
+                WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen
+            };
+
             // The splash window closes itself; the shell then plays its opening animation and shows the first page.
             var splash = new SplashView();
+            splash.Closed += (s, e) => window.Show();
+            window.ContentRendered += async (s, e) =>
+            {
+                await shellView.PlaySplashFadeInAsync();
+                await shellView.PlaySplashFadeOutAsync();
+                shellViewModel.NavigateAfterSplash();
+            };
             // The tunnel is closed before the application ends.
-            splash.Closed += async (s, e) =>
+            window.Closed += async (s, e) =>
             {
                 await vpnManager.Disconnect();
                 vpnManager.Dispose();
