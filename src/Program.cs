@@ -1,5 +1,10 @@
 using System;
+using System.Windows;
+using System.Windows.Media;
+using Caliburn.Micro;
 using Obdavex.Controller;
+using Obdavex.ViewModels;
+using Obdavex.Views;
 
 namespace Obdavex
 {
@@ -10,6 +15,41 @@ namespace Obdavex
         [STAThread]
         static void Main()
         {
+            // The resources come first: the tab view models read their icon styles while they are built.
+            var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            app.Resources = (ResourceDictionary)Application.LoadComponent(new Uri("/Obdavex;component/App.xaml", UriKind.Relative));
+            PlatformProvider.Current = new XamlPlatformProvider();
+
+            MainController = new ShadowsocksController();
+            var vpnManager = new VPNManager(MainController);
+            vpnManager.Start();
+            var shellViewModel = new ShellViewModel(MainController, vpnManager);
+            var shellView = new ShellView { DataContext = shellViewModel };
+            var window = new Window
+            {
+                Title = "Obdavex", Content = shellView, Width = 1280, Height = 820,
+                WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen
+            };
+
+            // The splash window closes itself; the shell then plays its opening animation and shows the first page.
+            var splash = new SplashView();
+            splash.Closed += (s, e) => window.Show();
+            window.ContentRendered += async (s, e) =>
+            {
+                await shellView.PlaySplashFadeInAsync();
+                await shellView.PlaySplashFadeOutAsync();
+                shellViewModel.NavigateAfterSplash();
+            };
+            // The tunnel is closed before the application ends.
+            window.Closed += async (s, e) =>
+            {
+                await vpnManager.Disconnect();
+                vpnManager.Dispose();
+                app.Shutdown();
+            };
+            splash.Show();
+            app.Run();
         }
     }
 }
