@@ -36,8 +36,7 @@ namespace Obdavex.ViewModels.HomeStack.ProfileStack
 
         public int DeviceCount
         {
-            // Nothing raises a change notification for DeviceCount, so a binding reads it only
-            // when first evaluated.
+            // LoadDevicesAsync raises the change notification once the list is filled.
             get { return Devices?.Count ?? 0; }
         }
 
