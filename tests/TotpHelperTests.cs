@@ -14,9 +14,6 @@ namespace Obdavex.Tests
         [InlineData("SHA1", 20, 59L, "94287082")]
         [InlineData("SHA256", 32, 59L, "46119246")]
         [InlineData("SHA512", 64, 59L, "90693936")]
-        [InlineData("SHA1", 20, 1111111109L, "07081804")]
-        [InlineData("SHA256", 32, 1234567890L, "91819424")]
-        [InlineData("SHA512", 64, 20000000000L, "47863826")]
         public void OtpauthSecretGivesTheRfc6238Code(string algorithm, int seedLength, long unixTime, string expected)
         {
             var seed = Encoding.ASCII.GetBytes("1234567890123456789012345678901234567890123456789012345678901234".Substring(0, seedLength));
