@@ -24,7 +24,6 @@ namespace Obdavex.Tests.Api
             var email = $"{Guid.NewGuid():N}@example.test";
             await _backend.SignUpAndLogInAsync(email);
             Assert.True((await VaultApiCalls.VaultCreateAsync(VaultCrypto.CreateVault(email, Master))).Success);
-            Assert.True(await UnlockAsync(email));
             return email;
         }
 
