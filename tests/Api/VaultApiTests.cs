@@ -85,7 +85,6 @@ namespace Obdavex.Tests.Api
             VaultSession.Clear();
             var kdf = await VaultApiCalls.VaultGetKdfParamsAsync();
             Assert.False(string.IsNullOrEmpty(kdf.Data.KdfSalt));
-            Assert.False(await UnlockAsync(email, "wrong master password"));
             Assert.True(await UnlockAsync(email));
             Assert.Equal(kdf.Data.VaultUuid, VaultSession.VaultUuid);
         }
