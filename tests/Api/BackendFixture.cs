@@ -41,6 +41,7 @@ namespace Obdavex.Tests.Api
                 {
                     try { client.GetAsync(BaseUrl + "/api/v1/subscriber/profile").Result.Dispose(); break; }
                     catch (AggregateException) when (DateTime.UtcNow < deadline && !_server.HasExited) { }
+                    catch { Dispose(); throw; }   // never answered: stop it rather than leave it running
                 }
 
             Properties.Settings.Default.ApiBaseUrl = BaseUrl + "/api/v1";
