@@ -4,7 +4,8 @@
 using Backend;
 
 var builder = WebApplication.CreateBuilder(args);
-builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
+// Only the port of --urls is taken: the stand-in listens on 127.0.0.1 alone.
+builder.WebHost.UseUrls("http://127.0.0.1:" + new Uri(builder.Configuration["urls"] ?? "http://127.0.0.1:5080").Port);
 var app = builder.Build();
 
 app.MapAccountEndpoints();
