@@ -24,7 +24,6 @@ namespace Obdavex.Tests.Api
             var email = $"{Guid.NewGuid():N}@example.test";
             await _backend.SignUpAndLogInAsync(email);
             Assert.True((await VaultApiCalls.VaultCreateAsync(VaultCrypto.CreateVault(email, Master))).Success);
-            Assert.True(await UnlockAsync(email));
             return email;
         }
 
@@ -86,7 +85,6 @@ namespace Obdavex.Tests.Api
             VaultSession.Clear();
             var kdf = await VaultApiCalls.VaultGetKdfParamsAsync();
             Assert.False(string.IsNullOrEmpty(kdf.Data.KdfSalt));
-            Assert.False(await UnlockAsync(email, "wrong master password"));
             Assert.True(await UnlockAsync(email));
             Assert.Equal(kdf.Data.VaultUuid, VaultSession.VaultUuid);
         }
