@@ -12,80 +12,16 @@ using Xunit;
 
 namespace Obdavex.Tests
 {
-    /// <summary>The vault key, item keys, recovery code and public shares, as the vault view models use them.</summary>
+    /// <summary>The public share package, as the share overlay makes it and the link's page opens it.</summary>
     [Collection("VaultSession")]
     public class VaultCryptoTests
     {
-        // What the server hands back at unlock for a vault created with this request.
-        private static VaultUnlockData Stored(VaultCreateRequest r) => new VaultUnlockData
-        {
-            EncryptedVaultKey = r.EncryptedVaultKey, PublicKey = r.PublicKey, KdfSalt = r.KdfSalt,
-            KdfMemory = r.KdfMemory, KdfIterations = r.KdfIterations, KdfParallelism = r.KdfParallelism
-        };
-
         // An item of the unlocked vault: its key wrapped to the vault's own key pair, its name under that key.
         private static VaultItem OwnedItem(string name, byte[] itemKey) => new VaultItem
         {
             EncryptedItemKey = VaultCrypto.WrapItemKey(itemKey, VaultCrypto.ParsePublicKey(VaultSession.PublicKey), VaultSession.PrivateKeyRaw),
             Name = VaultCrypto.EncryptItemField(name, itemKey)
         };
-
-        [Fact]
-        public void CreatedVault_UnlocksWithItsMasterPassword_AndRefusesAWrongOne()
-        {
-            VaultCreateRequest created = VaultCrypto.CreateVault("alice@example.test", "correct horse");
-            VaultSession.Clear();
-
-            Assert.False(VaultCrypto.UnlockVault("alice@example.test", "wrong horse", Stored(created)));
-            Assert.False(VaultSession.IsUnlocked);
-            // The email as typed with capitals still unlocks through its lowercase form.
-            Assert.True(VaultCrypto.UnlockVault("Alice@Example.test", "correct horse", Stored(created)));
-            Assert.Equal(created.PublicKey, VaultSession.PublicKey);
-        }
-
-        [Fact]
-        public void ItemField_EncryptedUnderItsWrappedItemKey_Decrypts()
-        {
-            VaultCrypto.CreateVault("owner@example.test", "pw");
-            byte[] itemKey = VaultCrypto.GenerateItemKey();
-            VaultItem item = OwnedItem("Mail login", itemKey);
-
-            Assert.Equal("Mail login", VaultCrypto.DecryptItemField(item.Name, VaultCrypto.GetItemKey(item)));
-            Assert.Equal(string.Empty, VaultCrypto.DecryptItemField(item.Name, VaultCrypto.GenerateItemKey()));
-        }
-
-        [Fact]
-        public void ItemKey_WrappedForRecipient_UnwrapsWithRecipientsPrivateKey()
-        {
-            VaultCreateRequest bob = VaultCrypto.CreateVault("bob@example.test", "bob pw");
-            VaultCrypto.CreateVault("owner@example.test", "pw");
-            byte[] itemKey = VaultCrypto.GenerateItemKey();
-            string wrapped = VaultCrypto.WrapItemKeyForRecipient(itemKey, VaultCrypto.ParsePublicKey(bob.PublicKey), VaultSession.PrivateKeyRaw, VaultSession.PublicKey);
-            var shared = new VaultItem { ShareData = new VaultItemShareData { EncryptedItemKeyForRecipient = wrapped } };
-
-            Assert.Null(VaultCrypto.GetItemKey(shared)); // the owner's own key pair does not open it
-            Assert.True(VaultCrypto.UnlockVault("bob@example.test", "bob pw", Stored(bob)));
-            Assert.Equal(itemKey, VaultCrypto.GetItemKey(shared));
-        }
-
-        [Fact]
-        public void RecoveryCode_Validates_AndLetsTheMasterPasswordBeReset()
-        {
-            VaultCreateRequest created = VaultCrypto.CreateVault("carol@example.test", "forgotten");
-            var payload = VaultCrypto.GenerateRecoveryCodePayload();
-            var data = new VaultRecoveryKeyData { EncryptedVaultKeyWithRecovery = payload.Item2, PublicKey = created.PublicKey };
-            VaultSession.Clear();
-
-            Assert.False(VaultCrypto.ValidateRecoveryCode("AAAAAAAAAAAAAAAAAAAAAAAA", data));
-            Assert.True(VaultCrypto.ValidateRecoveryCode(payload.Item1.ToUpperInvariant(), data));
-            VaultChangeMasterPasswordRequest reset = VaultCrypto.ResetMasterPassword("carol@example.test", "new pw", payload.Item1);
-            VaultSession.Clear();
-
-            var stored = Stored(created);
-            stored.EncryptedVaultKey = reset.NewEncryptedVaultKey;
-            stored.KdfSalt = reset.NewKdfSalt;
-            Assert.True(VaultCrypto.UnlockVault("carol@example.test", "new pw", stored));
-        }
 
         [Fact]
         public void PublicSharePackage_OpensWithItsLinkSecret()

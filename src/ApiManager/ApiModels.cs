@@ -148,10 +148,7 @@ namespace Obdavex.ApiManager
         [JsonProperty("protocol")] public string Protocol { get; set; }
     }
 
-    public class ServerListApiResponse : ApiDataResponse<List<ServerApiItem>>
-    {
-        [JsonProperty("links")] public ServerListLinks Links { get; set; }
-    }
+    public class ServerListApiResponse : ApiDataResponse<List<ServerApiItem>> { }
 
     public class WireguardConfigResponse : ApiDataResponse<WireguardConfigData> { }
 
@@ -171,7 +168,6 @@ namespace Obdavex.ApiManager
 
     public class BillingHistoryResponse : ApiDataResponse<List<BillingHistoryItem>>
     {
-        [JsonProperty("links")] public BillingHistoryLinks Links { get; set; }
         [JsonProperty("meta")] public VaultPaginationMeta Meta { get; set; }
     }
 

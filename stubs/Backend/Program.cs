@@ -12,5 +12,3 @@ app.MapAccountEndpoints();
 app.MapVaultEndpoints();
 
 app.Run();
-
-public partial class Program { }

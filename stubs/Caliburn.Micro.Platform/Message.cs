@@ -1,6 +1,6 @@
 // Stand-in for Caliburn.Micro's Message.Attach attached property (action messages). It reads
-// "[Event Click] = [Action Login]", the short form "Login" (the element's default event) and several
-// messages separated by ';'. Arguments may be $dataContext, $eventArgs, $source or literals. The
+// "[Event Click] = [Action Login]", the short form "Login" (Click, or SelectionChanged on a list) and
+// several messages separated by ';'. Arguments may be $dataContext, $eventArgs or literals. The
 // method is looked up on the element's DataContext and then up the element tree; a Can<Method> property
 // on that target enables and disables the element, following its change notifications.
 using System;
@@ -9,7 +9,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
@@ -40,14 +39,7 @@ namespace Caliburn.Micro
             }
         }
 
-        private static string DefaultEvent(DependencyObject element) => element switch
-        {
-            ButtonBase or MenuItem => "Click",
-            TextBox => "TextChanged",
-            PasswordBox => "PasswordChanged",
-            Selector => "SelectionChanged",
-            _ => "Loaded",
-        };
+        private static string DefaultEvent(DependencyObject element) => element is Selector ? "SelectionChanged" : "Click";
 
         private sealed class ActionMessage
         {
@@ -88,7 +80,6 @@ namespace Caliburn.Micro
             {
                 "$datacontext" => element.GetValue(FrameworkElement.DataContextProperty),
                 "$eventargs" => e,
-                "$source" => sender,
                 _ => arg.Trim('\'', '"'),
             };
 

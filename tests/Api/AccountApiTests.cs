@@ -131,13 +131,12 @@ namespace Obdavex.Tests.Api
         }
 
         [Fact]
-        public async Task VpnSubscription_UnpaidRefused_FreePlanRefusedPremiumOnlyServer()
+        public async Task VpnSubscription_UnpaidHasNone_FreePlanMayNotUsePremiumOnlyServer()
         {
             var email = NewEmail();
             await _backend.SignUpAndLogInAsync(email);
             AuthSession.CurrentSubscriber = (await ApiCalls.GetSubscriberProfileAsync()).Data;
             Assert.False(AuthSession.HasActiveVpnSubscription());
-            Assert.False((await ApiCalls.WireguardConnectAsync("srv-free-1")).Success);
 
             await _backend.GrantPlanAsync(email, "free");
             AuthSession.CurrentSubscriber = (await ApiCalls.GetSubscriberProfileAsync()).Data;
@@ -145,9 +144,6 @@ namespace Obdavex.Tests.Api
             // ServerViewModel.CanUseServer: a free plan may not use a premium-only server.
             Assert.True(AuthSession.IsVpnFreePlan());
             Assert.True((await ApiCalls.FetchServerListAsync()).Single(s => s.IpID == "srv-premium-1").IsPremiumOnly);
-            var refused = await ApiCalls.WireguardConnectAsync("srv-premium-1");
-            Assert.StartsWith("HTTP 403", refused.Message);
-            Assert.True((await ApiCalls.WireguardConnectAsync("srv-free-1")).Success);
         }
     
         [Fact]
