@@ -1,10 +1,13 @@
 using System;
+using System.Reactive.Concurrency;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Caliburn.Micro;
 using Obdavex.Controller;
 using Obdavex.ViewModels;
 using Obdavex.Views;
+using ReactiveUI;
 
 namespace Obdavex
 {
@@ -19,6 +22,8 @@ namespace Obdavex
             var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             app.Resources = (ResourceDictionary)Application.LoadComponent(new Uri("/Obdavex;component/App.xaml", UriKind.Relative));
             PlatformProvider.Current = new XamlPlatformProvider();
+            // ReactiveUI's plain library schedules on the thread pool; its commands must raise CanExecuteChanged on the dispatcher.
+            RxApp.MainThreadScheduler = new SynchronizationContextScheduler(new DispatcherSynchronizationContext(app.Dispatcher));
 
             MainController = new ShadowsocksController();
             var vpnManager = new VPNManager(MainController);
