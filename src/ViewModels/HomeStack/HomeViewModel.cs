@@ -1587,8 +1587,10 @@ namespace Obdavex.ViewModels.HomeStack
         /// </summary>
         public void Logout()
         {
-            AuthSession.Clear();
+            // The vault log and the server logout go out while the session still holds the token.
             NotifyVaultLoggedOut();
+            var logoutTask = ApiCalls.LogoutAsync();
+            AuthSession.Clear();
             ClearActivityLogCache();
 
             Settings.Default.isLoggedIn = false;
@@ -1598,7 +1600,7 @@ namespace Obdavex.ViewModels.HomeStack
             {
                 try
                 {
-                    await ApiCalls.LogoutAsync();
+                    await logoutTask;
                 }
                 catch (Exception)
                 {

@@ -138,22 +138,23 @@ namespace Obdavex.ViewModels.HomeStack.ProfileStack
 
         public void CallLogout()
         {
-            // Lokal state + password vault session'ını hemen temizle ki kullanıcı
-            // logout endpoint'i yanıt verirken tekrar tahmin/kaydet dialog'u görmesin.
-            AuthSession.Clear();
             // Local state is cleared and saved before the network call, so the UI is logged out
             // even if the server logout fails or never returns.
             Settings.Default.isLoggedIn = false;
             Settings.Default.Save();
             _vaultVm?.NotifyLoggedOut();
+            // The logout request reads the token before its first await, so it starts before Clear.
+            var logoutTask = ApiCalls.LogoutAsync();
+            // Lokal state + password vault session'ını hemen temizle ki kullanıcı
+            // logout endpoint'i yanıt verirken tekrar tahmin/kaydet dialog'u görmesin.
+            AuthSession.Clear();
             // Fire-and-forget: the result is discarded, and every exception is swallowed inside
             // the task so none goes unobserved.
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    ApiResponse resp = await ApiCalls.LogoutAsync(
-                    );
+                    ApiResponse resp = await logoutTask;
                 }
                 catch (Exception) { /* sessiz yut: UI zaten sıfırlandı */ }
             });
