@@ -1079,6 +1079,13 @@ namespace Obdavex.ViewModels.HomeStack
             {
                 if (Settings.Default.isLoggedIn)
                 {
+                    // Every sign-in (form, two-factor, restored session) sets the username before
+                    // this flag, so the favourite and recent lists follow it here.
+                    if (!string.IsNullOrWhiteSpace(Settings.Default.Username))
+                    {
+                        FavoriteServerHelper.SetCurrentUser(Settings.Default.Username);
+                        RecentServersHelper.SetCurrentUser(Settings.Default.Username);
+                    }
                     await RefreshAuthenticatedSessionAsync();
                 }
                 else
