@@ -294,7 +294,7 @@ namespace Obdavex.ViewModels.HomeStack.OverLayStack
             {
                 // Hands the otpauth URL to the shell's registered handler. Failures, such as no
                 // handler being installed, are ignored.
-                try { Process.Start(OtpauthUrl); } catch { }
+                try { Process.Start(new ProcessStartInfo(OtpauthUrl) { UseShellExecute = true }); } catch { }
             }
         }
 
