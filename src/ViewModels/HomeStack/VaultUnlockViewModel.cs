@@ -373,6 +373,8 @@ namespace Obdavex.ViewModels.HomeStack
             // Skips the property notifications when nothing is set, because this runs on every
             // keystroke in the master password field.
             if (string.IsNullOrEmpty(_errorTitle) && string.IsNullOrEmpty(_errorSubtitle)) return;
+            // The subtitle ShowInlineError mirrored into the status line goes with it.
+            if (_statusMessage == _errorSubtitle) StatusMessage = string.Empty;
             ErrorTitle    = string.Empty;
             ErrorSubtitle = string.Empty;
         }
