@@ -1861,7 +1861,6 @@ namespace Obdavex.ViewModels.HomeStack
         {
             var recoveryCodeVm = new RecoveryCodeViewModel(this);
             OpenSettingsChildPanel(SettingsChildPanelRecoveryCode, recoveryCodeVm);
-            recoveryCodeVm.GenerateCode();
         }
 
         public void NotifyVaultLoggedOut()
