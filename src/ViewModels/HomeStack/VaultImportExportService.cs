@@ -63,29 +63,12 @@ namespace Obdavex.ViewModels.HomeStack
             var type = await GetLoginTypeAsync();
             var requests = kept.Select(item => BuildRequest(item, type)).ToList();
             var bulk = await VaultApiCalls.VaultImportItemsAsync(requests);
-            if (bulk.EndpointSupported)
-            {
-                if (!bulk.Success)
-                    throw new InvalidOperationException(string.IsNullOrWhiteSpace(bulk.FullErrorMessage) ? bulk.Message ?? "Import failed." : bulk.FullErrorMessage);
-                result.Imported = bulk.Imported;
-                result.Failed = bulk.Failed;
-                result.Skipped += bulk.Skipped;
-                result.Errors.AddRange(bulk.Data?.Errors ?? new List<string>());
-                return result;
-            }
-
-            // A server without the bulk endpoint gets the items one at a time.
-            foreach (var request in requests)
-            {
-                var response = await VaultApiCalls.VaultCreateItemAsync(request);
-                if (response != null && response.Success)
-                    result.Imported++;
-                else
-                {
-                    result.Failed++;
-                    result.Errors.Add(response?.Message ?? "Failed to save item.");
-                }
-            }
+            if (!bulk.Success)
+                throw new InvalidOperationException(string.IsNullOrWhiteSpace(bulk.FullErrorMessage) ? bulk.Message ?? "Import failed." : bulk.FullErrorMessage);
+            result.Imported = bulk.Imported;
+            result.Failed = bulk.Failed;
+            result.Skipped += bulk.Skipped;
+            result.Errors.AddRange(bulk.Data?.Errors ?? new List<string>());
             return result;
         }
 
@@ -100,10 +83,8 @@ namespace Obdavex.ViewModels.HomeStack
                 var response = await VaultApiCalls.VaultGetItemsAsync(page);
                 if (response == null || !response.Success)
                     throw new InvalidOperationException(response?.Message ?? "Failed to load vault items.");
-                foreach (var listed in response.Data ?? new List<VaultItem>())
+                foreach (var item in response.Data ?? new List<VaultItem>())
                 {
-                    // A list entry without its fields is fetched whole.
-                    var item = listed.EncryptedFields == null ? (await VaultApiCalls.VaultGetItemAsync(listed.Uuid))?.Data ?? listed : listed;
                     var key = VaultCrypto.GetItemKey(item);
                     if (key == null) continue;
                     var plain = new VaultImportItem { Name = VaultCrypto.DecryptItemField(item.Name, key) };
@@ -120,12 +101,9 @@ namespace Obdavex.ViewModels.HomeStack
         private static async Task<VaultItemType> GetLoginTypeAsync()
         {
             var types = (await VaultApiCalls.VaultGetItemTypesAsync())?.Data ?? new List<VaultItemType>();
-            var type = types.FirstOrDefault(t => t.Code == "password" || t.Code == "login")
-                       ?? types.FirstOrDefault(t => t.Fields?.Any(f => Kind(f.Name, f.Label) == "password") == true)
-                       ?? throw new InvalidOperationException("The vault has no item type to import logins into.");
-            if (type.Fields == null || type.Fields.Count == 0)
-                type = (await VaultApiCalls.VaultGetItemTypeAsync(type.Uuid))?.Data ?? type;
-            return type;
+            return types.FirstOrDefault(t => t.Code == "password" || t.Code == "login")
+                   ?? types.FirstOrDefault(t => t.Fields?.Any(f => Kind(f.Name, f.Label) == "password") == true)
+                   ?? throw new InvalidOperationException("The vault has no item type to import logins into.");
         }
 
         /// <summary>Encrypts one item under a new item key, wrapped with the owner's key pair.</summary>
