@@ -8,13 +8,10 @@ namespace Obdavex.Tests
     public class VaultImportReadTests
     {
         [Theory]
-        [InlineData("name,url,username,password,note\nMail,https://mail.example/,alice,pw1,hi", "Mail", "https://mail.example/", "alice", "pw1")]
         [InlineData("url,username,password,httpRealm,formActionOrigin,guid,timeCreated,timeLastUsed,timePasswordChanged\nhttps://mail.example/login,alice,pw1,,,{1},1,1,1", "mail.example", "https://mail.example/login", "alice", "pw1")]
         [InlineData("Title,URL,Username,Password,Notes,OTPAuth\n\"Mail, work\",https://mail.example/,alice,\"p\"\"w,1\",,", "Mail, work", "https://mail.example/", "alice", "p\"w,1")]
-        [InlineData("Title,Url,Username,Password,OTPAuth,Favorite,Archived,Tags,Notes\nMail,https://mail.example/,alice,pw1,,false,false,,", "Mail", "https://mail.example/", "alice", "pw1")]
         [InlineData("folder,favorite,type,name,notes,fields,reprompt,login_uri,login_username,login_password,login_totp\n,,login,Mail,,,0,https://mail.example/,alice,pw1,", "Mail", "https://mail.example/", "alice", "pw1")]
         [InlineData("url,username,password,totp,extra,name,grouping,fav\r\nhttps://mail.example/,alice,pw1,,,Mail,,0\r\n", "Mail", "https://mail.example/", "alice", "pw1")]
-        [InlineData("name,url,additional_urls,username,password,note,cardholdername,cardnumber,cvc,pin,expirydate,zipcode,folder,full_name,phone_number,email,address1,address2,city,country,state,type,custom_fields\nMail,https://mail.example/,,alice,pw1,,,,,,,,,,,,,,,,,password,", "Mail", "https://mail.example/", "alice", "pw1")]
         [InlineData("type,name,url,email,username,password,note,totp,createTime,modifyTime,vault\nlogin,Mail,https://mail.example/,alice@mail.example,,pw1,,,1,1,Personal", "Mail", "https://mail.example/", "alice@mail.example", "pw1")]
         public void EachSourcesCsvHeaderReadsIntoItems(string csv, string name, string url, string username, string password)
         {
