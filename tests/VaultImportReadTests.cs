@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using Obdavex.ViewModels.HomeStack;
 using Xunit;
 
@@ -20,6 +21,27 @@ namespace Obdavex.Tests
 
             var item = Assert.Single(VaultImportExportService.ReadItems(path));
             Assert.Equal((name, url, username, password), (item.Name, item.Url, item.Username, item.Password));
+            File.Delete(path);
+        }
+
+        // 1PUX: a ZIP holding export.data. 1PIF: records between "***" lines. Proton Pass: items under
+        // vaults by id. Bitwarden: a secure note's null "login" comes before the login.
+        [Theory]
+        [InlineData(".1pux", "{'accounts':[{'vaults':[{'items':[{'overview':{'title':'Mail','url':'https://mail.example/'},'details':{'loginFields':[{'value':'alice','designation':'username'},{'value':'pw1','designation':'password'}],'notesPlain':'hi','sections':[{'fields':[{'value':{'totp':'otpauth://totp/x'}}]}]}}]}]}]}")]
+        [InlineData(".1pif", "{'title':'Mail','location':'https://mail.example/','secureContents':{'fields':[{'value':'alice','designation':'username'},{'value':'pw1','designation':'password'}],'notesPlain':'hi','sections':[{'fields':[{'n':'TOTP_1','v':'otpauth://totp/x'}]}]}}\n***5642bee8-a5ff-11dc-8314-0800200c9a66***\n")]
+        [InlineData(".json", "{'vaults':{'v1':{'items':[{'data':{'metadata':{'name':'Mail','note':'hi'},'content':{'itemUsername':'','itemEmail':'alice','password':'pw1','urls':['https://mail.example/'],'totpUri':'otpauth://totp/x'}}}]}}}")]
+        [InlineData(".json", "{'items':[{'type':2,'name':'Note','notes':'n','login':null},{'name':'Mail','notes':'hi','login':{'uris':[{'uri':'https://mail.example/'}],'username':'alice','password':'pw1','totp':'otpauth://totp/x'}}]}")]
+        public void OtherAppsExportsReadIntoItems(string extension, string json)
+        {
+            var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + extension);
+            if (extension == ".1pux")
+                using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
+                using (var writer = new StreamWriter(archive.CreateEntry("export.data").Open()))
+                    writer.Write(json.Replace('\'', '"'));
+            else File.WriteAllText(path, json.Replace('\'', '"'));
+
+            var item = VaultImportExportService.ReadItems(path)[^1];
+            Assert.Equal(("Mail", "https://mail.example/", "alice", "pw1", "hi", "otpauth://totp/x"), (item.Name, item.Url, item.Username, item.Password, item.Notes, item.Totp));
             File.Delete(path);
         }
 

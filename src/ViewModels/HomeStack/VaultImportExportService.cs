@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -165,13 +166,13 @@ namespace Obdavex.ViewModels.HomeStack
             }
         }
 
-        /// <summary>Reads a CSV, JSON or TXT file, or the first such file inside a ZIP.</summary>
+        /// <summary>Reads a CSV, JSON, TXT or 1PIF file, a 1PUX (its export.data), or the first CSV, JSON or TXT file inside a ZIP.</summary>
         public static List<VaultImportItem> ReadItems(string path)
         {
-            if (!string.Equals(Path.GetExtension(path), ".zip", StringComparison.OrdinalIgnoreCase))
+            if (!new[] { ".zip", ".1pux" }.Contains(Path.GetExtension(path).ToLowerInvariant()))
                 return ReadText(path, File.ReadAllText(path));
             using var archive = ZipFile.OpenRead(path);
-            var entry = archive.Entries.FirstOrDefault(e => new[] { ".csv", ".json", ".txt" }.Contains(Path.GetExtension(e.Name).ToLowerInvariant()))
+            var entry = archive.GetEntry("export.data") ?? archive.Entries.FirstOrDefault(e => new[] { ".csv", ".json", ".txt" }.Contains(Path.GetExtension(e.Name).ToLowerInvariant()))
                         ?? throw new NotSupportedException("The ZIP file holds no CSV, JSON or TXT export.");
             using var reader = new StreamReader(entry.Open());
             return ReadText(entry.Name, reader.ReadToEnd());
@@ -184,6 +185,8 @@ namespace Obdavex.ViewModels.HomeStack
                 case ".csv": return ReadCsv(text);
                 case ".json": return ReadJson(text);
                 case ".txt": return ReadTxt(text);
+                case ".data": return Read1Pux(text);
+                case ".1pif": return Read1Pif(text);
                 default: throw new NotSupportedException("This file type can't be imported; export it from its app as CSV.");
             }
         }
@@ -211,21 +214,62 @@ namespace Obdavex.ViewModels.HomeStack
             return items;
         }
 
-        /// <summary>This app's JSON export, or Bitwarden's, whose logins sit under "login".</summary>
+        /// <summary>This app's JSON export, Bitwarden's, whose logins sit under "login", or Proton Pass's.</summary>
         private static List<VaultImportItem> ReadJson(string text)
         {
             var root = JToken.Parse(text);
+            if ((root as JObject)?["vaults"] is JObject vaults) return ReadProtonPass(vaults);
             var list = root as JArray ?? root["items"] as JArray ?? new JArray();
             return list.Select(t => Named(new VaultImportItem
             {
                 Name = (string)t["name"],
-                Url = (string)t["url"] ?? (string)t["login"]?["uris"]?.FirstOrDefault()?["uri"],
-                Username = (string)t["username"] ?? (string)t["login"]?["username"],
-                Password = (string)t["password"] ?? (string)t["login"]?["password"],
+                Url = (string)t["url"] ?? (string)(t["login"] as JObject)?["uris"]?.FirstOrDefault()?["uri"],
+                Username = (string)t["username"] ?? (string)(t["login"] as JObject)?["username"],
+                Password = (string)t["password"] ?? (string)(t["login"] as JObject)?["password"],
                 Notes = (string)t["notes"],
-                Totp = (string)t["totp"] ?? (string)t["login"]?["totp"]
+                Totp = (string)t["totp"] ?? (string)(t["login"] as JObject)?["totp"]
             })).ToList();
         }
+
+        /// <summary>Proton Pass: vaults by id, each item's "data" holding its metadata and content.</summary>
+        private static List<VaultImportItem> ReadProtonPass(JObject vaults) =>
+            vaults.SelectTokens("*.items[*].data").Select(d => Named(new VaultImportItem
+            {
+                Name = (string)d["metadata"]?["name"],
+                Url = (string)d["content"]?["urls"]?.FirstOrDefault(),
+                Username = new[] { (string)d["content"]?["itemUsername"], (string)d["content"]?["itemEmail"] }.FirstOrDefault(v => !string.IsNullOrEmpty(v)),
+                Password = (string)d["content"]?["password"],
+                Notes = (string)d["metadata"]?["note"],
+                Totp = (string)d["content"]?["totpUri"]
+            })).ToList();
+
+        /// <summary>1Password's 1PUX export.data: accounts, their vaults, their items.</summary>
+        private static List<VaultImportItem> Read1Pux(string text) =>
+            JObject.Parse(text).SelectTokens("accounts[*].vaults[*].items[*]").Select(t => Named(new VaultImportItem
+            {
+                Name = (string)t["overview"]?["title"],
+                Url = (string)t["overview"]?["url"],
+                Username = Designated(t["details"]?["loginFields"], "username"),
+                Password = Designated(t["details"]?["loginFields"], "password"),
+                Notes = (string)t["details"]?["notesPlain"],
+                Totp = (string)t["details"]?.SelectTokens("..totp").FirstOrDefault()
+            })).ToList();
+
+        /// <summary>1Password's 1PIF: JSON records between "***...***" lines.</summary>
+        private static List<VaultImportItem> Read1Pif(string text) =>
+            Regex.Split(text, @"^\*{3}.*\*{3}\r?$", RegexOptions.Multiline).Where(r => !string.IsNullOrWhiteSpace(r)).Select(JObject.Parse).Select(t => Named(new VaultImportItem
+            {
+                Name = (string)t["title"],
+                Url = (string)t["location"],
+                Username = Designated(t["secureContents"]?["fields"], "username"),
+                Password = Designated(t["secureContents"]?["fields"], "password"),
+                Notes = (string)t["secureContents"]?["notesPlain"],
+                Totp = (string)t["secureContents"]?.SelectTokens("sections[*].fields[*]").FirstOrDefault(f => ((string)f["n"])?.StartsWith("TOTP_") == true)?["v"]
+            })).ToList();
+
+        /// <summary>A 1Password login field's value, found by its designation.</summary>
+        private static string Designated(JToken fields, string designation) =>
+            (string)fields?.FirstOrDefault(f => (string)f["designation"] == designation)?["value"];
 
         /// <summary>This app's TXT export: "Label: value" lines, one blank line between items.</summary>
         private static List<VaultImportItem> ReadTxt(string text)
