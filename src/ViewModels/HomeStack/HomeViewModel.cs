@@ -1863,7 +1863,6 @@ namespace Obdavex.ViewModels.HomeStack
         {
             var recoveryCodeVm = new RecoveryCodeViewModel(this);
             OpenSettingsChildPanel(SettingsChildPanelRecoveryCode, recoveryCodeVm);
-            recoveryCodeVm.GenerateCode();
         }
 
         public void NotifyVaultLoggedOut()
