@@ -527,6 +527,8 @@ namespace Obdavex.ApiManager
                             ServerCity = x.Location?.Name ?? "",
                             Ip = x.Ip,
                             Type = type,
+                            IpType = x.IpType,
+                            config = x.Config,
                             Lat = 0,
                             Lng = 0,
                             SupportsFreePlan = supportsFreePlan,

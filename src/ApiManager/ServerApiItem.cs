@@ -16,6 +16,15 @@ namespace Obdavex.ApiManager
         [JsonProperty("status")]   public string Status   { get; set; }
         [JsonProperty("priority")] public int?   Priority { get; set; }
 
+        /// <summary>Category tags, as "is_fast, is_gaming, ..."; null when the server has none.</summary>
+        [JsonProperty("ip_type")]  public string IpType { get; set; }
+
+        /// <summary>
+        /// Base64 JSON of a Shadowsocks server (server_ip, server_port, password, method); null for
+        /// other protocols.
+        /// </summary>
+        [JsonProperty("config")]   public string Config { get; set; }
+
         /// <summary>
         /// Country, location and protocol are nested objects and are null when absent.
         /// </summary>

@@ -74,6 +74,16 @@ public static class AccountEndpoints
         return Convert.ToBase64String(bytes);
     }
 
+    // A Shadowsocks server's settings as the base64 JSON the client decodes; sent, like a WireGuard
+    // config, only to an account whose plan covers the server.
+    static string ShadowsocksConfig(Account a, JsonElement s)
+    {
+        var plans = s.GetProperty("plans").EnumerateArray().Select(p => p.GetString()).ToList();
+        if (!s.TryGetProperty("method", out var method) || a.PlanSlug == null || (plans.Count > 0 && !plans.Contains(a.PlanSlug))) return null;
+        var json = JsonSerializer.Serialize(new { server_ip = s.GetProperty("ip").GetString(), server_port = s.GetProperty("port").GetInt32(), password = s.GetProperty("password").GetString(), method = method.GetString() });
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
+    }
+
     static string WgKey() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
 
     public static void MapAccountEndpoints(this WebApplication app)
@@ -172,7 +182,7 @@ public static class AccountEndpoints
 
         api.MapGet("/subscriber/servers", (HttpContext ctx) =>
         {
-            if (Accounts.FromRequest(ctx) == null) return Unauthenticated;
+            if (Accounts.FromRequest(ctx) is not { } account) return Unauthenticated;
             var data = Servers.Select(s => new
             {
                 uuid = s.GetProperty("uuid").GetString(), name = s.GetProperty("name").GetString(), ip = s.GetProperty("ip").GetString(),
@@ -181,7 +191,8 @@ public static class AccountEndpoints
                 location = new { uuid = s.GetProperty("uuid").GetString() + "-loc", name = s.GetProperty("location").GetString() },
                 business_domain_protocol = new { protocol = s.GetProperty("protocol").GetString() },
                 subscription_models = s.GetProperty("plans").EnumerateArray().Select(p => new { name = p.GetString(), slug = p.GetString() }).ToArray(),
-                platforms = new[] { new { name = "Windows", slug = "windows" } }
+                platforms = new[] { new { name = "Windows", slug = "windows" } },
+                ip_type = s.GetProperty("ip_type").GetString(), config = ShadowsocksConfig(account, s)
             }).ToArray();
             return Results.Json(new { success = true, message = "OK", data, links = new { first = (string)null, last = (string)null, prev = (string)null, next = (string)null } });
         });
