@@ -1234,7 +1234,8 @@ namespace Obdavex.ViewModels.HomeStack
 
             // A second press while showing "Connecting" means cancel. Every reconnect flag is
             // cleared so that the Disconnected event which follows does not start a new connect.
-            if (VpnStatus == "Connecting")
+            // A connect left pending by a switch or reconnect is not a second press.
+            if (VpnStatus == "Connecting" && !(_keepConnectingVisualState && _vpnManager.Status == VPNStatus.Disconnected))
             {
                 _connectRequestVersion++;
                 Reconnect = false;
