@@ -40,6 +40,9 @@ public static class AccountEndpoints
     static string Str(this Dictionary<string, JsonElement> body, string name) =>
         body.TryGetValue(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
+    // A granted plan runs 30 days from its grant; the unpaid free plan always has 30 days left.
+    static DateTime Expiry(Account a) => (a.PlanSlug == null ? DateTime.UtcNow : a.PlanGrantedAt).AddDays(30);
+
     static object Subscriber(Account a) => new
     {
         uuid = a.Uuid, username = a.Username, email = a.Email, first_name = a.FirstName, last_name = a.LastName,
@@ -48,7 +51,7 @@ public static class AccountEndpoints
         subscriptions = (a.PlanSlug == null ? new[] { "vault" } : new[] { "vpn", "vault" }).Select(domain => new
         {
             uuid = $"{a.Uuid}-{domain}", access_username = a.Username, access_password = a.Uuid, status = "active",
-            expire_at = DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"), is_active = true, is_expired = false, days_until_expiry = 30,
+            expire_at = Expiry(a).ToString("yyyy-MM-dd"), is_active = true, is_expired = false, days_until_expiry = (Expiry(a).Date - DateTime.UtcNow.Date).Days,
             business_domain = new { slug = domain, name = domain },
             subscription_model = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free" },
             subscription_plan = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free", service_field_values = domain == "vault" ? VaultEndpoints.PlanServiceFields(a) : new JsonArray() }
@@ -298,6 +301,7 @@ public static class AccountEndpoints
             var b = await Body(ctx);
             if (Accounts.FindByEmail(b.Str("email")) is not { } a) return Results.NotFound();
             a.PlanSlug = b.Str("plan");
+            a.PlanGrantedAt = DateTime.UtcNow;
             var count = b.TryGetValue("payments", out var n) && n.ValueKind == JsonValueKind.Number ? n.GetInt32() : 1;
             for (int i = 0; i < count; i++)
                 a.Payments.Add(new

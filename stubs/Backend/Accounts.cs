@@ -14,6 +14,8 @@ public class Account
     public string Password;
     // Plan slug granted by a test's own call; null is an unpaid account.
     public string PlanSlug;
+    // When the plan was granted; its expiry is counted from here.
+    public DateTime PlanGrantedAt;
     // Account-side state (AccountEndpoints): refresh token, 2FA secrets, devices logged in from, payments.
     public string RefreshToken;
     public string TwoFaSecret;
