@@ -40,6 +40,9 @@ public static class AccountEndpoints
     static string Str(this Dictionary<string, JsonElement> body, string name) =>
         body.TryGetValue(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
+    // A granted plan runs 30 days from its grant; the unpaid free plan always has 30 days left.
+    static DateTime Expiry(Account a) => (a.PlanSlug == null ? DateTime.UtcNow : a.PlanGrantedAt).AddDays(30);
+
     static object Subscriber(Account a) => new
     {
         uuid = a.Uuid, username = a.Username, email = a.Email, first_name = a.FirstName, last_name = a.LastName,
@@ -48,7 +51,7 @@ public static class AccountEndpoints
         subscriptions = (a.PlanSlug == null ? new[] { "vault" } : new[] { "vpn", "vault" }).Select(domain => new
         {
             uuid = $"{a.Uuid}-{domain}", access_username = a.Username, access_password = a.Uuid, status = "active",
-            expire_at = DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"), is_active = true, is_expired = false, days_until_expiry = 30,
+            expire_at = Expiry(a).ToString("yyyy-MM-dd"), is_active = true, is_expired = false, days_until_expiry = (Expiry(a).Date - DateTime.UtcNow.Date).Days,
             business_domain = new { slug = domain, name = domain },
             subscription_model = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free" },
             subscription_plan = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free", service_field_values = domain == "vault" ? VaultEndpoints.PlanServiceFields(a) : new JsonArray() }
@@ -72,6 +75,16 @@ public static class AccountEndpoints
         var bytes = Encoding.UTF8.GetBytes(config);
         for (int i = 0; i < bytes.Length; i++) bytes[i] ^= key[i % key.Length];
         return Convert.ToBase64String(bytes);
+    }
+
+    // A Shadowsocks server's settings as the base64 JSON the client decodes; sent, like a WireGuard
+    // config, only to an account whose plan covers the server.
+    static string ShadowsocksConfig(Account a, JsonElement s)
+    {
+        var plans = s.GetProperty("plans").EnumerateArray().Select(p => p.GetString()).ToList();
+        if (!s.TryGetProperty("method", out var method) || a.PlanSlug == null || (plans.Count > 0 && !plans.Contains(a.PlanSlug))) return null;
+        var json = JsonSerializer.Serialize(new { server_ip = s.GetProperty("ip").GetString(), server_port = s.GetProperty("port").GetInt32(), password = s.GetProperty("password").GetString(), method = method.GetString() });
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
     }
 
     static string WgKey() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
@@ -172,7 +185,7 @@ public static class AccountEndpoints
 
         api.MapGet("/subscriber/servers", (HttpContext ctx) =>
         {
-            if (Accounts.FromRequest(ctx) == null) return Unauthenticated;
+            if (Accounts.FromRequest(ctx) is not { } account) return Unauthenticated;
             var data = Servers.Select(s => new
             {
                 uuid = s.GetProperty("uuid").GetString(), name = s.GetProperty("name").GetString(), ip = s.GetProperty("ip").GetString(),
@@ -181,7 +194,8 @@ public static class AccountEndpoints
                 location = new { uuid = s.GetProperty("uuid").GetString() + "-loc", name = s.GetProperty("location").GetString() },
                 business_domain_protocol = new { protocol = s.GetProperty("protocol").GetString() },
                 subscription_models = s.GetProperty("plans").EnumerateArray().Select(p => new { name = p.GetString(), slug = p.GetString() }).ToArray(),
-                platforms = new[] { new { name = "Windows", slug = "windows" } }
+                platforms = new[] { new { name = "Windows", slug = "windows" } },
+                ip_type = s.GetProperty("ip_type").GetString(), config = ShadowsocksConfig(account, s)
             }).ToArray();
             return Results.Json(new { success = true, message = "OK", data, links = new { first = (string)null, last = (string)null, prev = (string)null, next = (string)null } });
         });
@@ -287,6 +301,7 @@ public static class AccountEndpoints
             var b = await Body(ctx);
             if (Accounts.FindByEmail(b.Str("email")) is not { } a) return Results.NotFound();
             a.PlanSlug = b.Str("plan");
+            a.PlanGrantedAt = DateTime.UtcNow;
             var count = b.TryGetValue("payments", out var n) && n.ValueKind == JsonValueKind.Number ? n.GetInt32() : 1;
             for (int i = 0; i < count; i++)
                 a.Payments.Add(new
