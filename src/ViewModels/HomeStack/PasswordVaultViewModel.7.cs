@@ -77,6 +77,17 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
                 PopulateDetailCollections(entry);
 
                 LoadEntryIntoEdit(entry);
+                // The entry's custom fields go into the editor, so the update sends them back
+                // rather than an empty list that would drop them.
+                EditorUserCustomFields.Clear();
+                foreach (var customField in entry.CustomFields ?? new List<PasswordVaultFieldRow>())
+                    AddUserCustomField(new PasswordVaultDynamicFieldRow
+                    {
+                        Name = customField.Label ?? string.Empty,
+                        Label = customField.Label ?? string.Empty,
+                        FieldType = customField.FieldType ?? string.Empty,
+                        Value = customField.Value ?? string.Empty
+                    });
                 ActiveAddTypeName = typeName;
                 ActiveAddTypeCode = typeCode;
                 _activeAddTypeUuid = typeUuid;
@@ -245,9 +256,10 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
         ActiveFolderMenuAction = "Move";
         if (folder == null || string.IsNullOrEmpty(folder.Uuid)) return;
 
-        // Asks for the folder's first page, to check whether the folder has anything in it; the
-        // items on that page are the ones moved.
+        // Asks for the folder's first page, to check whether the folder has anything in it, then
+        // for the remaining pages, so every item in the folder is moved, not only the first page.
         var itemsResp = await VaultApiCalls.VaultGetFolderItemsAsync(folder.Uuid);
+        itemsResp = await LoadRemainingPagedItemsAsync(itemsResp, page => VaultApiCalls.VaultGetFolderItemsAsync(folder.Uuid, page));
         if (itemsResp?.Success != true || itemsResp.Data == null || itemsResp.Data.Count == 0)
         {
             _homeViewModel?.HideOverlay();
