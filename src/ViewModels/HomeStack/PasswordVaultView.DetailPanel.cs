@@ -156,8 +156,7 @@ namespace Obdavex.ViewModels.HomeStack {
                     if (_detailHistoryRefreshVersion != refreshVersion) return;
                     // Only update if the user is still looking at the same entry
                     if (!string.Equals(_detailActivityEntryUuid, entryUuid, StringComparison.OrdinalIgnoreCase)) return;
-                    MergePasswordHistoryRows(shareLines);
-                    StoreDetailHistoryLinesInCache(entryUuid, DetailHistoryLines);
+                    ApplyFirstDetailHistoryPage(refreshVersion, entryUuid, firstPage, shareLines);
 
                     // A missing or non-positive LastPage counts as a single page, which stops
                     // LoadMoreDetailHistoryIfNeeded from paging further.
@@ -207,8 +206,7 @@ namespace Obdavex.ViewModels.HomeStack {
                 await Application.Current.Dispatcher.InvokeAsync(() => {
                     if (_detailHistoryRefreshVersion != refreshVersion) return;
                     if (!string.Equals(_detailActivityEntryUuid, entryUuid, StringComparison.OrdinalIgnoreCase)) return;
-                    MergePasswordHistoryRows(response.Data.Where(log => IsMatchingDetailActivityLog(log, entryUuid)).Select(BuildDetailActivityRow).Where(line => line != null && !string.IsNullOrWhiteSpace(line.Text)));
-                    StoreDetailHistoryLinesInCache(entryUuid, DetailHistoryLines);
+                    AppendDetailHistoryPage(refreshVersion, entryUuid, nextPage, lastPage, response);
                     _detailHistoryCurrentPageByEntry[entryUuid] = nextPage;
                     if (!_detailHistoryLoadedPagesByEntry.TryGetValue(entryUuid, out var loadedPages)) {
                         loadedPages = new HashSet<int>();

@@ -312,29 +312,6 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
     }
 
     /// <summary>
-    /// Adds the rows that are not shown yet (same text and timestamp counts as shown) below the
-    /// visible history; pages arrive newest first, so a later page lands under the earlier ones.
-    /// </summary>
-    private void MergePasswordHistoryRows(IEnumerable<PasswordVaultActivityRow> rows)
-    {
-        foreach (var row in rows.Where(row => row != null).ToList())
-        {
-            if (!DetailHistoryLines.Any(line => line != null && line.Text == row.Text && line.Timestamp == row.Timestamp))
-                DetailHistoryLines.Add(row);
-        }
-    }
-
-    /// <summary>
-    /// The cache holds clones of the given lines as they are now, not the lines themselves.
-    /// </summary>
-    private void StoreDetailHistoryLinesInCache(string entryUuid, IEnumerable<PasswordVaultActivityRow> lines)
-    {
-        var cache = GetOrCreateDetailHistoryCache(entryUuid);
-        cache.Clear();
-        cache.AddRange(lines.Select(CloneActivityRow));
-    }
-
-    /// <summary>
     /// The clipboard is written before the item check, so a copy still works when no item with a
     /// uuid is selected; it is only left out of the history.
     /// </summary>
