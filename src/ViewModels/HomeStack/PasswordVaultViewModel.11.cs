@@ -339,7 +339,7 @@ namespace Obdavex.ViewModels.HomeStack
         public void CopyPassword() { if (!string.IsNullOrEmpty(_editPassword)) Clipboard.SetText(_editPassword); }
         public void CopyUsername() { if (!string.IsNullOrEmpty(_editUsername)) Clipboard.SetText(_editUsername); }
         public void CopyUrl() { if (!string.IsNullOrEmpty(_editUrl)) Clipboard.SetText(_editUrl); }
-        public void CopyNote() { if (!string.IsNullOrEmpty(_editNotes)) Clipboard.SetText(_editNotes); }
+        public void CopyNote() { if (!string.IsNullOrEmpty(_selectedEntry?.Notes)) Clipboard.SetText(_selectedEntry.Notes); }
         public void ClearNotes()
         {
             EditNotes = string.Empty;

@@ -854,7 +854,7 @@ namespace Obdavex.ViewModels.HomeStack
 
         public VaultItemShareOverlayViewModel SecuredShareContent => _securedShareContent;
 
-        public bool HasDetailNotes => !string.IsNullOrWhiteSpace(EditNotes);
+        public bool HasDetailNotes => !string.IsNullOrWhiteSpace(SelectedEntry?.Notes);
 
         public bool HasActivityLog => DetailActivityLines.Count > 0;
 
