@@ -140,6 +140,11 @@ public static partial class VaultEndpoints
         });
         On(app, "GET", "/vault-files/{id}", r => Files.TryGetValue(r.Route("id"), out var file)
             ? Results.File(file.Bytes, file.Type ?? "application/octet-stream", file.Name) : Fail(404, "File not found."), needsVault: false);
+        // Item images are fetched by the item list with no bearer, as from a public file store.
+        app.MapGet("/vault-images/{id}", (string id) =>
+        {
+            lock (Gate) return Files.TryGetValue(id, out var file) ? Results.File(file.Bytes, file.Type ?? "application/octet-stream") : Fail(404, "File not found.");
+        });
 
         // Folders.
         On(app, "GET", "/vault-folders", r => Ok(new JsonArray(r.Vault.Folders.Select(f => f.DeepClone()).ToArray())));
@@ -276,13 +281,13 @@ public static partial class VaultEndpoints
         if (r.Form is { } form)
         {
             if (form["remove_image"] == "1") item["image_url"] = null;
-            if (form.Files["image"] is { } image) item["image_url"] = Store(image);
+            if (form.Files["image"] is { } image) item["image_url"] = $"{r.Http.Request.Scheme}://{r.Http.Request.Host}/vault-images/" + Store(image);
             foreach (var field in item["encrypted_fields"]?.AsArray().OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
             {
                 if (form["remove_field_file_" + Str(field["uuid"])] == "1") field["file_urls"] = field["file_names"] = null;
                 if (form.Files["field_file_" + Str(field["uuid"])] is { } file)
                 {
-                    field["file_urls"] = new JsonArray(Store(file));
+                    field["file_urls"] = new JsonArray("/api/v1/subscriber/vault-files/" + Store(file));
                     field["file_names"] = new JsonArray(file.FileName);
                 }
             }
@@ -296,7 +301,7 @@ public static partial class VaultEndpoints
         file.CopyTo(buffer);
         var id = NewUuid();
         Files[id] = (buffer.ToArray(), file.FileName, file.ContentType);
-        return "/api/v1/subscriber/vault-files/" + id;
+        return id;
     }
 
     static bool OwnItem(Req r, JsonObject item) => r.Vault?.Items.Contains(item) == true;
