@@ -310,6 +310,7 @@ namespace Obdavex.ViewModels.HomeStack
                 _isLoading = value;
                 NotifyOfPropertyChange(() => IsLoading);
                 NotifyOfPropertyChange(() => IsContentReady);
+                NotifyOfPropertyChange(() => ShowEmptyState);
             }
         }
 
@@ -327,6 +328,7 @@ namespace Obdavex.ViewModels.HomeStack
                 NotifyOfPropertyChange(() => ShowFreeUpgradeCard);
                 NotifyOfPropertyChange(() => ShowFreeMembershipInfoCard);
                 NotifyOfPropertyChange(() => ShowPremiumFamilyCard);
+                NotifyOfPropertyChange(() => ShowInvitationCard);
             }
         }
 
