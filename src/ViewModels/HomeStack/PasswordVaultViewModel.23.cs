@@ -135,7 +135,7 @@ namespace Obdavex.ViewModels.HomeStack
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
                         ApplyBuiltInMode(addType);
-                        BuildAddDetail(title, code);
+                        BuildAddDetail();
                     });
                 }
             }
@@ -169,42 +169,15 @@ namespace Obdavex.ViewModels.HomeStack
             });
         }
 
-        private bool _isAddTemplateResolving;
-        private string _addTemplateResolvingServiceCode = string.Empty;
-        private string _addTemplateResolvingServiceTitle = string.Empty;
-        private string _addTemplateResolvingLogo;
+        // The add flow's resolving state while it waits for its item type; no view shows it.
+        private bool IsAddTemplateResolving;
+        private string AddTemplateResolvingServiceCode = string.Empty;
+        private string AddTemplateResolvingServiceTitle = string.Empty;
+        private string AddTemplateResolvingLogo;
 
         /// <summary>
-        /// True while an add flow waits for its item type; the drawer shows the service title, code
-        /// and logo meanwhile.
-        /// </summary>
-        public bool IsAddTemplateResolving
-        {
-            get { return _isAddTemplateResolving; }
-            private set { _isAddTemplateResolving = value; NotifyOfPropertyChange(() => IsAddTemplateResolving); }
-        }
-
-        public string AddTemplateResolvingServiceCode
-        {
-            get { return _addTemplateResolvingServiceCode; }
-            private set { _addTemplateResolvingServiceCode = value; NotifyOfPropertyChange(() => AddTemplateResolvingServiceCode); }
-        }
-
-        public string AddTemplateResolvingServiceTitle
-        {
-            get { return _addTemplateResolvingServiceTitle; }
-            private set { _addTemplateResolvingServiceTitle = value; NotifyOfPropertyChange(() => AddTemplateResolvingServiceTitle); }
-        }
-
-        public string AddTemplateResolvingLogo
-        {
-            get { return _addTemplateResolvingLogo; }
-            private set { _addTemplateResolvingLogo = value; NotifyOfPropertyChange(() => AddTemplateResolvingLogo); }
-        }
-
-        /// <summary>
-        /// Marks the add flow as resolving its type, with the chosen service shown meanwhile, and
-        /// opens the add panel that ShowOnboardingPreparedAddFlowAsync has just prepared.
+        /// Marks the add flow as resolving its type for the chosen service, and opens the add panel
+        /// that ShowOnboardingPreparedAddFlowAsync has just prepared.
         /// </summary>
         private void PrepareAddTemplateResolvingState(string code, string title)
         {
@@ -241,7 +214,7 @@ namespace Obdavex.ViewModels.HomeStack
         /// rebuilt dynamic field list. Without them the Save button could stay enabled or
         /// disabled based on the old fields.
         /// </summary>
-        private void BuildAddDetail(string title, string code)
+        private void BuildAddDetail()
         {
             NotifyOfPropertyChange(() => HasDynamicEditorFields);
             NotifyOfPropertyChange(() => HasInvalidDynamicEditorFields);
