@@ -27,11 +27,6 @@ namespace Obdavex.Controller
 
         private Configuration _config;
         private readonly Timer _trafficTimer;
-        // Bytes relayed so far; the local proxy would add to these (it is a stand-in, so they stay 0)
-        private long _inboundCounter;
-        private long _outboundCounter;
-        private long _lastInbound;
-        private long _lastOutbound;
 
         public Queue<TrafficPerSecond> trafficPerSecondQueue = new Queue<TrafficPerSecond>();
 
@@ -97,19 +92,11 @@ namespace Obdavex.Controller
 
         private void UpdateTraffic()
         {
-            long inbound = Interlocked.Read(ref _inboundCounter);
-            long outbound = Interlocked.Read(ref _outboundCounter);
             lock (trafficPerSecondQueue)
             {
-                trafficPerSecondQueue.Enqueue(new TrafficPerSecond
-                {
-                    inboundIncreasement = inbound - _lastInbound,
-                    outboundIncreasement = outbound - _lastOutbound
-                });
+                trafficPerSecondQueue.Enqueue(new TrafficPerSecond());
                 if (trafficPerSecondQueue.Count > trafficQueueMaxSize) trafficPerSecondQueue.Dequeue();
             }
-            _lastInbound = inbound;
-            _lastOutbound = outbound;
             TrafficChanged?.Invoke(this, EventArgs.Empty);
         }
 
