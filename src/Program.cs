@@ -46,7 +46,6 @@ namespace Obdavex
                 await shellView.PlaySplashFadeOutAsync();
                 shellViewModel.NavigateAfterSplash();
             };
-            // The tunnel is closed before the application ends.
             window.Closed += async (s, e) =>
             {
                 await vpnManager.Disconnect();
