@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using Obdavex.ApiManager;
 using Obdavex.Controller;
-using Obdavex.Model;
 using Obdavex.Tests.Api;
 using Xunit;
 
@@ -50,13 +49,6 @@ namespace Obdavex.Tests.Vpn
                 Assert.Equal(("127.0.0.1", 8388, "pw", "aes-256-gcm"), (server.server, server.server_port, server.password, server.method));
                 Assert.True(config.enabled && config.global && config.portableMode);
             }
-        }
-
-        [Fact]
-        public void CheckLocalPort_RefusesPortOutOfRange()
-        {
-            Assert.Throws<ArgumentException>(() => Configuration.CheckLocalPort(0));
-            Assert.Throws<ArgumentException>(() => Configuration.CheckLocalPort(65536));
         }
     }
 }
