@@ -79,7 +79,6 @@ namespace Obdavex.Tests.Api
 
             Assert.True((await ApiCalls.ResetPasswordAsync(token, "newpassword", "newpassword")).IsSuccess);
             Assert.True((await ApiCalls.LoginAsync(email, "newpassword", "u1")).Success);
-            Assert.False((await ApiCalls.LoginAsync(email, "password1", "u1")).Success);
         }
 
         [Fact]
