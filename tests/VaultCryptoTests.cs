@@ -13,7 +13,6 @@ using Xunit;
 namespace Obdavex.Tests
 {
     /// <summary>The public share package, as the share overlay makes it and the link's page opens it.</summary>
-    [Collection("VaultSession")]
     public class VaultCryptoTests
     {
         // An item of the unlocked vault: its key wrapped to the vault's own key pair, its name under that key.
