@@ -45,13 +45,13 @@ public static class AccountEndpoints
 
     static object Subscriber(Account a) => new
     {
-        uuid = a.Uuid, username = a.Username, email = a.Email, first_name = a.FirstName, last_name = a.LastName,
+        username = a.Username, first_name = a.FirstName, last_name = a.LastName,
         full_name = $"{a.FirstName} {a.LastName}".Trim(), profile_picture_url = (string)null,
         // Unpaid: only the free vault plan with its limits; a granted plan covers both domains.
         subscriptions = (a.PlanSlug == null ? new[] { "vault" } : new[] { "vpn", "vault" }).Select(domain => new
         {
-            uuid = $"{a.Uuid}-{domain}", access_username = a.Username, access_password = a.Uuid, status = "active",
-            expire_at = Expiry(a).ToString("yyyy-MM-dd"), is_active = true, is_expired = false, days_until_expiry = (Expiry(a).Date - DateTime.UtcNow.Date).Days,
+            access_username = a.Username, access_password = a.Uuid, status = "active",
+            expire_at = Expiry(a).ToString("yyyy-MM-dd"), is_active = true, is_expired = false,
             business_domain = new { slug = domain, name = domain },
             subscription_model = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free" },
             subscription_plan = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free", service_field_values = domain == "vault" ? VaultEndpoints.PlanServiceFields(a) : new JsonArray() }
@@ -63,7 +63,7 @@ public static class AccountEndpoints
         if (a.RefreshToken != null) ByRefreshToken.TryRemove(a.RefreshToken, out _);
         a.RefreshToken = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
         ByRefreshToken[a.RefreshToken] = a;
-        return new { access_token = Accounts.IssueToken(a), refresh_token = a.RefreshToken, token_type = "Bearer", two_factor_required = false, subscriber = Subscriber(a) };
+        return new { access_token = Accounts.IssueToken(a), refresh_token = a.RefreshToken, two_factor_required = false, subscriber = Subscriber(a) };
     }
 
     static bool CodeMatches(string secret, string code) =>
@@ -189,15 +189,13 @@ public static class AccountEndpoints
             var data = Servers.Select(s => new
             {
                 uuid = s.GetProperty("uuid").GetString(), name = s.GetProperty("name").GetString(), ip = s.GetProperty("ip").GetString(),
-                port = s.GetProperty("port").GetInt32(), transmission_protocol = "udp", status = "active", priority = 1,
                 country = new { iso_code = s.GetProperty("country")[0].GetString(), name = s.GetProperty("country")[1].GetString() },
-                location = new { uuid = s.GetProperty("uuid").GetString() + "-loc", name = s.GetProperty("location").GetString() },
+                location = new { name = s.GetProperty("location").GetString() },
                 business_domain_protocol = new { protocol = s.GetProperty("protocol").GetString() },
                 subscription_models = s.GetProperty("plans").EnumerateArray().Select(p => new { name = p.GetString(), slug = p.GetString() }).ToArray(),
-                platforms = new[] { new { name = "Windows", slug = "windows" } },
                 ip_type = s.GetProperty("ip_type").GetString(), config = ShadowsocksConfig(account, s)
             }).ToArray();
-            return Results.Json(new { success = true, message = "OK", data, links = new { first = (string)null, last = (string)null, prev = (string)null, next = (string)null } });
+            return Ok(data);
         });
 
         api.MapPost("/subscriber/wireguard/config", async (HttpContext ctx) =>
@@ -206,7 +204,7 @@ public static class AccountEndpoints
             var b = await Body(ctx);
             var server = Servers.FirstOrDefault(s => s.GetProperty("uuid").GetString() == b.Str("ip_uuid"));
             if (server.ValueKind == JsonValueKind.Undefined) return Invalid("ip_uuid", "The selected server is invalid.");
-            if (b.Str("connection_type") == "disconnect") return Ok(new { config_uuid = b.Str("config_uuid") }, "Disconnected.");
+            if (b.Str("connection_type") == "disconnect") return Ok(message: "Disconnected.");
             // The subscription and plan checks of the real service stay in force.
             if (account.PlanSlug == null) return Fail(403, "An active VPN subscription is required.");
             var plans = server.GetProperty("plans").EnumerateArray().Select(p => p.GetString()).ToList();
@@ -221,7 +219,7 @@ public static class AccountEndpoints
             if (Accounts.FromRequest(ctx) is not { } account) return Unauthenticated;
             int p = Math.Max(page ?? 1, 1), last = Math.Max((account.Payments.Count + PaymentsPerPage - 1) / PaymentsPerPage, 1);
             var data = account.Payments.Skip((p - 1) * PaymentsPerPage).Take(PaymentsPerPage).ToArray();
-            return Results.Json(new { success = true, message = "OK", data, meta = new { current_page = p, last_page = last, per_page = PaymentsPerPage, total = account.Payments.Count } });
+            return Results.Json(new { success = true, message = "OK", data, meta = new { current_page = p, last_page = last, total = account.Payments.Count } });
         });
 
         api.MapGet("/twofa/status", (HttpContext ctx) => Accounts.FromRequest(ctx) is { } a
@@ -256,7 +254,7 @@ public static class AccountEndpoints
             lock (a.Devices)
                 return Results.Json(new { success = true, message = "OK", result = new { data = a.Devices.Select(d => new
                 {
-                    id = d.Id, udid = d.Udid, device_type = 1, model = d.Model, os_name = "Windows", os_version = d.OsVersion, os_platform = "Windows", vpn_app_version = (string)null
+                    id = d.Id, udid = d.Udid, device_type = 1, model = d.Model, os_name = "Windows", os_version = d.OsVersion, vpn_app_version = (string)null
                 }).ToArray() } });
         });
 
@@ -306,9 +304,8 @@ public static class AccountEndpoints
             for (int i = 0; i < count; i++)
                 a.Payments.Add(new
                 {
-                    uuid = Guid.NewGuid().ToString(), transaction_id = $"TX{a.Id}-{a.Payments.Count + 1}", payment_date = DateTime.UtcNow.AddMonths(-i).ToString("yyyy-MM-dd"),
-                    amount_total = 4.99m, amount = 4.99m, payment_status = "paid", status = "completed", mode = "subscription", is_sandbox = "yes",
-                    gateway = new { name = "Stand-in" }, plan_name = a.PlanSlug, billing_cycle = "monthly",
+                    transaction_id = $"TX{a.Id}-{a.Payments.Count + 1}", payment_date = DateTime.UtcNow.AddMonths(-i).ToString("yyyy-MM-dd"),
+                    amount_total = 4.99m, amount = 4.99m, is_sandbox = "yes", gateway = new { name = "Stand-in" }, plan_name = a.PlanSlug,
                     business_domain = new { slug = "vpn", name = "VPN" }, created_at = DateTime.UtcNow.AddMonths(-i).ToString("O")
                 });
             return Ok(message: "Plan granted.");
