@@ -70,7 +70,7 @@ public static partial class VaultEndpoints
             var account = Accounts.FindByEmail(r.Query("email"));
             var vault = account == null ? null : Vaults.GetValueOrDefault(account.Id);
             return vault == null ? Fail(404, "No vault user with this e-mail.")
-                : Ok(new JsonObject { ["uuid"] = Str(vault.Keys["vault_uuid"]), ["email"] = account.Email, ["username"] = account.Username, ["public_key"] = Str(vault.Keys["public_key"]) });
+                : Ok(new JsonObject { ["public_key"] = Str(vault.Keys["public_key"]) });
         }, needsVault: false);
         On(app, "POST", "/vault/recovery-code", r => { r.Vault.Recovery = r.Field("encrypted_vault_key_with_recovery"); return Ok(null, "Recovery code saved."); });
         On(app, "GET", "/vault/recovery-code/check", r => Ok(new JsonObject { ["exists"] = r.Vault.Recovery != null }));
@@ -84,7 +84,7 @@ public static partial class VaultEndpoints
         On(app, "GET", "/vault-item-template-categories/with-templates", r =>
             Ok(new JsonArray(((JsonArray)Data["template_categories"]).Select(c => (JsonNode)new JsonObject
             {
-                ["uuid"] = Str(c["uuid"]), ["name"] = Str(c["name"]),
+                ["name"] = Str(c["name"]),
                 ["templates"] = new JsonArray(((JsonArray)c["templates"]).Select(t => (JsonNode)Template(t)).ToArray())
             }).ToArray())), needsVault: false);
         On(app, "GET", "/vault-item-templates/{uuid}", r =>
@@ -98,11 +98,9 @@ public static partial class VaultEndpoints
         });
         On(app, "GET", "/vault-items", r =>
         {
-            var status = r.Query("status") ?? "active";
             var type = r.Query("vault_item_type_id");
-            return Page(new JsonArray(r.Vault.Items.Where(i => Str(i["status"]) == status
+            return Page(new JsonArray(r.Vault.Items.Where(i => Str(i["status"]) == "active"
                 && (type == null || Str(i["vault_item_type"]?["uuid"]) == type || Str(i["vault_item_type"]?["code"]) == type)
-                && (r.Query("is_favorite") is not { } fav || Str(i["is_favorite"]) == fav)
                 && (r.Query("folder_id") is not { } folder || Str(i["folder_id"]) == folder))
                 .Select(i => (JsonNode)View(i)).ToArray()), r);
         });
@@ -161,11 +159,8 @@ public static partial class VaultEndpoints
         On(app, "POST", "/vault-folders", r =>
         {
             var folder = (JsonObject)r.Body.DeepClone();
-            folder["id"] = ++_nextId;
             folder["uuid"] = NewUuid();
             folder["status"] ??= "active";
-            folder["created_at"] = Now();
-            folder["updated_at"] = Now();
             r.Vault.Folders.Add(folder);
             return Ok(folder, "Folder created.");
         });
@@ -174,7 +169,6 @@ public static partial class VaultEndpoints
             var folder = r.Vault.Folders.FirstOrDefault(f => Str(f["uuid"]) == r.Route("uuid"));
             if (folder == null) return Fail(404, "Folder not found.");
             foreach (var (name, value) in r.Body) if (value != null) folder[name] = value.DeepClone();
-            folder["updated_at"] = Now();
             return Ok(folder, "Folder updated.");
         });
         On(app, "DELETE", "/vault-folders/{uuid}", r =>
@@ -217,7 +211,7 @@ public static partial class VaultEndpoints
     {
         int page = Math.Max(1, int.TryParse(r.Query("page"), out var p) ? p : 1), total = all.Count;
         var slice = new JsonArray(all.Skip((page - 1) * PerPage).Take(PerPage).Select(n => n.DeepClone()).ToArray());
-        return Ok(slice, meta: new JsonObject { ["current_page"] = page, ["last_page"] = Math.Max(1, (total + PerPage - 1) / PerPage), ["per_page"] = PerPage, ["total"] = total });
+        return Ok(slice, meta: new JsonObject { ["current_page"] = page, ["last_page"] = Math.Max(1, (total + PerPage - 1) / PerPage), ["total"] = total });
     }
 
     static string Str(JsonNode node) => node is JsonValue v && v.TryGetValue(out string s) ? s : node?.ToJsonString();
@@ -269,7 +263,7 @@ public static partial class VaultEndpoints
                 var kept = old.FirstOrDefault(o => Str(o["uuid"]) == uuid);
                 return (JsonNode)new JsonObject
                 {
-                    ["uuid"] = uuid, ["service_field_uuid"] = Str(f["service_field_uuid"]),
+                    ["uuid"] = uuid,
                     ["field_name"] = Str(f["field_name"]) is { Length: > 0 } n ? n : Str(def?["name"]),
                     ["field_label"] = Str(f["field_label"]) is { Length: > 0 } l ? l : Str(def?["label"]),
                     ["field_type"] = Str(f["field_type"]) is { Length: > 0 } t ? t : Str(def?["type"]),
@@ -356,9 +350,8 @@ public static partial class VaultEndpoints
         view["is_shared"] = true;
         view["share_data"] = new JsonObject
         {
-            ["uuid"] = Str(source["uuid"]), ["status"] = Str(source["status"]),
             ["encrypted_item_key_for_recipient"] = share != null ? Str(share["encrypted_item_key_for_recipient"]) : Str(folderShare["item_keys"][uuid]),
-            ["can_view"] = Str(source["can_view"]), ["can_edit"] = Str(source["can_edit"]), ["can_share"] = Str(source["can_reshare"]), ["can_delete"] = Str(source["can_delete"])
+            ["can_edit"] = Str(source["can_edit"])
         };
         return view;
     }

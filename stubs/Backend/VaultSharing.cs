@@ -29,7 +29,6 @@ public static partial class VaultEndpoints
             Shares.RemoveAll(s => Str(s["vault_item_uuid"]) == Str(item["uuid"]) && (int)s["recipient_id"] == to.Id);
             var share = NewShare(r, to);
             share["vault_item_uuid"] = Str(item["uuid"]);
-            share["vault_item_id"] = (int)item["id"];
             share["encrypted_item_key_for_recipient"] = r.Field("encrypted_item_key_for_recipient");
             share["expires_at"] = Expiry(r.Body["expires_in_days"], 1440) ?? Expiry(r.Body["expires_in_minutes"], 1);
             Shares.Add(share);
@@ -51,7 +50,6 @@ public static partial class VaultEndpoints
             share["vault_folder_uuid"] = Str(folder["uuid"]);
             share["folder_uuid"] = Str(folder["uuid"]);
             share["item_keys"] = r.Body["item_keys"]?.DeepClone() ?? new JsonObject();
-            share["include_subitems"] = (bool?)r.Body["include_subitems"] ?? true;
             share["expires_at"] = Expiry(r.Body["expires_in_days"], 1440);
             FolderShares.Add(share);
             return Ok(FolderShareView(share), "Folder shared.");
@@ -73,13 +71,12 @@ public static partial class VaultEndpoints
             var password = r.Field("password");
             var share = new JsonObject
             {
-                ["uuid"] = NewUuid(), ["vault_item_uuid"] = Str(item["uuid"]), ["vault_item_id"] = (int)item["id"], ["owner_id"] = r.Me.Id,
+                ["uuid"] = NewUuid(), ["vault_item_uuid"] = Str(item["uuid"]), ["owner_id"] = r.Me.Id,
                 ["share_token"] = token, ["public_url"] = $"{r.Http.Request.Scheme}://{r.Http.Request.Host}/p/{token}",
                 ["encrypted_shared_key"] = r.Field("encrypted_shared_key"), ["status"] = "active",
                 ["requires_password"] = password == null ? "no" : "yes", ["password_hash"] = password == null ? null : Hash(password),
                 ["expires_at"] = Expiry(r.Body["expires_in_minutes"], 1) ?? Expiry(r.Body["expires_in_hours"], 60),
                 ["max_views"] = r.Body["max_views"]?.DeepClone(), ["view_count"] = 0,
-                ["can_download"] = r.Field("can_download") ?? "yes", ["allow_copy"] = r.Field("allow_copy") ?? "yes",
                 ["last_accessed_at"] = null, ["created_at"] = Now(), ["logs"] = new JsonArray()
             };
             PublicShares.Add(share);
@@ -104,13 +101,13 @@ public static partial class VaultEndpoints
                     : share["password_hash"] != null && (password == null || Hash(password) != Str(share["password_hash"])) ? "wrong password" : null;
                 share["logs"].AsArray().Add(new JsonObject
                 {
-                    ["uuid"] = NewUuid(), ["status"] = denial == null ? "viewed" : "denied", ["access_granted"] = denial == null ? "yes" : "no",
+                    ["status"] = denial == null ? "viewed" : "denied", ["access_granted"] = denial == null ? "yes" : "no",
                     ["denial_reason"] = denial, ["ip_address"] = http.Connection.RemoteIpAddress?.ToString(), ["created_at"] = Now()
                 });
                 if (denial != null) return Fail(403, "Access denied: " + denial + ".");
                 share["view_count"] = (int)share["view_count"] + 1;
                 share["last_accessed_at"] = Now();
-                return Ok(Pick(share, "uuid", "encrypted_shared_key", "can_download", "allow_copy", "expires_at", "max_views", "view_count"));
+                return Ok(null, "Access granted.");
             }
         });
 
@@ -136,7 +133,7 @@ public static partial class VaultEndpoints
             return Ok(null, "Invitation sent.");
         });
         On(app, "GET", "/family-vault/invitation/pending", r => Invitation(r.Me) is { } m
-            ? Ok(new JsonObject { ["uuid"] = Str(m["uuid"]), ["status"] = "pending", ["family_vault"] = new JsonObject { ["admin_username"] = Accounts.ByEmail.Values.First(a => a.Id == (int)m["owner_id"]).Username } })
+            ? Ok(new JsonObject { ["status"] = "pending", ["family_vault"] = new JsonObject { ["admin_username"] = Accounts.ByEmail.Values.First(a => a.Id == (int)m["owner_id"]).Username } })
             : Fail(404, "No pending invitation."), needsVault: false);
         On(app, "POST", "/family-vault/invitation/accept", r =>
         {
@@ -154,8 +151,6 @@ public static partial class VaultEndpoints
         On(app, "POST", "/activity-logs", r =>
         {
             var log = (JsonObject)r.Body.DeepClone();
-            log["id"] = ++_nextId;
-            log["uuid"] = NewUuid();
             log["created_at"] = Now();
             if (Str(log["loggable_id"]) is { } id && r.Vault.Items.FirstOrDefault(i => Str(i["uuid"]) == id || Str(i["id"]) == id) is { } item)
                 log["loggable"] = new JsonObject
@@ -177,12 +172,12 @@ public static partial class VaultEndpoints
     {
         ["uuid"] = NewUuid(), ["owner_id"] = r.Me.Id, ["recipient_id"] = to.Id, ["status"] = "active",
         ["recipient_email"] = to.Email, ["recipient_name"] = to.Username, ["shared_by_email"] = r.Me.Email, ["owner_email"] = r.Me.Email,
-        ["can_view"] = YesNo(r.Body["can_view"], true), ["can_edit"] = YesNo(r.Body["can_edit"]), ["can_reshare"] = YesNo(r.Body["can_reshare"]),
+        ["can_edit"] = YesNo(r.Body["can_edit"]), ["can_reshare"] = YesNo(r.Body["can_reshare"]),
         ["can_delete"] = YesNo(r.Body["can_delete"]), ["created_at"] = Now()
     };
 
-    static string YesNo(JsonNode value, bool fallback = false) =>
-        (value is JsonValue v && (v.TryGetValue(out bool b) ? b : Str(v) == "yes")) || (value == null && fallback) ? "yes" : "no";
+    static string YesNo(JsonNode value) =>
+        value is JsonValue v && (v.TryGetValue(out bool b) ? b : Str(v) == "yes") ? "yes" : "no";
 
     static string Expiry(JsonNode amount, int minutesPerUnit) =>
         amount is JsonValue v && v.TryGetValue(out int n) && n > 0 ? DateTime.UtcNow.AddMinutes((double)n * minutesPerUnit).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") : null;
@@ -194,18 +189,16 @@ public static partial class VaultEndpoints
 
     static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
-    // Shares the caller sent or received (?type=sent|received), optionally of one status.
+    // Shares the caller sent or received (?type=sent|received).
     static IEnumerable<JsonObject> Mine(List<JsonObject> shares, Req r) => shares.Where(s =>
-        (r.Query("type") == "received" ? (int)s["recipient_id"] == r.Me.Id : r.Query("type") == "sent" ? (int)s["owner_id"] == r.Me.Id
-            : (int)s["recipient_id"] == r.Me.Id || (int)s["owner_id"] == r.Me.Id)
-        && (r.Query("status") is not { } status || Str(s["status"]) == status));
+        r.Query("type") == "received" ? (int)s["recipient_id"] == r.Me.Id : r.Query("type") == "sent" ? (int)s["owner_id"] == r.Me.Id
+            : (int)s["recipient_id"] == r.Me.Id || (int)s["owner_id"] == r.Me.Id);
 
     static IResult Revoke(List<JsonObject> shares, Req r)
     {
         var share = shares.FirstOrDefault(s => Str(s["uuid"]) == r.Route("uuid") && ((int)s["owner_id"] == r.Me.Id || s["recipient_id"] is JsonValue to && (int)to == r.Me.Id));
         if (share == null) return Fail(404, "Share not found.");
         share["status"] = "revoked";
-        share["revoked_at"] = Now();
         return Ok(null, "Share revoked.");
     }
 
@@ -248,12 +241,10 @@ public static partial class VaultEndpoints
     static JsonObject Family(Account owner)
     {
         var members = FamilyMembers.Where(m => (int)m["owner_id"] == owner.Id).ToList();
-        int active = members.Count(m => Str(m["status"]) == "accepted");
         return new JsonObject
         {
-            ["uuid"] = Str(Vaults[owner.Id].Keys["vault_uuid"]), ["name"] = owner.Username + "'s family", ["max_members"] = MaxFamilyMembers,
-            ["member_count"] = members.Count, ["active_members_count"] = active, ["pending_members_count"] = members.Count - active,
-            ["status"] = "active", ["has_reached_max_members"] = members.Count >= MaxFamilyMembers, ["admin_vault_user_id"] = owner.Id,
+            ["name"] = owner.Username + "'s family", ["max_members"] = MaxFamilyMembers, ["member_count"] = members.Count,
+            ["status"] = "active", ["admin_vault_user_id"] = owner.Id,
             ["admin_vault_user"] = new JsonObject { ["uuid"] = Str(Vaults[owner.Id].Keys["vault_uuid"]), ["subscriber_id"] = owner.Id, ["username"] = owner.Username },
             ["members"] = new JsonArray(members.Select(m => m.DeepClone()).ToArray())
         };
