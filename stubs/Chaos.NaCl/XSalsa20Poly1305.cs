@@ -9,9 +9,9 @@ namespace Chaos.NaCl
 {
     public static class XSalsa20Poly1305
     {
-        public static readonly int KeySizeInBytes = 32;
-        public static readonly int NonceSizeInBytes = 24;
-        public static readonly int MacSizeInBytes = 16;
+        private const int KeySizeInBytes = 32;
+        private const int NonceSizeInBytes = 24;
+        private const int MacSizeInBytes = 16;
 
         public static byte[] Encrypt(byte[] message, byte[] key, byte[] nonce)
         {
