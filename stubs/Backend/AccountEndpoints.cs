@@ -21,7 +21,6 @@ public static class AccountEndpoints
     static readonly ConcurrentDictionary<string, Account> ByChallenge = new();
     static readonly ConcurrentDictionary<string, Account> ByResetToken = new();
     static readonly ConcurrentDictionary<string, string> ResetTokenByEmail = new(StringComparer.OrdinalIgnoreCase);
-    public static readonly ConcurrentBag<object> Feedback = new(), Tickets = new();
 
     static readonly JsonElement[] Servers =
         JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "servers.json"))).RootElement.EnumerateArray().ToArray();
@@ -265,19 +264,14 @@ public static class AccountEndpoints
                 return a.Devices.RemoveAll(d => d.Id == id) > 0 ? Ok(message: "Device removed.") : Fail(404, "Device not found.");
         });
 
-        api.MapPost("/subscriber/feedback", async (HttpContext ctx) =>
-        {
-            if (Accounts.FromRequest(ctx) == null) return Unauthenticated;
-            Feedback.Add(await Body(ctx));
-            return Ok(message: "Thank you for your feedback.");
-        });
+        api.MapPost("/subscriber/feedback", (HttpContext ctx) =>
+            Accounts.FromRequest(ctx) == null ? Unauthenticated : Ok(message: "Thank you for your feedback."));
 
         api.MapPost("/subscriber/support-ticket", async (HttpContext ctx) =>
         {
             if (Accounts.FromRequest(ctx) == null) return Unauthenticated;
             var b = await Body(ctx);
             if (string.IsNullOrWhiteSpace(b.Str("subject"))) return Invalid("subject", "The subject field is required.");
-            Tickets.Add(b);
             return Ok(message: "Your ticket has been submitted.");
         });
 
