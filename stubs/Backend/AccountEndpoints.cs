@@ -50,7 +50,7 @@ public static class AccountEndpoints
         subscriptions = (a.PlanSlug == null ? new[] { "vault" } : new[] { "vpn", "vault" }).Select(domain => new
         {
             access_username = a.Username, access_password = a.Uuid, status = "active",
-            expire_at = Expiry(a).ToString("yyyy-MM-dd"), is_active = true, is_expired = false,
+            expire_at = Expiry(a).ToString("yyyy-MM-dd"), is_active = true, is_expired = false, days_until_expiry = (Expiry(a).Date - DateTime.UtcNow.Date).Days,
             business_domain = new { slug = domain, name = domain },
             subscription_model = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free" },
             subscription_plan = new { slug = a.PlanSlug ?? "free", name = a.PlanSlug ?? "free", service_field_values = domain == "vault" ? VaultEndpoints.PlanServiceFields(a) : new JsonArray() }
