@@ -73,7 +73,7 @@ namespace Obdavex.ViewModels.HomeStack
 
         private async Task<List<VaultItem>> LoadSecureLinkedItemsAsync()
         {
-            var ownItemsResponse = await LoadAllItemsAsync(null).ConfigureAwait(false);
+            var ownItemsResponse = await LoadAllItemsAsync(vaultItemTypeId: null).ConfigureAwait(false);
             // The server can return the same item more than once, so copies are grouped by Uuid
             // ignoring case and one is kept per group; items without a Uuid are dropped because
             // the share lookup needs it.

@@ -52,7 +52,7 @@ namespace Obdavex.ViewModels.HomeStack
             // The folder load starts before any staleness check and is only awaited on the paths
             // that run to the end. Early returns leave it running in the background, and its
             // result is then never observed.
-            Task loadFoldersTask = LoadFoldersAsync(true);
+            Task loadFoldersTask = LoadFoldersAsync(includeReceivedSharedFolders: true);
 
             if (isLatestSelection != null && !isLatestSelection())
                 return;

@@ -355,7 +355,7 @@ namespace Obdavex.ViewModels.HomeStack
             // forceRefresh is false, which relies on MarkSharedViewsForImmediateReload above to
             // make the reload take effect.
             if (!string.IsNullOrWhiteSpace(visibleSharedCacheKey))
-                await RefreshEntriesFromServerAsync(visibleSharedCacheKey, false).ConfigureAwait(false);
+                await RefreshEntriesFromServerAsync(visibleSharedCacheKey, showLoading: false).ConfigureAwait(false);
         }
 
         // ── Generic in-app rename popup ──

@@ -628,7 +628,7 @@ namespace Obdavex.ViewModels.HomeStack
             string selectedFolderUuid = _selectedFolder?.Uuid;
             string selectedEditorFolderUuid = _selectedFolderForEditor?.Uuid;
 
-            await LoadFoldersAsync(true);
+            await LoadFoldersAsync(includeReceivedSharedFolders: true);
 
             if (!string.IsNullOrWhiteSpace(selectedFolderUuid))
             {
@@ -652,7 +652,7 @@ namespace Obdavex.ViewModels.HomeStack
             string selectedFolderUuid = _selectedFolder?.Uuid;
             string selectedEditorFolderUuid = _selectedFolderForEditor?.Uuid;
 
-            await LoadFoldersAsync(true);
+            await LoadFoldersAsync(includeReceivedSharedFolders: true);
 
             if (!string.IsNullOrWhiteSpace(selectedFolderUuid))
             {

@@ -522,7 +522,7 @@ namespace Obdavex.ViewModels.HomeStack
 
                 // ConfigureAwait(false) means the grouping below runs off the UI thread. Entries
                 // are changed only inside the dispatcher call.
-                var allLogs = await LoadAllActivityLogsAsync(false).ConfigureAwait(false);
+                var allLogs = await LoadAllActivityLogsAsync(forceRefresh: false).ConfigureAwait(false);
 
                 // Newest "viewed" timestamp per entry from the activity history.
                 // An entry is only updated when this timestamp is newer than its current last-used value.
