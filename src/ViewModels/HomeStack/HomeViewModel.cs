@@ -1026,7 +1026,6 @@ namespace Obdavex.ViewModels.HomeStack
         public void OpenProfile()
         {
             SetSidePanel(SidePanelProfile, ProfileVM);
-            IsProfileOpen = true;
         }
         public void CloseProfile()
         {

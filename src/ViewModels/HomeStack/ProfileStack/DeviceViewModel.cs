@@ -47,7 +47,6 @@ namespace Obdavex.ViewModels.HomeStack.ProfileStack
 
         public async void LoadDevicesAsync()
         {
-            IsLoading = true;
             var result = await ApiCalls.GetDevicesAsync();
             Devices.Clear();
             if (result?.Success == true && result.Result?.Data != null)
@@ -56,7 +55,6 @@ namespace Obdavex.ViewModels.HomeStack.ProfileStack
                     Devices.Add(new DeviceItemViewModel(new Obdavex.Model.DeviceInfo(device)));
             }
             NotifyOfPropertyChange(() => DeviceCount);
-            IsLoading = false;
         }
     }
 }
