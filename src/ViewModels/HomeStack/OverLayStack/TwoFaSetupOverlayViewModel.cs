@@ -403,7 +403,7 @@ namespace Obdavex.ViewModels.HomeStack.OverLayStack
                 };
 
                 var pixelData = writer.Write(url);
-                // The served ZXing writes BGRA pixels; they are copied into a Bitmap of the same layout.
+                // The pixel data is BGRA, the byte layout of Format32bppArgb.
                 Bitmap bitmap = new Bitmap(pixelData.Width, pixelData.Height, PixelFormat.Format32bppArgb);
                 var bits = bitmap.LockBits(new Rectangle(0, 0, pixelData.Width, pixelData.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
                 System.Runtime.InteropServices.Marshal.Copy(pixelData.Pixels, 0, bits.Scan0, pixelData.Pixels.Length);
