@@ -135,7 +135,7 @@ namespace Obdavex.ViewModels.HomeStack
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
                         ApplyBuiltInMode(addType);
-                        BuildAddDetail(title, code);
+                        BuildAddDetail();
                     });
                 }
             }
@@ -214,7 +214,7 @@ namespace Obdavex.ViewModels.HomeStack
         /// rebuilt dynamic field list. Without them the Save button could stay enabled or
         /// disabled based on the old fields.
         /// </summary>
-        private void BuildAddDetail(string title, string code)
+        private void BuildAddDetail()
         {
             NotifyOfPropertyChange(() => HasDynamicEditorFields);
             NotifyOfPropertyChange(() => HasInvalidDynamicEditorFields);
