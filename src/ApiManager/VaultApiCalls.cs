@@ -1774,7 +1774,8 @@ namespace Obdavex.ApiManager
 
             var candidateUrls = BuildDownloadCandidateUrls(urlOrPath);
 
-            using (HttpClient client = CreateHttpClient())
+            // The bearer header is attached only when every candidate points at the vault API host.
+            using (HttpClient client = CreateHttpClient(candidateUrls.All(IsVaultApiUrl)))
             {
                 // The long timeout allows for large attachments. It replaces the 12 second default
                 // before any request is sent.
@@ -1827,6 +1828,20 @@ namespace Obdavex.ApiManager
             }
             // Reached when the list is empty or every candidate gave 404, HTML or an exception.
             return (null, null, null);
+        }
+
+        /// <summary>
+        /// True when the URL has the same scheme, host and port as BaseUrl.
+        /// </summary>
+        private static bool IsVaultApiUrl(string url)
+        {
+            Uri target;
+            Uri baseUri;
+            return Uri.TryCreate(url, UriKind.Absolute, out target)
+                && Uri.TryCreate(BaseUrl, UriKind.Absolute, out baseUri)
+                && string.Equals(target.Scheme, baseUri.Scheme, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(target.Host, baseUri.Host, StringComparison.OrdinalIgnoreCase)
+                && target.Port == baseUri.Port;
         }
 
         /// <summary>

@@ -121,6 +121,8 @@ namespace Obdavex.Tests.Api
             var (bytes, fileName, _) = await VaultApiCalls.VaultDownloadFileAsync(edited.EncryptedFields[0].FileUrl);
             Assert.Equal(new byte[] { 1, 2, 3 }, bytes);
             Assert.Equal("a.bin", fileName);
+            // On another host the bearer token is not sent, so the same file is refused there.
+            Assert.Null((await VaultApiCalls.VaultDownloadFileAsync(_backend.BaseUrl.Replace("127.0.0.1", "localhost") + edited.EncryptedFields[0].FileUrl)).bytes);
         }
 
         [Fact]
