@@ -21,12 +21,33 @@ namespace Obdavex.Behaviors
         private static void OnEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             // Only ContentControl targets are handled, and only switching Enabled on subscribes;
-            // setting it to false attaches nothing.
+            // setting it to false detaches the handler.
             if (!(d is ContentControl cc)) return;
+            ContentDescriptor.RemoveValueChanged(cc, OnContentChanged);
+            cc.Loaded -= OnLoaded;
+            cc.Unloaded -= OnUnloaded;
             if (!(bool)e.NewValue) return;
 
-            var descriptor = DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(ContentControl));
-            descriptor.AddValueChanged(cc, (s, args) => PlayFadeIn(cc));
+            cc.Loaded += OnLoaded;
+            cc.Unloaded += OnUnloaded;
+            if (cc.IsLoaded) ContentDescriptor.AddValueChanged(cc, OnContentChanged);
+        }
+
+        private static DependencyPropertyDescriptor ContentDescriptor =>
+            DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(ContentControl));
+
+        private static void OnContentChanged(object sender, EventArgs e) => PlayFadeIn((ContentControl)sender);
+
+        private static void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            var cc = (ContentControl)sender;
+            ContentDescriptor.RemoveValueChanged(cc, OnContentChanged);
+            if (GetEnabled(cc)) ContentDescriptor.AddValueChanged(cc, OnContentChanged);
+        }
+
+        private static void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            ContentDescriptor.RemoveValueChanged((ContentControl)sender, OnContentChanged);
         }
 
         private static void PlayFadeIn(ContentControl cc)
