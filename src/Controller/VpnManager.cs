@@ -388,7 +388,7 @@ namespace Obdavex.Controller
                         {
                             adapter = Tunnel.Service.GetAdapter(configFile);
                         }
-                        catch { Thread.Sleep(1000); continue; }
+                        catch { try { Thread.Sleep(1000); } catch (ThreadInterruptedException) { } continue; }
                         break;
                     }
                 }

@@ -27,6 +27,8 @@ namespace Obdavex.Tests.Vpn
 
             using (var manager = new VPNManager(controller))
             {
+                // Started as the program starts it, so the dispose below stops a running traffic thread.
+                manager.Start();
                 Assert.True(await manager.Connect((await ApiCalls.FetchServerListAsync()).Single(s => s.IpID == "srv-ss-1"), VPNType.Shadowsocks));
                 Assert.Equal(VPNStatus.Connected, manager.Status);
             }
