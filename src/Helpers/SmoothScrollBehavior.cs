@@ -212,8 +212,9 @@ namespace Obdavex.Helpers
                 return;
             }
 
-            double currentTarget = TargetOffsets.ContainsKey(scrollViewer) ? TargetOffsets[scrollViewer] : scrollViewer.VerticalOffset;
             double currentOffset = scrollViewer.VerticalOffset;
+            bool animating = TargetOffsets.ContainsKey(scrollViewer) && Math.Abs(GetAnimatedVerticalOffset(scrollViewer) - TargetOffsets[scrollViewer]) >= 0.5;
+            double currentTarget = animating ? TargetOffsets[scrollViewer] : currentOffset;
             bool scrollUp = e.Delta > 0;
             bool scrollDown = e.Delta < 0;
 
@@ -247,7 +248,7 @@ namespace Obdavex.Helpers
             // With the default step of 72 and one notch of 120, the target moves by 72 pixels. A
             // 30-delta touchpad tick gives 18, and the 16 minimum keeps tiny deltas from crawling.
             double wheelMultiplier = Math.Max(16d, scrollStep * (Math.Abs(e.Delta) / DefaultWheelDelta));
-            double tentativeTarget = currentTarget - (e.Delta / DefaultWheelDelta) * wheelMultiplier;
+            double tentativeTarget = currentTarget - Math.Sign(e.Delta) * wheelMultiplier;
             tentativeTarget = Math.Max(upperBound, Math.Min(lowerBound, tentativeTarget));
 
             double delta = tentativeTarget - currentTarget;
@@ -265,6 +266,10 @@ namespace Obdavex.Helpers
             bool hasAttached = Math.Abs(GetAnimatedVerticalOffset(scrollViewer) - currentOffset) <= 0.5;
             if (!hasAttached)
             {
+                if (!animating)
+                {
+                    scrollViewer.BeginAnimation(AnimatedVerticalOffsetProperty, null);
+                }
                 SetAnimatedVerticalOffset(scrollViewer, currentOffset);
             }
 
