@@ -107,6 +107,8 @@ namespace Obdavex.Model
         public static void ClearAll()
         {
             _userRecents = new Dictionary<string, List<string>>();
+            if (_currentUsername != null)
+                _userRecents[_currentUsername] = new List<string>();
             // An empty string is read back by LoadAll as an empty map.
             Properties.Settings.Default.RecentServers = string.Empty;
             Properties.Settings.Default.Save();
