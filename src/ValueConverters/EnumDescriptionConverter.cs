@@ -21,8 +21,12 @@ namespace Obdavex.ValueConverters
                 return string.Empty;
             }
             // GetField returns null when ToString doesn't name a single field, as with a combined
-            // flags value or a number outside the enum, and the next line then throws.
+            // flags value or a number outside the enum, and the name is then returned as it is.
             FieldInfo field = value.GetType().GetField(value.ToString());
+            if (field == null)
+            {
+                return value.ToString();
+            }
             return ((IEnumerable)field.GetCustomAttributes(typeof(DescriptionAttribute), inherit: false)).Cast<DescriptionAttribute>().Select((DescriptionAttribute x) => x.Description).DefaultIfEmpty(value.ToString())
                 .FirstOrDefault();
         }
