@@ -194,7 +194,13 @@ public class IconPathToImageSourceConverter : IValueConverter
             DrawingGroup? drawing = null;
             using (var reader = new FileSvgReader(SvgSettings, false))
             {
-                if (Uri.TryCreate(pathOrUrl, UriKind.Absolute, out Uri? absoluteUri))
+                string normalizedPath = NormalizeApplicationResourcePath(pathOrUrl);
+                if (IsApplicationResourcePath(pathOrUrl.Trim()))
+                {
+                    using Stream? resourceStream = Application.GetResourceStream(new Uri(normalizedPath, UriKind.Absolute))?.Stream;
+                    drawing = resourceStream == null ? null : reader.Read(resourceStream);
+                }
+                else if (Uri.TryCreate(normalizedPath, UriKind.Absolute, out Uri? absoluteUri))
                 {
                     drawing = reader.Read(absoluteUri);
                 }

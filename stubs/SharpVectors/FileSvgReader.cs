@@ -1,6 +1,7 @@
 // Stand-in for SharpVectors.Converters.FileSvgReader. SVG rendering is the library's, so every read
 // gives an empty drawing.
 using System;
+using System.IO;
 using System.Windows.Media;
 using SharpVectors.Renderers.Wpf;
 
@@ -18,6 +19,11 @@ namespace SharpVectors.Converters
         }
 
         public DrawingGroup Read(string svgFileName)
+        {
+            return new DrawingGroup();
+        }
+
+        public DrawingGroup Read(Stream svgStream)
         {
             return new DrawingGroup();
         }
