@@ -258,12 +258,14 @@ namespace Obdavex.ViewModels.HomeStack
 
         private void EnsureServerTabBinding()
         {
-            AttachServerTab(_homeViewModel?.ServerTab);
+            if (_attachedServerTab == null)
+                AttachServerTab(_homeViewModel?.ServerTab);
         }
 
         private void EnsurePasswordVaultTabBinding()
         {
-            AttachPasswordVaultTab(_homeViewModel?.PasswordVaultTab);
+            if (_attachedPasswordVaultTab == null)
+                AttachPasswordVaultTab(_homeViewModel?.PasswordVaultTab);
         }
 
         private void AttachServerTab(ServerViewModel serverTab)
