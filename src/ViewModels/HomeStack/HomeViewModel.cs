@@ -747,7 +747,7 @@ namespace Obdavex.ViewModels.HomeStack
 
         public void GoToDashboard()
         {
-            var dashboard = Items.OfType<ServerViewModel>().FirstOrDefault();
+            var dashboard = Items.OfType<DashboardViewModel>().FirstOrDefault();
             if (dashboard != null)
                 ActiveItem = dashboard;
         }
@@ -795,16 +795,21 @@ namespace Obdavex.ViewModels.HomeStack
         }
 
         /// <summary>
-        /// Showing new content cancels any pending hide. The later CompleteHideOverlay from the
-        /// animation still runs and clears this content as well.
+        /// Showing new content cancels any pending hide. The animation that was already running
+        /// then leaves this content in place when it ends.
         /// </summary>
         public void ShowOverlay(object content)
         {
+            var wasHidePending = _isOverlayHidePending;
             _isOverlayHidePending = false;
             OverlayContent = content;
             IsStatusOverlay = OverlayContent is InternetStatusViewModel;
             IsRightOverlay = OverlayContent is MasterPasswordPromptOverlayViewModel;
             IsOverlayVisible = true;
+            // IsOverlayVisible stayed true during the hide, so the view is told again to stop its
+            // fade-out and show the new content.
+            if (wasHidePending)
+                NotifyOfPropertyChange(() => IsOverlayVisible);
         }
 
         public bool TryGetCachedVaultFamilyMembers(out IReadOnlyList<VaultFamilyMember> members)
@@ -867,12 +872,13 @@ namespace Obdavex.ViewModels.HomeStack
 
         /// <summary>
         /// The handler is read into a local first, so unsubscribing during the await has no effect
-        /// on this close. The finally block guarantees the overlay state is cleared even if the
-        /// animation throws.
+        /// on this close. The finally block clears the overlay state even if the animation throws,
+        /// unless new content was shown while the animation ran.
         /// </summary>
         private async Task HideOverlayWithAnimationAsync()
         {
             var closeRequested = OverlayCloseRequested;
+            var closingContent = OverlayContent;
 
             try
             {
@@ -881,7 +887,8 @@ namespace Obdavex.ViewModels.HomeStack
             }
             finally
             {
-                CompleteHideOverlay();
+                if (_isOverlayHidePending && ReferenceEquals(OverlayContent, closingContent))
+                    CompleteHideOverlay();
             }
         }
 
@@ -2156,20 +2163,23 @@ namespace Obdavex.ViewModels.HomeStack
                     .ToList();
 
                 var initialEntries = BuildActivityLogDayGroups(firstPageLogs);
-                _loadedActivityLogs.Clear();
-                _loadedActivityLogs.AddRange(firstPageLogs);
-                _activityLogCurrentPage = firstPage.Meta != null && firstPage.Meta.CurrentPage > 0
-                    ? firstPage.Meta.CurrentPage
-                    : 1;
-                _activityLogLastPage = firstPage.Meta != null && firstPage.Meta.LastPage > 0
-                    ? firstPage.Meta.LastPage
-                    : _activityLogCurrentPage;
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    _loadedActivityLogs.Clear();
+                    _loadedActivityLogs.AddRange(firstPageLogs);
+                    _activityLogCurrentPage = firstPage.Meta != null && firstPage.Meta.CurrentPage > 0
+                        ? firstPage.Meta.CurrentPage
+                        : 1;
+                    _activityLogLastPage = firstPage.Meta != null && firstPage.Meta.LastPage > 0
+                        ? firstPage.Meta.LastPage
+                        : _activityLogCurrentPage;
 
-                _activityLogCache.Clear();
-                _activityLogCache.AddRange(initialEntries);
+                    _activityLogCache.Clear();
+                    _activityLogCache.AddRange(initialEntries);
 
-                _activityLogInitialCache.Clear();
-                _activityLogInitialCache.AddRange(initialEntries);
+                    _activityLogInitialCache.Clear();
+                    _activityLogInitialCache.AddRange(initialEntries);
+                });
 
                 if (HasActivityLogDateFilter)
                 {
@@ -2180,11 +2190,14 @@ namespace Obdavex.ViewModels.HomeStack
                     if (refreshVersion != _activityLogRefreshVersion)
                         return;
 
-                    _loadedActivityLogs.Clear();
-                    _loadedActivityLogs.AddRange(allLogs);
-                    var allEntries = BuildActivityLogDayGroups(_loadedActivityLogs);
-                    _activityLogCache.Clear();
-                    _activityLogCache.AddRange(allEntries);
+                    var allEntries = BuildActivityLogDayGroups(allLogs);
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        _loadedActivityLogs.Clear();
+                        _loadedActivityLogs.AddRange(allLogs);
+                        _activityLogCache.Clear();
+                        _activityLogCache.AddRange(allEntries);
+                    });
                 }
 
                 if (IsActivityPanelOpen && refreshVersion == _activityLogRefreshVersion)
@@ -2242,7 +2255,7 @@ namespace Obdavex.ViewModels.HomeStack
             try
             {
                 var nextPageNumber = _activityLogCurrentPage + 1;
-                var nextPage = await VaultApiCalls.VaultGetActivityLogsAsync(nextPageNumber).ConfigureAwait(false);
+                var nextPage = await VaultApiCalls.VaultGetActivityLogsAsync(nextPageNumber);
                 if (nextPage == null || !nextPage.Success || nextPage.Data == null)
                     return;
 
