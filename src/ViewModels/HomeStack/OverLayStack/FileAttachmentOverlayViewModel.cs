@@ -43,7 +43,7 @@ namespace Obdavex.ViewModels.HomeStack.OverLayStack
             get => _selectedFilePath;
             private set
             {
-                // The equality check skips the four change notifications when the same path is
+                // The equality check skips the change notifications when the same path is
                 // chosen again.
                 if (_selectedFilePath == value) return;
 
@@ -52,6 +52,7 @@ namespace Obdavex.ViewModels.HomeStack.OverLayStack
                 NotifyOfPropertyChange(() => SelectedFileName);
                 NotifyOfPropertyChange(() => HasSelectedFile);
                 NotifyOfPropertyChange(() => FilePromptText);
+                NotifyOfPropertyChange(() => FileSubPromptText);
             }
         }
 
