@@ -301,7 +301,7 @@ namespace Obdavex.ViewModels.HomeStack.OverLayStack
             // substring of the name, with a null name treated as empty.
             var source = string.IsNullOrEmpty(_searchText)
                 ? _allFolders
-                : _allFolders.Where(f => (f.Name ?? string.Empty).IndexOf(_searchText, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                : _allFolders.Where(f => f != null && (f.Name ?? string.Empty).IndexOf(_searchText, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
 
             // The same collection instance is cleared and refilled so the bindings keep their
             // reference.
