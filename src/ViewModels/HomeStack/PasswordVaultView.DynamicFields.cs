@@ -103,7 +103,7 @@ namespace Obdavex.ViewModels.HomeStack {
                 // EditPassword, not EditUsername.
                 if (key.IndexOf("password", StringComparison.Ordinal) >= 0 ||
                     key.IndexOf("passcode", StringComparison.Ordinal) >= 0 ||
-                    key.IndexOf("pin", StringComparison.Ordinal) >= 0) {
+                    StartsWordAt(key, "pin")) {
                     EditPassword = val;
                 } else if (key.IndexOf("username", StringComparison.Ordinal) >= 0 ||
                            key.IndexOf("email", StringComparison.Ordinal) >= 0 ||
@@ -145,6 +145,17 @@ namespace Obdavex.ViewModels.HomeStack {
                     FieldType = f.FieldType ?? string.Empty
                 });
             }
+        }
+
+        /// <summary>
+        /// True when word occurs in key at the start of a word, that is, not preceded by a letter.
+        /// </summary>
+        private static bool StartsWordAt(string key, string word) {
+            for (var i = key.IndexOf(word, StringComparison.Ordinal); i >= 0;
+                 i = key.IndexOf(word, i + 1, StringComparison.Ordinal)) {
+                if (i == 0 || !char.IsLetter(key[i - 1])) return true;
+            }
+            return false;
         }
     }
 }
