@@ -451,7 +451,7 @@ namespace Obdavex.ViewModels.HomeStack
             {
                 // Folder loads run on the UI dispatcher, and own folders finish loading before the
                 // shared-with-me list starts. Failures are swallowed.
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     await LoadFoldersAsync(true);
                     await LoadSharedWithMeAsync();
