@@ -46,10 +46,11 @@ public partial class PasswordVaultViewModel : Screen, IMainScreenTabItem
         // "user_name" and label "Login" give "user_name|login".
         var keyText = $"{fieldName}|{fieldLabel}".ToLowerInvariant();
 
-        // These are substring tests, so "pin" matches any key that contains those three letters.
+        // "password" and "passcode" are substring tests; "pin" must start a word, so "shipping"
+        // does not match.
         // Password is tested first, so a key with both "password" and "name" still resolves to the
         // password.
-        if (keyText.Contains("password") || keyText.Contains("passcode") || keyText.Contains("pin"))
+        if (keyText.Contains("password") || keyText.Contains("passcode") || StartsWordAt(keyText, "pin"))
             return EditPassword;
 
         // This group comes before the website and title groups. "email address" therefore resolves
