@@ -91,21 +91,14 @@ namespace Obdavex.ViewModels.HomeStack
 
         /// <summary>
         /// Encrypts a plaintext field value using the item's key.
-        /// If no item key is available or encryption fails, the value is stored as-is.
+        /// If no item key is available, the value is stored as-is.
         /// </summary>
         private static string EncryptFieldValue(string value, byte[] itemKey)
         {
             if (itemKey == null)
                 return value ?? string.Empty;
 
-            try
-            {
-                return VaultCrypto.EncryptItemField(value ?? string.Empty, itemKey);
-            }
-            catch (Exception)
-            {
-                return value ?? string.Empty;
-            }
+            return VaultCrypto.EncryptItemField(value ?? string.Empty, itemKey);
         }
 
         /// <summary>
@@ -183,7 +176,7 @@ namespace Obdavex.ViewModels.HomeStack
                 return snapshot.SiteName;
 
             var key = ((fieldName ?? string.Empty) + "|" + (fieldLabel ?? string.Empty)).ToLowerInvariant();
-            if (key.Contains("password") || key.Contains("passcode") || key.Contains("pin"))
+            if (key.Contains("password") || key.Contains("passcode") || StartsWordAt(key, "pin"))
                 return snapshot.Password;
             if (key.Contains("username") || key.Contains("email") || key.Contains("login") || key.Contains("user_name") || key.Contains("email_or_username"))
                 return snapshot.Username;
@@ -279,7 +272,7 @@ namespace Obdavex.ViewModels.HomeStack
                 return snapshot.SiteName;
 
             var key = ((fieldName ?? string.Empty) + "|" + (fieldLabel ?? string.Empty)).ToLowerInvariant();
-            if (key.Contains("password") || key.Contains("passcode") || key.Contains("pin"))
+            if (key.Contains("password") || key.Contains("passcode") || StartsWordAt(key, "pin"))
                 return snapshot.Password;
             if (key.Contains("username") || key.Contains("email") || key.Contains("login") || key.Contains("user_name") || key.Contains("email_or_username"))
                 return snapshot.Username;
