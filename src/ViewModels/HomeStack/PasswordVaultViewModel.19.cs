@@ -682,7 +682,7 @@ namespace Obdavex.ViewModels.HomeStack
             else
             {
                 // Fallback: handle native List<object> / Dictionary already deserialized
-                if (rawOptions is IEnumerable nativeList)
+                if (rawOptions is IEnumerable nativeList && !(rawOptions is string))
                 {
                     foreach (object item in nativeList)
                     {
