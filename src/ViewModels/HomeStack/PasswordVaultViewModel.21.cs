@@ -105,6 +105,8 @@ namespace Obdavex.ViewModels.HomeStack
                 // Folders are awaited before BeginAddFlow here, while the prepared path awaits
                 // them afterwards.
                 await loadFoldersTask.ConfigureAwait(false);
+                if (isLatestSelection != null && !isLatestSelection())
+                    return;
                 await BeginAddFlow(addFlowTitle, selectedTemplate.VaultItemTypeCode, selectedTemplate.VaultItemTypeUuid).ConfigureAwait(false);
                 return;
             }
