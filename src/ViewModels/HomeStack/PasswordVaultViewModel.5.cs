@@ -248,6 +248,7 @@ namespace Obdavex.ViewModels.HomeStack
             if (entry == null || string.IsNullOrWhiteSpace(entry.Uuid)) return;
 
             var entryUuid = entry.Uuid;
+            var requestedSourceUpdatedAt = entry.SourceUpdatedAt;
             var cachedDetailedEntry = forceServerRefresh ? null : FindCachedDetailedEntry(entryUuid);
             if (cachedDetailedEntry != null)
             {
@@ -262,7 +263,7 @@ namespace Obdavex.ViewModels.HomeStack
                 }
 
                 // When the versions differ, the cached copy becomes the base. From here on, its
-                // SourceUpdatedAt and local-only state are the ones carried over.
+                // local-only state is the one carried over.
                 if (!string.Equals(cachedDetailedEntry.SourceUpdatedAt ?? string.Empty,
                                    entry.SourceUpdatedAt ?? string.Empty,
                                    StringComparison.Ordinal))
@@ -273,7 +274,7 @@ namespace Obdavex.ViewModels.HomeStack
 
             // Returns false when the cached copy already matches this SourceUpdatedAt, or when
             // another fetch for this uuid holds the in-flight slot.
-            if (!TryBeginDetailFetch(entryUuid, entry.SourceUpdatedAt, forceServerRefresh))
+            if (!TryBeginDetailFetch(entryUuid, requestedSourceUpdatedAt, forceServerRefresh))
                 return;
 
             try
