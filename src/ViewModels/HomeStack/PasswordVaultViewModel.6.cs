@@ -222,8 +222,8 @@ namespace Obdavex.ViewModels.HomeStack
                         itemKeys[item.Uuid] = wrapped;
                     }
 
-                    // ExpiresInDays uses integer division by 1440 minutes per day. For example, 30
-                    // minutes gives 0, which becomes null (no day expiry), and 2880 gives 2.
+                    // ExpiresInDays rounds the minutes up to whole days of 1440 minutes. For
+                    // example, 30 minutes gives 1 and 2880 gives 2. Zero or less becomes null.
                     var folderReq = new VaultFolderShareCreateRequest
                     {
                         VaultFolderUuid = _shareFolderUuid,
@@ -234,7 +234,7 @@ namespace Obdavex.ViewModels.HomeStack
                         CanReshare = false,
                         CanDelete = false,
                         IncludeSubitems = true,
-                        ExpiresInDays = SharePanelExpiryMinutes / 1440 > 0 ? (int?)(SharePanelExpiryMinutes / 1440) : null
+                        ExpiresInDays = SharePanelExpiryMinutes > 0 ? (int?)((SharePanelExpiryMinutes + 1439) / 1440) : null
                     };
 
                     var folderResp = await VaultApiCalls.VaultCreateFolderShareAsync(folderReq);
