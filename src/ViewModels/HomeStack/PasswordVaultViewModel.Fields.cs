@@ -39,7 +39,7 @@ namespace Obdavex.ViewModels.HomeStack
                 var encomMap = item.EncryptedFields.FirstOrDefault(f =>
                     f != null && (
                         string.Equals(f.FieldName, typeFld.Name, StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(f.FieldLabel, typeFld.Label, StringComparison.OrdinalIgnoreCase)));
+                        (!string.IsNullOrWhiteSpace(typeFld.Label) && string.Equals(f.FieldLabel, typeFld.Label, StringComparison.OrdinalIgnoreCase))));
                 var mappedIcon = ResolveFieldDetailIcon(typeFld);
                 bool isSecretField =
                     string.Equals(typeFld.Hidden, "yes", StringComparison.OrdinalIgnoreCase) ||
