@@ -196,7 +196,15 @@ namespace Obdavex.ViewModels.HomeStack.SettingsStack
             {
                 // Writes the phrase as plain text to the path the user picked, replacing any file
                 // already there.
-                File.WriteAllText(saveFileDialog.FileName, RecoveryPhrase);
+                try
+                {
+                    File.WriteAllText(saveFileDialog.FileName, RecoveryPhrase);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+                {
+                    ErrorMessage = "Failed to save recovery code file: " + ex.Message;
+                    return;
+                }
                 IsDownloaded = true;
                 StartFeedbackTimer(() => IsDownloaded = false);
             }
