@@ -22,13 +22,13 @@ namespace Obdavex.ViewModels.HomeStack
             int? normalizedHours = expirationHours.HasValue && expirationHours.Value > 0 ? expirationHours.Value : (int?)null;
 
             // Minutes of 60 or more are always cleared. 120 minutes with no hours becomes 2 hours;
-            // 90 minutes becomes no expiry field at all; if hours were also given, those hours
+            // 90 minutes is rounded up to 2 hours; if hours were also given, those hours
             // stay and the minutes are dropped.
             if (normalizedMinutes.HasValue && normalizedMinutes.Value >= 60)
             {
-                if (!normalizedHours.HasValue && normalizedMinutes.Value % 60 == 0)
+                if (!normalizedHours.HasValue)
                 {
-                    normalizedHours = normalizedMinutes.Value / 60;
+                    normalizedHours = (normalizedMinutes.Value + 59) / 60;
                 }
 
                 normalizedMinutes = null;
