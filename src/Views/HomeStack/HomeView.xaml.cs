@@ -48,6 +48,7 @@ namespace Obdavex.Views.HomeStack
         private bool _isSettingsChildOverlayAnimating;
         private bool _isSyncingActivityLogCalendars;
         private const int GlobalOverlayFadeDurationMs = 380;
+        private TaskCompletionSource<bool> _globalOverlayCloseCompletion;
 
         /// <summary>
         /// Lets the window accept drop and copy-data messages even when it runs elevated and the
@@ -1066,11 +1067,16 @@ namespace Obdavex.Views.HomeStack
 
             // A close already fading is left to finish; HandleOverlayCloseRequestedAsync completes
             // it.
+            if (!homeVm.IsOverlayVisible && _isGlobalOverlayAnimating)
+                return;
+
             GlobalOverlay.BeginAnimation(UIElement.OpacityProperty, null);
 
             if (homeVm.IsOverlayVisible)
             {
                 _isGlobalOverlayAnimating = false;
+                _globalOverlayCloseCompletion?.TrySetResult(true);
+                _globalOverlayCloseCompletion = null;
                 GlobalOverlay.Visibility = Visibility.Visible;
                 GlobalOverlay.IsHitTestVisible = true;
 
@@ -1092,8 +1098,8 @@ namespace Obdavex.Views.HomeStack
         }
 
         /// <summary>
-        /// The returned task finishes when the fade-out ends, or at once if the overlay is not
-        /// visible, so the caller can swap content after the overlay has gone.
+        /// The returned task finishes when the fade-out ends, when the overlay reopens, or at once
+        /// if the overlay is not visible, so the caller can swap content after the overlay has gone.
         /// </summary>
         private Task HandleOverlayCloseRequestedAsync()
         {
@@ -1110,6 +1116,7 @@ namespace Obdavex.Views.HomeStack
                 // overlay and do not fall through.
                 GlobalOverlay.IsHitTestVisible = true;
                 _isGlobalOverlayAnimating = true;
+                _globalOverlayCloseCompletion = completion;
                 var fadeOut = new DoubleAnimation
                 {
                     From = GlobalOverlay.Opacity,
@@ -1120,6 +1127,8 @@ namespace Obdavex.Views.HomeStack
                 fadeOut.Completed += (_, _) =>
                 {
                     _isGlobalOverlayAnimating = false;
+                    if (ReferenceEquals(_globalOverlayCloseCompletion, completion))
+                        _globalOverlayCloseCompletion = null;
                     GlobalOverlay.Visibility = Visibility.Collapsed;
                     GlobalOverlay.Opacity = 0;
                     GlobalOverlay.IsHitTestVisible = false;
