@@ -89,8 +89,8 @@ namespace Obdavex.Views.HomeStack.OverLayStack
 
         /// <summary>
         /// Copies the text into the field that becomes visible before swapping, so the value
-        /// survives each toggle. Edits typed in PwdReveal reach the view model only through
-        /// PwdBox.Password on toggling back.
+        /// survives each toggle. Edits typed in PwdReveal reach the view model through its
+        /// binding to Password.
         /// </summary>
         private void TogglePasswordVisibility_Click(object sender, RoutedEventArgs e)
         {
