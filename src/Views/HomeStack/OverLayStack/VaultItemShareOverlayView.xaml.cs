@@ -29,6 +29,16 @@ namespace Obdavex.Views.HomeStack.OverLayStack
             InitializeComponent();
             DataContextChanged += VaultItemShareOverlayView_DataContextChanged;
             Unloaded += VaultItemShareOverlayView_Unloaded;
+            Loaded += VaultItemShareOverlayView_Loaded;
+        }
+
+        private void VaultItemShareOverlayView_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_observedViewModel != null)
+            {
+                _observedViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+                _observedViewModel.PropertyChanged += ViewModel_PropertyChanged;
+            }
         }
 
         /// <summary>
