@@ -242,10 +242,12 @@ public partial class VaultUnlockOnboardingTemplatesView : UserControl
         var targetX = targetLocation.X;
         var targetWidth = selectorButton.ActualWidth;
 
-        // Without animation, local values are set directly; a finished animation still holding
-        // these properties would win over them.
+        // Without animation, any held animation is cleared first so the local values set
+        // directly here take effect.
         if (!animated)
         {
+            SelectorPillSlider.BeginAnimation(FrameworkElement.WidthProperty, null);
+            SelectorPillSliderTransform.BeginAnimation(TranslateTransform.XProperty, null);
             SelectorPillSlider.Width = targetWidth;
             SelectorPillSliderTransform.X = targetX;
             return;
