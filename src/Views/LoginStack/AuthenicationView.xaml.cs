@@ -40,6 +40,7 @@ namespace Obdavex.Views.LoginStack
         private void AuthenicationView_Loaded(object sender, RoutedEventArgs e)
         {
             _isLoaded = true;
+            if (_subscribedVm == null) SubscribeVm(DataContext as AuthenicationViewModel);
             // Changes made before loading were set without animation, so the current selection is
             // reapplied instantly here.
             SetContentImmediate(_subscribedVm?.SelectedAuthenicationModel);
