@@ -350,8 +350,8 @@ namespace Obdavex.ViewModels.HomeStack
             {
                 // The match key joins name and label with "|" and is matched by substring, so
                 // "email_or_username|Email" matches both "email" and "username". Any field whose
-                // name or label merely contains a fragment, such as "address" or "pin", also
-                // receives the value.
+                // name or label merely contains a fragment, such as "address", also receives the
+                // value; "pin" must start a word.
                 var key = ((field.Name ?? string.Empty) + "|" + (field.Label ?? string.Empty))
                     .ToLowerInvariant();
 
@@ -364,7 +364,7 @@ namespace Obdavex.ViewModels.HomeStack
                     continue;
                 }
 
-                if (fieldNames.Any(name => key.IndexOf(name, StringComparison.Ordinal) >= 0))
+                if (fieldNames.Any(name => name == "pin" ? StartsWordAt(key, name) : key.IndexOf(name, StringComparison.Ordinal) >= 0))
                     field.Value = value ?? string.Empty;
             }
         }
