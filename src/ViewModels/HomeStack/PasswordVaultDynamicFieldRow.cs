@@ -942,9 +942,9 @@ namespace Obdavex.ViewModels.HomeStack
                 if (_isGeneratorOpen)
                 {
                     // Clamp generator length to at least 8 when opening
-                    if (_generatorLength < 8)
+                    if (_generatorLength < MinGeneratorLength)
                     {
-                        _generatorLength = 8;
+                        _generatorLength = MinGeneratorLength;
                         NotifyOfPropertyChange(() => GeneratorLength);
                     }
                     if (string.IsNullOrWhiteSpace(_generatedSuggestion))

@@ -44,7 +44,7 @@ namespace Obdavex.ViewModels.HomeStack
                 if (salt == null || salt.Length == 0) return false;
 
                 byte[] kek = DeriveKek(email, masterPassword, salt, unlockData.KdfMemory, unlockData.KdfIterations, unlockData.KdfParallelism);
-                if (kek == null || kek.Length != 32) return false;
+                if (kek == null || kek.Length != KekBytes) return false;
 
                 byte[] privateKeyRaw = DecryptVaultPrivateKey(unlockData.EncryptedVaultKey, kek);
                 // The first KEK is wiped before the fallback derivation, whether or not it
@@ -60,7 +60,7 @@ namespace Obdavex.ViewModels.HomeStack
                     if (!string.Equals(lowerEmail, email, StringComparison.Ordinal))
                     {
                         byte[] altKek = DeriveKek(lowerEmail, masterPassword, salt, unlockData.KdfMemory, unlockData.KdfIterations, unlockData.KdfParallelism);
-                        if (altKek != null && altKek.Length == 32)
+                        if (altKek != null && altKek.Length == KekBytes)
                         {
                             privateKeyRaw = DecryptVaultPrivateKey(unlockData.EncryptedVaultKey, altKek);
                             Clear(altKek);
@@ -92,14 +92,14 @@ namespace Obdavex.ViewModels.HomeStack
 
             try
             {
-                byte[] privateKeyRaw = RandomBytes(32);
+                byte[] privateKeyRaw = RandomBytes(VaultPrivateKeyBytes);
                 byte[] publicKeyRaw = MontgomeryCurve25519.GetPublicKey(privateKeyRaw);
 
                 byte[] salt = RandomBytes(SaltBytes);
                 // New vaults always use the defaults: 64 MiB, 2 iterations, parallelism 1. These
                 // are sent with the request so that unlock can reproduce the same derivation.
-                byte[] kek = DeriveKek(email, masterPassword, salt, DefaultKdfMemory, 2, 1);
-                if (kek == null || kek.Length != 32) return null;
+                byte[] kek = DeriveKek(email, masterPassword, salt, DefaultKdfMemory, DefaultKdfIterations, DefaultKdfParallelism);
+                if (kek == null || kek.Length != KekBytes) return null;
 
                 string encryptedVaultKey = EncryptVaultPrivateKey(privateKeyRaw, kek);
                 Clear(kek);
@@ -120,8 +120,8 @@ namespace Obdavex.ViewModels.HomeStack
                     PublicKey = publicKeyBase64,
                     KdfSalt = ToBase64Original(salt),
                     KdfMemory = DefaultKdfMemory,
-                    KdfIterations = 2,
-                    KdfParallelism = 1
+                    KdfIterations = DefaultKdfIterations,
+                    KdfParallelism = DefaultKdfParallelism
                 };
             }
             catch (Exception)
@@ -164,17 +164,17 @@ namespace Obdavex.ViewModels.HomeStack
                 // still derive the same key.
                 if (recoveryKdfMemory <= 0) recoveryKdfMemory = DefaultKdfMemory;
                 if (recoveryKdfIterations <= 0) recoveryKdfIterations = DefaultKdfIterations;
-                if (recoveryKdfParallelism <= 0) recoveryKdfParallelism = 1;
+                if (recoveryKdfParallelism <= 0) recoveryKdfParallelism = DefaultKdfParallelism;
 
                 string normalizedRecoveryCode = NormalizeRecoveryCodeForKdf(recoveryCode);
                 byte[] privateKeyRaw = TryDecryptWithRecoveryCode(normalizedRecoveryCode, encryptedVaultKeyPayload, recoverySalt, recoveryKdfMemory, recoveryKdfIterations, recoveryKdfParallelism);
-                if ((privateKeyRaw == null || privateKeyRaw.Length != 32) &&
+                if ((privateKeyRaw == null || privateKeyRaw.Length != VaultPrivateKeyBytes) &&
                     !string.Equals(normalizedRecoveryCode, recoveryCode, StringComparison.Ordinal))
                 {
                     privateKeyRaw = TryDecryptWithRecoveryCode(recoveryCode, encryptedVaultKeyPayload, recoverySalt, recoveryKdfMemory, recoveryKdfIterations, recoveryKdfParallelism);
                 }
 
-                if (privateKeyRaw == null || privateKeyRaw.Length != 32) return false;
+                if (privateKeyRaw == null || privateKeyRaw.Length != VaultPrivateKeyBytes) return false;
 
                 // A recovery unlock leaves the vault id and identity empty, because neither is
                 // known from the recovery data.
@@ -238,8 +238,8 @@ namespace Obdavex.ViewModels.HomeStack
             try
             {
                 byte[] salt = RandomBytes(SaltBytes);
-                byte[] kek = DeriveKek(email, newMasterPassword, salt, DefaultKdfMemory, 2, 1);
-                if (kek == null || kek.Length != 32) return null;
+                byte[] kek = DeriveKek(email, newMasterPassword, salt, DefaultKdfMemory, DefaultKdfIterations, DefaultKdfParallelism);
+                if (kek == null || kek.Length != KekBytes) return null;
 
                 string newEncryptedVaultKey = EncryptVaultPrivateKey(VaultSession.PrivateKeyRaw, kek);
                 Clear(kek);
@@ -251,8 +251,8 @@ namespace Obdavex.ViewModels.HomeStack
                     NewEncryptedVaultKey = newEncryptedVaultKey,
                     NewKdfSalt = ToBase64Original(salt),
                     KdfMemory = DefaultKdfMemory,
-                    KdfIterations = 2,
-                    KdfParallelism = 1
+                    KdfIterations = DefaultKdfIterations,
+                    KdfParallelism = DefaultKdfParallelism
                 };
             }
             catch (Exception)
@@ -605,10 +605,10 @@ namespace Obdavex.ViewModels.HomeStack
                 // The recovery KEK comes from SHA-256 of the normalized code, rendered in standard
                 // base64 with padding, with an empty email. TryDecryptWithRecoveryCode must build
                 // exactly the same input or the code will not validate.
-                byte[] kek = DeriveKek(string.Empty, Convert.ToBase64String(hashedPhrase), recoverySalt, DefaultKdfMemory, 2, 1);
+                byte[] kek = DeriveKek(string.Empty, Convert.ToBase64String(hashedPhrase), recoverySalt, DefaultKdfMemory, DefaultKdfIterations, DefaultKdfParallelism);
                 Clear(hashedPhrase);
 
-                if (kek == null || kek.Length != 32) return null;
+                if (kek == null || kek.Length != KekBytes) return null;
 
                 string encryptedVaultKey = EncryptVaultPrivateKey(VaultSession.PrivateKeyRaw, kek);
                 Clear(kek);
@@ -676,7 +676,7 @@ namespace Obdavex.ViewModels.HomeStack
                 }
 
                 recoveryKek = DeriveKek(string.Empty, Convert.ToBase64String(hashedRecoveryCode), recoveryKeySalt, recoveryKdfMemory, recoveryKdfIterations, recoveryKdfParallelism);
-                if (recoveryKek == null || recoveryKek.Length != 32) return null;
+                if (recoveryKek == null || recoveryKek.Length != KekBytes) return null;
 
                 return DecryptVaultPrivateKey(encryptedVaultKeyPayload, recoveryKek);
             }
@@ -723,7 +723,7 @@ namespace Obdavex.ViewModels.HomeStack
             try
             {
                 byte[] vaultPub = FromBase64Flexible(VaultSession.PublicKey);
-                if (vaultPub == null || vaultPub.Length != 32) return null;
+                if (vaultPub == null || vaultPub.Length != VaultPublicKeyBytes) return null;
 
                 // Shared item: unwrap item key from ShareData.EncryptedItemKeyForRecipient
                 if (item.ShareData != null && !string.IsNullOrEmpty(item.ShareData.EncryptedItemKeyForRecipient))
@@ -767,9 +767,8 @@ namespace Obdavex.ViewModels.HomeStack
             try
             {
                 itemKey = VaultCrypto.GetItemKey(item);
-                // The item key must be exactly 32 bytes. The public-key constant is used here only
-                // for its value, 32.
-                if (itemKey == null || itemKey.Length != VaultPublicKeyBytes)
+                // The item key must be exactly 32 bytes.
+                if (itemKey == null || itemKey.Length != ItemKeyBytes)
                 {
                     return null;
                 }
