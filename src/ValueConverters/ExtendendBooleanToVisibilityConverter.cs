@@ -18,11 +18,10 @@ namespace Obdavex.ValueConverters
         private object GetVisibility(object value)
         {
             // UnsetValue makes the binding use its fallback instead of a visibility.
-            if (!(value is bool))
+            if (value is not bool flag)
             {
                 return DependencyProperty.UnsetValue;
             }
-            bool flag = (bool)value;
             // Reduces to flag == TriggerValue: a match hides or collapses, and any other value
             // shows.
             if ((flag && TriggerValue && IsHidden) || (!flag && !TriggerValue && IsHidden))

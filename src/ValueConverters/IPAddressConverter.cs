@@ -27,20 +27,20 @@ public class IPAddressConverter : IValueConverter
             if (ipAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
                 // 将IPV6转换成规范格式
-                string str1 = ipAddress.ToString();
+                string addressText = ipAddress.ToString();
                 // Each all-zero group is marked with "*" so that runs of zero groups can be found.
-                string str2 = str1.Replace("0000", "*");
+                string canonical = addressText.Replace("0000", "*");
 
                 // Strips leading zeros from groups, e.g. ":00ab" becomes ":ab".
-                Regex rgx = new(":0+(?=[0-9a-fA-F])");
-                str2 = rgx.Replace(str2, ":");
+                Regex leadingZerosRegex = new(":0+(?=[0-9a-fA-F])");
+                canonical = leadingZerosRegex.Replace(canonical, ":");
 
                 // Only three or more marked zero groups in a row collapse to "::"; shorter runs
                 // are written as "0".
-                Regex rgx2 = new(":\\*:\\*(:\\*)+:");
-                str2 = rgx2.Replace(str2, "::");
+                Regex zeroRunRegex = new(":\\*:\\*(:\\*)+:");
+                canonical = zeroRunRegex.Replace(canonical, "::");
 
-                return str2.Replace("*", "0");
+                return canonical.Replace("*", "0");
             }
 
             return ipAddress.ToString();

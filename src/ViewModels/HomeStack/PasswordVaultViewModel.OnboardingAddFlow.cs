@@ -162,7 +162,7 @@ namespace Obdavex.ViewModels.HomeStack
             Func<bool> isLatestSelection = null)
         {
             if (isLatestSelection != null && !isLatestSelection()) return;
-            await Application.Current.Dispatcher.InvokeAsync((Action)(() =>
+            await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 if (isLatestSelection != null && !isLatestSelection()) return;
                 // Other popups and drawers are closed first so only the add drawer stays visible.
@@ -214,7 +214,7 @@ namespace Obdavex.ViewModels.HomeStack
                 NotifyOfPropertyChange(() => ActiveTypeIconPath);
                 NotifyOfPropertyChange(() => ShowAddDrawer);
                 NotifyOfPropertyChange(() => ShowEntryDrawer);
-            }));
+            });
         }
 
         /// <summary>

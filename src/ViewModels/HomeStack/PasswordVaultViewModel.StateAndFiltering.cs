@@ -292,9 +292,9 @@ namespace Obdavex.ViewModels.HomeStack
             {
                 if (typeUuid != null && !string.Equals(e.TypeUuid, typeUuid, StringComparison.OrdinalIgnoreCase))
                     continue;
-                bool matchSearch1 = (e.SiteName ?? string.Empty).ToLower().IndexOf(q, StringComparison.Ordinal) >= 0;
-                bool matchSearch2 = (e.SecondaryText ?? string.Empty).ToLower().IndexOf(q, StringComparison.Ordinal) >= 0;
-                if (string.IsNullOrEmpty(q) || matchSearch1 || matchSearch2)
+                bool matchesSiteName = (e.SiteName ?? string.Empty).ToLower().IndexOf(q, StringComparison.Ordinal) >= 0;
+                bool matchesSecondaryText = (e.SecondaryText ?? string.Empty).ToLower().IndexOf(q, StringComparison.Ordinal) >= 0;
+                if (string.IsNullOrEmpty(q) || matchesSiteName || matchesSecondaryText)
                     _filteredEntries.Add(e);
             }
             // The sort remembered for the current selection is restored before sorting, so each

@@ -197,12 +197,11 @@ namespace Obdavex.Views.HomeStack
             if (resetActivity)
                 _lastVaultActivityUtc = DateTime.UtcNow;
 
-            // The homeVm2 name avoids clashing with the homeVm pattern variables used elsewhere.
             bool shouldTrack =
                 GetSelectedVaultAutoLockTimeout() != null &&
-                this.DataContext is HomeViewModel homeVm2 &&
-                homeVm2.PasswordVaultTab != null &&
-                homeVm2.PasswordVaultTab.IsVaultUnlocked &&
+                this.DataContext is HomeViewModel homeVm &&
+                homeVm.PasswordVaultTab != null &&
+                homeVm.PasswordVaultTab.IsVaultUnlocked &&
                 VaultSession.IsUnlocked;
 
             if (!shouldTrack)

@@ -83,14 +83,14 @@ namespace Obdavex.ViewModels.LoginStack.ForgetPass
                 ClearInlineError();
                 IsBusy = true;
 
-                var forgtpassTask = ApiCalls.ForgotPasswordTokenRequestAsync(Email);
+                var forgotPasswordTask = ApiCalls.ForgotPasswordTokenRequestAsync(Email);
                 // Keeps the spinner up for at least two seconds.
                 var delayTask = Task.Delay(2000);
 
-                await Task.WhenAll(forgtpassTask, delayTask);
+                await Task.WhenAll(forgotPasswordTask, delayTask);
 
                 // Safe to read Result here because WhenAll has already completed the task.
-                ApiResponse response = forgtpassTask.Result;
+                ApiResponse response = forgotPasswordTask.Result;
 
                 if (response != null)
                 {
