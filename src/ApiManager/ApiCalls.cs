@@ -627,8 +627,7 @@ namespace Obdavex.ApiManager
                     }
                     
                     // A successful status with an empty body gives null here, not a failed result.
-                    var result = JsonConvert.DeserializeObject<WireguardConfigResponse>(responseContent);
-                    return result;
+                    return JsonConvert.DeserializeObject<WireguardConfigResponse>(responseContent);
                 }
             }
             catch (Exception ex)

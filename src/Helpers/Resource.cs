@@ -29,8 +29,7 @@ public static class Resource
                 }
 
                 // Otherwise attempt a conversion using the invariant culture.
-                var result = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
-                return result;
+                return (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
             }
             catch
             {

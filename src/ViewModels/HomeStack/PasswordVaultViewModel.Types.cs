@@ -283,8 +283,7 @@ namespace Obdavex.ViewModels.HomeStack
         /// </summary>
         public static Color ColorFromHex(string hex)
         {
-            Color result = System.Drawing.ColorTranslator.FromHtml(hex);
-            return result;
+            return System.Drawing.ColorTranslator.FromHtml(hex);
         }
 
         internal static string NormalizeDisplayNameForSorting(string code, string name)
