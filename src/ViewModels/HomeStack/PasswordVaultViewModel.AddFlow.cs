@@ -170,10 +170,10 @@ namespace Obdavex.ViewModels.HomeStack
         }
 
         // The add flow's resolving state while it waits for its item type; no view shows it.
-        private bool IsAddTemplateResolving;
-        private string AddTemplateResolvingServiceCode = string.Empty;
-        private string AddTemplateResolvingServiceTitle = string.Empty;
-        private string AddTemplateResolvingLogo;
+        private bool IsAddTemplateResolving { get; set; }
+        private string AddTemplateResolvingServiceCode { get; set; } = string.Empty;
+        private string AddTemplateResolvingServiceTitle { get; set; } = string.Empty;
+        private string AddTemplateResolvingLogo { get; set; }
 
         /// <summary>
         /// Marks the add flow as resolving its type for the chosen service, and opens the add panel
