@@ -106,7 +106,7 @@ namespace Obdavex.ViewModels.HomeStack
 
                 if (string.IsNullOrEmpty(encryptedVaultKey)) return null;
 
-                string publicKeyBase64 = ToBase64Original(publicKeyRaw);
+                string publicKeyBase64 = ToBase64UrlNoPadding(publicKeyRaw);
 
                 VaultSession.Clear();
                 VaultSession.PrivateKeyRaw = privateKeyRaw;
@@ -118,7 +118,7 @@ namespace Obdavex.ViewModels.HomeStack
                 {
                     EncryptedVaultKey = encryptedVaultKey,
                     PublicKey = publicKeyBase64,
-                    KdfSalt = ToBase64Original(salt),
+                    KdfSalt = ToBase64UrlNoPadding(salt),
                     KdfMemory = DefaultKdfMemory,
                     KdfIterations = DefaultKdfIterations,
                     KdfParallelism = DefaultKdfParallelism
@@ -249,7 +249,7 @@ namespace Obdavex.ViewModels.HomeStack
                 return new VaultChangeMasterPasswordRequest
                 {
                     NewEncryptedVaultKey = newEncryptedVaultKey,
-                    NewKdfSalt = ToBase64Original(salt),
+                    NewKdfSalt = ToBase64UrlNoPadding(salt),
                     KdfMemory = DefaultKdfMemory,
                     KdfIterations = DefaultKdfIterations,
                     KdfParallelism = DefaultKdfParallelism
@@ -300,7 +300,7 @@ namespace Obdavex.ViewModels.HomeStack
             byte[] nonce = RandomBytes(SecretBoxNonceBytes);
             byte[] ciphertext = XSalsa20Poly1305.Encrypt(privateKeyRaw, kek, nonce);
 
-            return ToBase64Original(nonce) + "." + ToBase64Original(ciphertext);
+            return ToBase64UrlNoPadding(nonce) + "." + ToBase64UrlNoPadding(ciphertext);
         }
 
         private static byte[] DecryptVaultPrivateKey(string encryptedVaultKey, byte[] kek)
@@ -350,7 +350,7 @@ namespace Obdavex.ViewModels.HomeStack
         /// This is base64url without padding. For example, 16 bytes encode to 24 characters ending
         /// in "==", which becomes 22 characters here with '+' and '/' replaced.
         /// </summary>
-        private static string ToBase64Original(byte[] bytes)
+        private static string ToBase64UrlNoPadding(byte[] bytes)
         {
             string result = Convert.ToBase64String(bytes ?? new byte[0]);
             result = result.TrimEnd(new char[] { '=' });
@@ -450,8 +450,8 @@ namespace Obdavex.ViewModels.HomeStack
 
             return JsonConvert.SerializeObject(new Dictionary<string, string>
             {
-                ["ciphertext"] = ToBase64Original(ciphertext),
-                ["nonce"] = ToBase64Original(nonce)
+                ["ciphertext"] = ToBase64UrlNoPadding(ciphertext),
+                ["nonce"] = ToBase64UrlNoPadding(nonce)
             });
         }
 
@@ -495,8 +495,8 @@ namespace Obdavex.ViewModels.HomeStack
 
             return JsonConvert.SerializeObject(new Dictionary<string, string>
             {
-                ["ciphertext"] = ToBase64Original(ciphertext),
-                ["nonce"] = ToBase64Original(nonce)
+                ["ciphertext"] = ToBase64UrlNoPadding(ciphertext),
+                ["nonce"] = ToBase64UrlNoPadding(nonce)
             });
         }
 
@@ -576,8 +576,8 @@ namespace Obdavex.ViewModels.HomeStack
 
             return JsonConvert.SerializeObject(new Dictionary<string, string>
             {
-                ["ciphertext"] = ToBase64Original(ciphertext),
-                ["nonce"] = ToBase64Original(nonce),
+                ["ciphertext"] = ToBase64UrlNoPadding(ciphertext),
+                ["nonce"] = ToBase64UrlNoPadding(nonce),
                 ["owner_public_key"] = ownerPublicKeyBase64 ?? string.Empty
             });
         }
@@ -617,7 +617,7 @@ namespace Obdavex.ViewModels.HomeStack
 
                 // The salt is prepended with ':' to match the fallback parsing in
                 // TryParseRecoveryPayload.
-                string encryptedVaultKeyWithRecovery = ToBase64Original(recoverySalt) + ":" + encryptedVaultKey;
+                string encryptedVaultKeyWithRecovery = ToBase64UrlNoPadding(recoverySalt) + ":" + encryptedVaultKey;
                 string displayRecoveryCode = FormatRecoveryCodeForDisplay(recoveryCode);
 
                 return Tuple.Create(displayRecoveryCode, encryptedVaultKeyWithRecovery);
@@ -924,15 +924,15 @@ namespace Obdavex.ViewModels.HomeStack
                 {
                     version = 2,
                     cipher = "xchacha20poly1305-ietf",
-                    nonce = ToBase64Original(nonce),
-                    encrypted_snapshot = ToBase64Original(encryptedSnapshot),
-                    owner_wrapped_link_secret = ToBase64Original(encryptedSharedKey)
+                    nonce = ToBase64UrlNoPadding(nonce),
+                    encrypted_snapshot = ToBase64UrlNoPadding(encryptedSnapshot),
+                    owner_wrapped_link_secret = ToBase64UrlNoPadding(encryptedSharedKey)
                 };
 
                 return new PublicShareV2Package
                 {
                     EncryptedSharedKeyJson = JsonConvert.SerializeObject(jsonObj),
-                    LinkSecretBase64Url = ToBase64Original(linkSecret)
+                    LinkSecretBase64Url = ToBase64UrlNoPadding(linkSecret)
                 };
             }
             catch (Exception)
@@ -1057,7 +1057,7 @@ namespace Obdavex.ViewModels.HomeStack
                     return string.Empty;
                 }
 
-                return ToBase64Original(linkSecret);
+                return ToBase64UrlNoPadding(linkSecret);
             }
             catch (Exception)
             {
