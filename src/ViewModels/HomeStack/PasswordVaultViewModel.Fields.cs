@@ -36,7 +36,7 @@ namespace Obdavex.ViewModels.HomeStack
                 // The first stored field wins, matching the type field by name or by label,
                 // case-insensitively. When several stored fields share a label, the later ones are
                 // never shown for this type field.
-                var encomMap = item.EncryptedFields.FirstOrDefault(f =>
+                var storedField = item.EncryptedFields.FirstOrDefault(f =>
                     f != null && (
                         string.Equals(f.FieldName, typeFld.Name, StringComparison.OrdinalIgnoreCase) ||
                         (!string.IsNullOrWhiteSpace(typeFld.Label) && string.Equals(f.FieldLabel, typeFld.Label, StringComparison.OrdinalIgnoreCase))));
@@ -55,18 +55,18 @@ namespace Obdavex.ViewModels.HomeStack
                     normalizedType.IndexOf("attachment", StringComparison.Ordinal) >= 0 ||
                     normalizedType.IndexOf("upload", StringComparison.Ordinal) >= 0;
 
-                var key = encomMap != null
-                    ? (!string.IsNullOrWhiteSpace(encomMap.Uuid) ? encomMap.Uuid : (encomMap.FieldName ?? string.Empty) + "|" + (encomMap.FieldLabel ?? string.Empty))
+                var key = storedField != null
+                    ? (!string.IsNullOrWhiteSpace(storedField.Uuid) ? storedField.Uuid : (storedField.FieldName ?? string.Empty) + "|" + (storedField.FieldLabel ?? string.Empty))
                     : string.Empty;
                 // A field already shown under the same uuid, or the same name and label when it
                 // has no uuid, is skipped. The key is recorded only after a row is actually added,
                 // so a blank or duplicate value does not block a later match.
                 if (!string.IsNullOrWhiteSpace(key) && seenUuid.Contains(key)) continue;
 
-                string rawValue = encomMap != null ? DecryptFieldValue(encomMap.EncryptedValue, itemKey) : string.Empty;
+                string rawValue = storedField != null ? DecryptFieldValue(storedField.EncryptedValue, itemKey) : string.Empty;
                 // Explicit URLs from the field metadata are preferred, in the order download,
                 // file, attachment.
-                string fileOpenTarget = encomMap?.DownloadUrl ?? encomMap?.FileUrl ?? encomMap?.AttachmentUrl;
+                string fileOpenTarget = storedField?.DownloadUrl ?? storedField?.FileUrl ?? storedField?.AttachmentUrl;
                 if (string.IsNullOrWhiteSpace(fileOpenTarget) && isFileField)
                 {
                     if (rawValue.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
@@ -77,13 +77,13 @@ namespace Obdavex.ViewModels.HomeStack
                 }
 
                 if (string.IsNullOrWhiteSpace(fileOpenTarget) && isFileField && item != null &&
-                    !string.IsNullOrWhiteSpace(item.Uuid) && encomMap != null && !string.IsNullOrWhiteSpace(encomMap.Uuid))
+                    !string.IsNullOrWhiteSpace(item.Uuid) && storedField != null && !string.IsNullOrWhiteSpace(storedField.Uuid))
                 {
                     // Last resort for file fields: a server-relative download path built from the
                     // item and field uuids. It always asks for the first file.
-                    fileOpenTarget = "/api/vault/vault-items/" + item.Uuid + "/files/" + encomMap.Uuid + "?index=0";
+                    fileOpenTarget = "/api/vault/vault-items/" + item.Uuid + "/files/" + storedField.Uuid + "?index=0";
                 }
-                string resolvedFileName = ResolvePreferredFileDisplayName(encomMap?.FileName, rawValue, fileOpenTarget);
+                string resolvedFileName = ResolvePreferredFileDisplayName(storedField?.FileName, rawValue, fileOpenTarget);
                 var hasFileMetaOnly =
                     isFileField &&
                     (!string.IsNullOrWhiteSpace(resolvedFileName) || !string.IsNullOrWhiteSpace(fileOpenTarget));
