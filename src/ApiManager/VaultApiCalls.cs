@@ -1835,10 +1835,8 @@ namespace Obdavex.ApiManager
         /// </summary>
         private static bool IsVaultApiUrl(string url)
         {
-            Uri target;
-            Uri baseUri;
-            return Uri.TryCreate(url, UriKind.Absolute, out target)
-                && Uri.TryCreate(BaseUrl, UriKind.Absolute, out baseUri)
+            return Uri.TryCreate(url, UriKind.Absolute, out Uri target)
+                && Uri.TryCreate(BaseUrl, UriKind.Absolute, out Uri baseUri)
                 && string.Equals(target.Scheme, baseUri.Scheme, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(target.Host, baseUri.Host, StringComparison.OrdinalIgnoreCase)
                 && target.Port == baseUri.Port;
