@@ -124,9 +124,6 @@ namespace Obdavex.ViewModels.HomeStack.ProfileStack
                 ApiError apiResponseObj = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiError>(apiResponse.Content);
 
                 IsBusy = false;
-                // The form is cleared before the result is checked, so the entered text is gone
-                // even when the server reports a failure.
-                ClearForm();
 
                 // A null deserialization result is treated as success, so only an explicit Success
                 // of false shows the failure message.
@@ -140,6 +137,9 @@ namespace Obdavex.ViewModels.HomeStack.ProfileStack
                     return;
                 }
 
+                // The form is cleared only once the ticket is accepted, so a failure keeps the
+                // entered text.
+                ClearForm();
                 _homeViewModel.ShowOverlay(new SupportTicketDoneViewModel(_homeViewModel));
             }
             catch (Exception)
