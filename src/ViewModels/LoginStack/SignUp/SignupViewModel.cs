@@ -292,7 +292,7 @@ namespace Obdavex.ViewModels.LoginStack.SignUp
                 {
                     var responseObject = JObject.Parse(response.Content);
                     bool signupSuccess = responseObject["success"]?.Value<bool>() ?? false;
-                    int errorCode = responseObject["errors"]?["error_code"]?.Value<int>() ?? 0;
+                    int errorCode = (responseObject["errors"] as JObject)?["error_code"]?.Value<int>() ?? 0;
 
                     if (signupSuccess)
                     {
@@ -371,7 +371,7 @@ namespace Obdavex.ViewModels.LoginStack.SignUp
             {
                 var firstError = errorsObject.Properties().FirstOrDefault();
                 if (firstError != null)
-                    return firstError.Name + ": " + firstError.Value.First()?.Value<string>();
+                    return firstError.Name + ": " + (firstError.Value is JArray ? firstError.Value.FirstOrDefault() : firstError.Value)?.Value<string>();
             }
 
             if (responseObject["errors"] is JArray errorsArray)
