@@ -523,6 +523,7 @@ namespace Obdavex.ViewModels.HomeStack
                             return;
                         }
 
+                        doNotConnect = false;
                         _connectOnNextSelection = true;
                         SelectedServer = matchingServer;
                     }
